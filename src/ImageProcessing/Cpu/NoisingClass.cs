@@ -1,0 +1,276 @@
+namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
+{
+    using BraroTec.Peldarel.Imaging.Art;
+    using BraroTec.Peldarel.CommonImaging;
+    using System.Runtime;
+    using System;
+    using BraroTec.PeldarelCpp.CpuProcessing;
+
+    public class NoisingClass : NoisingIPL
+    {
+        private IPLclass _ipl;
+
+		public NoisingClass(IPLclass ipl)
+		{
+			_ipl = ipl;
+		}
+
+		#region INoisingIPL Members
+
+		public ArtImage Average(ArtImage image, ArtImage inPlace, int radius)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            // The native call reads from image and writes into inPlace; the caller supplies
+            // inPlace already sized to match image.
+            CNoiseFilters.Average(image.DatastorageIntPtr,
+                                  inPlace.DatastorageIntPtr,
+                                  var,
+                                  1, radius);
+            return inPlace;
+        }
+
+        public ArtImage Bilateral(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold)
+        {
+            if (image == null) return null;
+
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            CNoiseFilters.Bilateral(image.DatastorageIntPtr,
+                                    inPlace.DatastorageIntPtr,
+                                    var,
+                                    (float)strength,
+                                    radius,
+                                    (float)grayDistance,
+                                    (float)WeightCountThreshold,
+                                    (float)WeightThreshold);
+            return inPlace;
+        }
+
+        public ArtImage AdaptiveBilateral(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold, double PreFilterSigma)
+        {
+            if (image == null) return null;
+
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "AdaptiveBilateral filter - not implemented yet");
+            return inPlace;
+        }
+
+        public ArtImage Bilateral2(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold, double PreFilterSigma)
+        {
+            if (image == null) return null;
+
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "Bilateral2 filter - not implemented yet");
+            return inPlace;
+        }
+      
+        public ArtImage Median(ArtImage image, ArtImage inPlace, int radius, double strength)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            CNoiseFilters.Median(image.DatastorageIntPtr,
+                                 inPlace.DatastorageIntPtr,
+                                 var,
+                                 (float)strength,
+                                 radius);
+
+            return inPlace;
+        }
+
+        public ArtImage MedianAfterBilateral(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            // The bilateral result needs its own buffer because the median that follows reads it
+            // while writing into inPlace.
+            ArtImage tmp = image.CloneFormat();
+            CNoiseFilters.Bilateral(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
+            // The second pass is a fixed median with strength 1 and radius 1, regardless of the
+            // arguments.
+            CNoiseFilters.Median(tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, 1, 1);
+
+            return inPlace;
+        }
+
+        public ArtImage BilateralWithMedian(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            ArtImage tmp = image.CloneFormat();
+            // A fixed radius-1 median of the source is computed first and passed as a guide image
+            // to the combined native filter.
+            CNoiseFilters.Median(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, 1, 1);
+
+            CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
+
+            return inPlace;
+        }
+
+        public ArtImage NLM(ArtImage image, ArtImage inPlace, double strength, int blockRadius, int windowRadius, double grayDistance, double WeightCountThreshold, double WeightThreshold)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            CNoiseFilters.NLM(image.DatastorageIntPtr,
+                              inPlace.DatastorageIntPtr,
+                              var,
+                              (float)strength,
+                              blockRadius,
+                              windowRadius,
+                              (float)grayDistance,
+                              (float)WeightCountThreshold,
+                              (float)WeightThreshold);
+            return inPlace;
+        }
+
+        public ArtImage NLM2(ArtImage image, ArtImage inPlace, double strength, int blockRadius, int windowRadius, double grayDistance, double WeightCountThreshold, double WeightThreshold)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+ 
+            CNoiseFilters.NLM(image.DatastorageIntPtr,
+                              inPlace.DatastorageIntPtr,
+                              var,
+                              (float)strength,
+                              blockRadius,
+                              windowRadius,
+                              (float)grayDistance,
+                              (float)WeightCountThreshold,
+                              (float)WeightThreshold);
+            return inPlace;
+        }
+
+        public unsafe ArtImage PoissonNoiseRemoval(ArtImage image, ArtImage initialStepImage, ArtImage inPlace, double strength, double Alpha, double Beta, int MaxIterations)
+        {
+            // Result and scratch buffers are Float copies of the initial-step image; the iteration
+            // starts from that estimate, while image1 holds the noisy observation used by the
+            // fidelity term.
+            ArtImage res = initialStepImage.CloneImageDefinition(ArtPixelFormats.Float);
+            ArtImage tmp = initialStepImage.CloneImageDefinition(ArtPixelFormats.Float);
+            ArtImage image1 = image.CloneImageDefinition(ArtPixelFormats.Float);
+            // Only the x and y fields of each complex pixel are used, to hold the unit gradient
+            // direction per pixel.
+            ArtImage gradn = image.CloneImageDefinition(ArtPixelFormats.ComplexFloat);
+            int wd = image.Width;
+            int ht = image.Height;
+
+            float* ptr = (float*)res.DataPointer;
+            float* ptmp = (float*)tmp.DataPointer;
+            float* p1 = (float*)image1.DataPointer;
+            complex* grd = (complex*)gradn.DataPointer;
+
+            // Gradients need one neighbour on each side, so they skip a 1-pixel border; the
+            // divergence reads gradients of neighbours, so it skips 2. For a 10x10 image the
+            // update covers rows and columns 2..7.
+            int per_pixel_begin = 1;
+            int per_pixel_end = 2;
+            
+            for (int iter = 0; iter < MaxIterations; iter++ )
+            {
+                int i, j, idx;
+                float gx, gy, gm;
+                double Lap, Src;
+
+                for (i = per_pixel_begin; i < ht - per_pixel_begin; i++)
+                {
+                    int prevRow = i * wd;
+                    for (j = per_pixel_begin; j < wd - per_pixel_begin; j++)
+                    {
+                        idx = prevRow + j;
+
+                        gx = (ptr[idx + 1] - ptr[idx - 1]) / 2.0f;
+                        gy = (ptr[idx + wd] - ptr[idx - wd]) / 2.0f;
+                        gm = (float)Math.Sqrt(gx * gx + gy * gy);
+                        // A flat neighbourhood has zero gradient magnitude; writing 0 avoids
+                        // dividing by zero and leaves that pixel out of the divergence.
+                        if (gm != 0)
+                        {
+                            grd[idx].x = gx / gm;
+                            grd[idx].y = gy / gm;
+                        }
+                        else
+                        {
+                            grd[idx].x = 0;
+                            grd[idx].y = 0;
+                        }
+                    }
+                }
+                for (i = per_pixel_end; i < ht - per_pixel_end; i++)
+                {
+                    int prevRow = i * wd;
+                    for (j = per_pixel_end; j < wd - per_pixel_end; j++)
+                    {
+                        idx = prevRow + j;
+                        // Central-difference divergence of the normalized gradient field, giving
+                        // the curvature term of the update.
+                        Lap = (grd[idx + 1].x - grd[idx - 1].x + grd[idx + wd].y - grd[idx - wd].y) / 2.0;
+                        // Beta weights the pull back toward the observed image; Alpha is the step
+                        // size of the explicit update.
+                        Src = Lap + (Beta * (ptr[idx] - p1[idx]));
+                        ptmp[idx] = (float)(ptr[idx] + (Alpha * Src));
+                    }
+                }
+
+                // Keeps these images alive while raw pointers into their data are still in use, so
+                // the collector cannot reclaim them mid-loop.
+                GC.KeepAlive(image1);
+
+                GC.KeepAlive(gradn);
+
+                // The full pass writes into ptmp first and copies afterwards, so every pixel in
+                // one iteration reads gradients from the same previous state.
+                for (i = per_pixel_end; i < ht - per_pixel_end; i++)
+                {
+                    int row = i * wd;
+                    for (j = per_pixel_end; j < wd - per_pixel_end; j++)
+                    {
+                        idx = row + j;
+                        ptr[idx] = ptmp[idx];
+                    }
+                }
+                GC.KeepAlive(res);
+
+            }
+            // The output comes from tmp; its 2-pixel border is never written by the loops, so it
+            // keeps whatever the initial-step clone held.
+            inPlace.CopyDataFrom(tmp);          
+
+            return inPlace;            
+        }
+
+        public ArtImage SaltAndPepper(ArtImage image, ArtImage inPlace, double Strength, int Radius, double SigmaBrigthness, double SigmaBlackDeltaBrightness)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "SaltAndPepper filter - not implemented yet");
+            return inPlace;
+        }
+
+        public ArtImage AdaptiveMedian(ArtImage image, ArtImage inPlace, double Strength, int WindowRadius, double SigmaBrigthness)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+ 
+            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "AdaptiveMedian filter - not implemented yet");
+            return image;
+        }
+
+        public ArtImage MedianMultiband(ArtImage image, ArtImage inPlace, double Strength, int bandCount, int[] KernelSize, double[] GaussianBlurs, double[] Thresholds, double[] Sigmas)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "MedianMultiband filter - not implemented yet");
+            return image;
+        }
+
+        public ArtImage LocallyCombined(ArtImage image, ArtImage inPlace, double Strength, int PreMedianSize, double PreGaussSigma, 
+            double ThresholdFlat, double ThresholdEdge, int MedianSize, int KernelSize, int WindowRadius, double SigmaBrigthness, 
+            double WeightCountThreshold, double WeightThreshold)
+        {
+            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+
+            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "LocallyCombined filter - not implemented yet");
+            return image;
+        }
+        #endregion INoisingIPL Members
+    }
+}

@@ -109,8 +109,7 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
          catch (System.Exception ex)
          {
             WriteLine("Processing exception: " + ex.Message);
-            // The timer is not stopped on this path, so the reported time is whatever
-            // HiResTimer.Time gives while it is still running.
+            _timer.Stop();
             WriteLine("Processing time was " + FormatingHelper.TimeFormat(_timer.Time));
             ReleaseWriter();
             SaveDescription(destination + "\\private_data.xml");
@@ -124,10 +123,9 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
       public virtual void ProcessingLoopParallel(string[] filesToProcess, string destination)
       {
          ProccesingItem[] itemsToProcess = new ProccesingItem[filesToProcess.Length];
-         // Paths become "\" + destination + DestinationDirectory + "\" + file name, e.g.
-         // destination "out\" with DestinationDirectory "gauss" gives "\out\gauss\img1.tif";
-         // destination must end with a separator for the parts to be split.
-         string destinationFolder = "\\" + destination + DestinationDirectory + "\\";
+         // Paths become FullDestinationDirectory(destination) + file name, e.g. destination "out"
+         // with DestinationDirectory "gauss" gives "out\gauss\img1.tif".
+         string destinationFolder = FullDestinationDirectory(destination);
          for (int i = 0; i < filesToProcess.Length; i++)
          {
             var src = filesToProcess[i];

@@ -98,6 +98,19 @@ namespace BraroTec.Peldarel.Imaging.Tests
         }
 
         [Fact]
+        public void Rgb24ChannelsAreFilteredApart()
+        {
+            byte[] src = { 10, 20, 30, 10, 20, 30, 10, 20, 30, 10, 20, 30 };
+            byte[] dst = new byte[12];
+            ProcessDescriptor d = new ProcessDescriptor { width = 2, height = 2, depth = 1, variableByteSize = 3, variablePitch = 3, type = VariableType.RGB24 };
+            fixed (byte* ps = src, pd = dst)
+            {
+                CBasic.GaussBlur((IntPtr)ps, (IntPtr)pd, d, 1);
+            }
+            Assert.Equal(src, dst);
+        }
+
+        [Fact]
         public void GradientIsTheSlopeMagnitude()
         {
             float[] src = { 0, 2, 4, 0, 2, 4 };

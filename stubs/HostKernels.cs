@@ -1,0 +1,354 @@
+// Stand-in helper shared by stubs/Cuda.cs and stubs/OpenCl.cs, the stand-ins for the GPU device
+// layers BraroTec.PeldarelCpp.Cuda and BraroTec.PeldarelCpp.OpenCl: the host buffer that plays
+// their device memory, and the kernels that no routine of BraroTec.PeldarelCpp.CpuProcessing
+// does (lookup table, histogram, light compensation, direct deconvolution), computed on the host.
+using System;
+using System.Runtime.InteropServices;
+using BraroTec.Peldarel.CommonImaging;
+using BraroTec.PeldarelCpp.CpuProcessing;
+
+namespace BraroTec.PeldarelCpp
+{
+    /// <summary>
+    /// Unmanaged host memory standing in for a device buffer.
+    /// </summary>
+    internal class HostBuffer
+    {
+        public IntPtr Ptr = IntPtr.Zero;
+        public int Size;
+
+        public bool Alloc(int size)
+        {
+            Free();
+            try
+            {
+                Ptr = Marshal.AllocHGlobal(size);
+            }
+            catch (OutOfMemoryException)
+            {
+                return false;
+            }
+            Size = size;
+            return true;
+        }
+
+        public void Free()
+        {
+            Marshal.FreeHGlobal(Ptr);
+            Ptr = IntPtr.Zero;
+            Size = 0;
+        }
+
+        /// <summary>
+        /// Copies as many bytes as both buffers hold.
+        /// </summary>
+        public unsafe void CopyTo(HostBuffer dst)
+        {
+            int count = Math.Min(Size, dst.Size);
+            Buffer.MemoryCopy(Ptr.ToPointer(), dst.Ptr.ToPointer(), count, count);
+        }
+    }
+
+    /// <summary>
+    /// Kernels on raw pixel buffers of width x height pixels of byteDepth bytes, laid out as
+    /// IPLClass.MakeProcessDescriptor describes them: 1 byte, 2 UInt16, 3 RGB24, 4 float,
+    /// 6 RGB48, 8 complex float.
+    /// </summary>
+    internal static class HostKernels
+    {
+        /// <summary>
+        /// The descriptor IPLClass.MakeProcessDescriptor builds for an image of this byte depth.
+        /// </summary>
+        public static ProcessDescriptor Describe(int width, int height, int byteDepth)
+        {
+            ProcessDescriptor proc = new ProcessDescriptor();
+            proc.width = width;
+            proc.height = height;
+            proc.depth = 1;
+            proc.variableByteSize = byteDepth;
+            proc.minValue = 0;
+            switch (byteDepth)
+            {
+                case 2:
+                    Set(proc, VariableType.UInt16, 65535, 1, 255);
+                    break;
+                case 3:
+                    Set(proc, VariableType.RGB24, 255, 3, 1);
+                    break;
+                case 4:
+                    Set(proc, VariableType.Float, 1.0f, 1, 1 / 255.0f);
+                    break;
+                case 6:
+                    Set(proc, VariableType.RGB48, 65535, 3, 255);
+                    break;
+                case 8:
+                    Set(proc, VariableType.Complex, 1.0f, 2, 1 / 255.0f);
+                    break;
+                default:
+                    Set(proc, VariableType.Byte, 255, 1, 1);
+                    break;
+            }
+            return proc;
+        }
+
+        private static void Set(ProcessDescriptor proc, VariableType type, float maxValue, int pitch, float scaleToByte)
+        {
+            proc.type = type;
+            proc.maxValue = maxValue;
+            proc.variablePitch = pitch;
+            proc.scaleToByte = scaleToByte;
+        }
+
+        /// <summary>
+        /// Samples per pixel: 3 for RGB, 2 for complex, else 1.
+        /// </summary>
+        private static int Channels(int byteDepth)
+        {
+            return byteDepth == 3 || byteDepth == 6 ? 3 : byteDepth == 8 ? 2 : 1;
+        }
+
+        private static unsafe double Get(IntPtr p, int i, int sampleSize)
+        {
+            switch (sampleSize)
+            {
+                case 1:
+                    return ((byte*)p)[i];
+                case 2:
+                    return ((ushort*)p)[i];
+                default:
+                    return ((float*)p)[i];
+            }
+        }
+
+        /// <summary>
+        /// Integer samples are rounded and clipped to their range; floats are stored as they are.
+        /// </summary>
+        private static unsafe void Put(IntPtr p, int i, int sampleSize, double value)
+        {
+            switch (sampleSize)
+            {
+                case 1:
+                    ((byte*)p)[i] = (byte)Math.Round(Math.Min(255.0, Math.Max(0.0, value)));
+                    break;
+                case 2:
+                    ((ushort*)p)[i] = (ushort)Math.Round(Math.Min(65535.0, Math.Max(0.0, value)));
+                    break;
+                default:
+                    ((float*)p)[i] = (float)value;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// dst = lut[src] per sample: byte samples index a table of 256 bytes, 16-bit samples a
+        /// table of 65536 UInt16. Float data has no table form and is left as it is.
+        /// </summary>
+        public static unsafe void Lut(IntPtr src, IntPtr dst, void* lut, int width, int height, int byteDepth)
+        {
+            int channels = Channels(byteDepth);
+            int sampleSize = byteDepth / channels;
+            int count = width * height * channels;
+            for (int i = 0; i < count; i++)
+            {
+                if (sampleSize == 1)
+                    ((byte*)dst)[i] = ((byte*)lut)[((byte*)src)[i]];
+                else if (sampleSize == 2)
+                    ((ushort*)dst)[i] = ((ushort*)lut)[((ushort*)src)[i]];
+            }
+        }
+
+        /// <summary>
+        /// Adds the image's counts to a histogram of 256 levels x 4 channels (element
+        /// level*4+channel), as the CPU histogram does: gray levels in channel 0, 16-bit samples
+        /// by their high byte, floats of 0..1 scaled to 0..255; RGB components in channels 0..2.
+        /// </summary>
+        public static unsafe void Histogram(IntPtr src, int* histogram, int width, int height, int byteDepth)
+        {
+            int channels = Channels(byteDepth);
+            int sampleSize = byteDepth / channels;
+            int count = width * height * channels;
+            for (int i = 0; i < count; i++)
+            {
+                int level;
+                if (sampleSize == 1)
+                    level = ((byte*)src)[i];
+                else if (sampleSize == 2)
+                    level = ((ushort*)src)[i] >> 8;
+                else
+                    level = (int)Math.Min(255.0, Math.Max(0.0, ((float*)src)[i] * 255.0));
+                histogram[level * 4 + (channels == 3 ? i % 3 : 0)]++;
+            }
+        }
+
+        /// <summary>
+        /// Evens out the illumination: the Gauss(sigma) blur of src is the local background, and
+        /// above the black level each sample is scaled so that its background comes to
+        /// expectedAveragedValue; dst blends src and that result by strength (0 keeps src).
+        /// tmp receives the background; when it is IntPtr.Zero a buffer is taken for it.
+        /// </summary>
+        public static void LightCompensation(IntPtr src, IntPtr dst, IntPtr tmp, float sigma, int blackCompensation,
+            float expectedAveragedValue, float strength, int width, int height, int byteDepth)
+        {
+            int channels = Channels(byteDepth);
+            int sampleSize = byteDepth / channels;
+            int count = width * height * channels;
+            IntPtr background = tmp != IntPtr.Zero ? tmp : Marshal.AllocHGlobal(count * sampleSize);
+            try
+            {
+                CBasic.GaussBlur(src, background, Describe(width, height, byteDepth), sigma);
+                for (int i = 0; i < count; i++)
+                {
+                    double s = Get(src, i, sampleSize);
+                    double b = Get(background, i, sampleSize);
+                    double even = s;
+                    if (b > blackCompensation)
+                        even = blackCompensation + (s - blackCompensation) * (expectedAveragedValue - blackCompensation) / (b - blackCompensation);
+                    Put(dst, i, sampleSize, s + strength * (even - s));
+                }
+            }
+            finally
+            {
+                if (tmp == IntPtr.Zero)
+                    Marshal.FreeHGlobal(background);
+            }
+        }
+
+        /// <summary>
+        /// Direct deconvolution by the kernel, a float image of width x height with its peak at
+        /// element 0, wrapped around the edges (the layout KernelGeneration writes): each channel
+        /// is divided by the kernel in the frequency domain, G*conj(H) / (|H|^2 + e) with e a
+        /// ten-thousandth of the largest |H|^2 so that near-zero frequencies do not blow up.
+        /// dst blends src and that result by visibility (0 keeps src, 1 is the full deconvolution).
+        /// </summary>
+        public static unsafe void Deconvolve(IntPtr src, IntPtr dst, float* kernel, float visibility, int width, int height, int byteDepth)
+        {
+            int channels = Channels(byteDepth);
+            int sampleSize = byteDepth / channels;
+            int n = width * height;
+            double[] kre = new double[n], kim = new double[n];
+            for (int i = 0; i < n; i++)
+                kre[i] = kernel[i];
+            Fft2(kre, kim, width, height, false);
+            double floor = 0;
+            for (int i = 0; i < n; i++)
+                floor = Math.Max(floor, kre[i] * kre[i] + kim[i] * kim[i]);
+            floor *= 1e-4;
+
+            double[] re = new double[n], im = new double[n];
+            for (int c = 0; c < channels; c++)
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    re[i] = Get(src, i * channels + c, sampleSize);
+                    im[i] = 0;
+                }
+                Fft2(re, im, width, height, false);
+                for (int i = 0; i < n; i++)
+                {
+                    double d = kre[i] * kre[i] + kim[i] * kim[i] + floor;
+                    double r = (re[i] * kre[i] + im[i] * kim[i]) / d;
+                    im[i] = (im[i] * kre[i] - re[i] * kim[i]) / d;
+                    re[i] = r;
+                }
+                Fft2(re, im, width, height, true);
+                for (int i = 0; i < n; i++)
+                {
+                    double s = Get(src, i * channels + c, sampleSize);
+                    Put(dst, i * channels + c, sampleSize, s + visibility * (re[i] - s));
+                }
+            }
+        }
+
+        /// <summary>
+        /// 2D discrete Fourier transform of row-major data, in place; the inverse is scaled by 1/n.
+        /// </summary>
+        private static void Fft2(double[] re, double[] im, int width, int height, bool inverse)
+        {
+            Lines(re, im, width, height, 1, width, inverse);
+            Lines(re, im, height, width, width, 1, inverse);
+        }
+
+        /// <summary>
+        /// Transforms count lines of the given length; element k of line l is at l*step + k*stride.
+        /// </summary>
+        private static void Lines(double[] re, double[] im, int length, int count, int stride, int step, bool inverse)
+        {
+            double[] lr = new double[length], li = new double[length];
+            double scale = inverse ? 1.0 / length : 1.0;
+            for (int l = 0; l < count; l++)
+            {
+                for (int k = 0; k < length; k++)
+                {
+                    lr[k] = re[l * step + k * stride];
+                    li[k] = im[l * step + k * stride];
+                }
+                Dft(lr, li, inverse);
+                for (int k = 0; k < length; k++)
+                {
+                    re[l * step + k * stride] = lr[k] * scale;
+                    im[l * step + k * stride] = li[k] * scale;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 1D transform in place: radix-2 FFT for power-of-two lengths, the plain sum otherwise.
+        /// </summary>
+        private static void Dft(double[] re, double[] im, bool inverse)
+        {
+            int n = re.Length;
+            double sign = inverse ? 1 : -1;
+            if ((n & (n - 1)) != 0)
+            {
+                double[] cos = new double[n], sin = new double[n], r = new double[n], m = new double[n];
+                for (int k = 0; k < n; k++)
+                {
+                    cos[k] = Math.Cos(2 * Math.PI * k / n);
+                    sin[k] = sign * Math.Sin(2 * Math.PI * k / n);
+                }
+                for (int k = 0; k < n; k++)
+                    for (int t = 0; t < n; t++)
+                    {
+                        int a = (int)((long)k * t % n);
+                        r[k] += re[t] * cos[a] - im[t] * sin[a];
+                        m[k] += re[t] * sin[a] + im[t] * cos[a];
+                    }
+                Array.Copy(r, re, n);
+                Array.Copy(m, im, n);
+                return;
+            }
+            for (int i = 1, j = 0; i < n; i++)
+            {
+                int bit = n >> 1;
+                for (; (j & bit) != 0; bit >>= 1)
+                    j ^= bit;
+                j ^= bit;
+                if (i < j)
+                {
+                    double t = re[i]; re[i] = re[j]; re[j] = t;
+                    t = im[i]; im[i] = im[j]; im[j] = t;
+                }
+            }
+            for (int len = 2; len <= n; len <<= 1)
+            {
+                double wr = Math.Cos(2 * Math.PI / len), wi = sign * Math.Sin(2 * Math.PI / len);
+                for (int i = 0; i < n; i += len)
+                {
+                    double cr = 1, ci = 0;
+                    for (int k = 0; k < len / 2; k++)
+                    {
+                        int p = i + k, q = i + k + len / 2;
+                        double tr = re[q] * cr - im[q] * ci, ti = re[q] * ci + im[q] * cr;
+                        re[q] = re[p] - tr;
+                        im[q] = im[p] - ti;
+                        re[p] += tr;
+                        im[p] += ti;
+                        double nr = cr * wr - ci * wi;
+                        ci = cr * wi + ci * wr;
+                        cr = nr;
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,11 +1,13 @@
 // Stand-in helper shared by stubs/Cuda.cs and stubs/OpenCl.cs, the stand-ins for the GPU device
 // layers BraroTec.PeldarelCpp.Cuda and BraroTec.PeldarelCpp.OpenCl: the host buffer that plays
 // their device memory, and the kernels that no routine of BraroTec.PeldarelCpp.CpuProcessing
-// does (lookup table, histogram, light compensation, direct deconvolution), computed on the host.
+// does (lookup table, histogram, light compensation, direct deconvolution), computed on the host
+// (the deconvolution transforms through the FFTW binding, stubs/fftwlib.cs).
 using System;
 using System.Runtime.InteropServices;
 using BraroTec.Peldarel.CommonImaging;
 using BraroTec.PeldarelCpp.CpuProcessing;
+using fftwlib;
 
 namespace BraroTec.PeldarelCpp
 {
@@ -260,95 +262,29 @@ namespace BraroTec.PeldarelCpp
         }
 
         /// <summary>
-        /// 2D discrete Fourier transform of row-major data, in place; the inverse is scaled by 1/n.
+        /// 2D discrete Fourier transform of row-major data, in place, through FFTW; the inverse is
+        /// scaled by 1/n.
         /// </summary>
-        private static void Fft2(double[] re, double[] im, int width, int height, bool inverse)
+        private static unsafe void Fft2(double[] re, double[] im, int width, int height, bool inverse)
         {
-            Lines(re, im, width, height, 1, width, inverse);
-            Lines(re, im, height, width, width, 1, inverse);
-        }
-
-        /// <summary>
-        /// Transforms count lines of the given length; element k of line l is at l*step + k*stride.
-        /// </summary>
-        private static void Lines(double[] re, double[] im, int length, int count, int stride, int step, bool inverse)
-        {
-            double[] lr = new double[length], li = new double[length];
-            double scale = inverse ? 1.0 / length : 1.0;
-            for (int l = 0; l < count; l++)
+            int n = width * height;
+            IntPtr buffer = fftwf.malloc(n * sizeof(complex));
+            complex* c = (complex*)buffer;
+            for (int i = 0; i < n; i++)
             {
-                for (int k = 0; k < length; k++)
-                {
-                    lr[k] = re[l * step + k * stride];
-                    li[k] = im[l * step + k * stride];
-                }
-                Dft(lr, li, inverse);
-                for (int k = 0; k < length; k++)
-                {
-                    re[l * step + k * stride] = lr[k] * scale;
-                    im[l * step + k * stride] = li[k] * scale;
-                }
+                c[i].x = (float)re[i];
+                c[i].y = (float)im[i];
             }
-        }
-
-        /// <summary>
-        /// 1D transform in place: radix-2 FFT for power-of-two lengths, the plain sum otherwise.
-        /// </summary>
-        private static void Dft(double[] re, double[] im, bool inverse)
-        {
-            int n = re.Length;
-            double sign = inverse ? 1 : -1;
-            if ((n & (n - 1)) != 0)
+            IntPtr plan = fftwf.dft_2d(width, height, buffer, buffer, inverse ? fftw_direction.Backward : fftw_direction.Forward, fftw_flags.Estimate);
+            fftwf.execute(plan);
+            fftwf.destroy_plan(plan);
+            double scale = inverse ? 1.0 / n : 1.0;
+            for (int i = 0; i < n; i++)
             {
-                double[] cos = new double[n], sin = new double[n], r = new double[n], m = new double[n];
-                for (int k = 0; k < n; k++)
-                {
-                    cos[k] = Math.Cos(2 * Math.PI * k / n);
-                    sin[k] = sign * Math.Sin(2 * Math.PI * k / n);
-                }
-                for (int k = 0; k < n; k++)
-                    for (int t = 0; t < n; t++)
-                    {
-                        int a = (int)((long)k * t % n);
-                        r[k] += re[t] * cos[a] - im[t] * sin[a];
-                        m[k] += re[t] * sin[a] + im[t] * cos[a];
-                    }
-                Array.Copy(r, re, n);
-                Array.Copy(m, im, n);
-                return;
+                re[i] = c[i].x * scale;
+                im[i] = c[i].y * scale;
             }
-            for (int i = 1, j = 0; i < n; i++)
-            {
-                int bit = n >> 1;
-                for (; (j & bit) != 0; bit >>= 1)
-                    j ^= bit;
-                j ^= bit;
-                if (i < j)
-                {
-                    double t = re[i]; re[i] = re[j]; re[j] = t;
-                    t = im[i]; im[i] = im[j]; im[j] = t;
-                }
-            }
-            for (int len = 2; len <= n; len <<= 1)
-            {
-                double wr = Math.Cos(2 * Math.PI / len), wi = sign * Math.Sin(2 * Math.PI / len);
-                for (int i = 0; i < n; i += len)
-                {
-                    double cr = 1, ci = 0;
-                    for (int k = 0; k < len / 2; k++)
-                    {
-                        int p = i + k, q = i + k + len / 2;
-                        double tr = re[q] * cr - im[q] * ci, ti = re[q] * ci + im[q] * cr;
-                        re[q] = re[p] - tr;
-                        im[q] = im[p] - ti;
-                        re[p] += tr;
-                        im[p] += ti;
-                        double nr = cr * wr - ci * wi;
-                        ci = cr * wi + ci * wr;
-                        cr = nr;
-                    }
-                }
-            }
+            fftwf.free(buffer);
         }
     }
 }

@@ -709,7 +709,7 @@ namespace BraroTec.Peldarel.Imaging
                                 if (Config.ArtImagingSettings.@global.ReadAllMetadata)
                                     ReadAllMementos(img.Memento, bms);
 
-                                if (Config.ArtImagingSettings.@global.ReadRendarioMetadata)
+                                if (Config.ArtImagingSettings.@global.ReadFeiMetadata)
                                     ReadRendarioMementos(img.Memento, bms);
                             }
                             catch (Exception Error)

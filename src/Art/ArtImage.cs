@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using BraroTec.Peldarel.CommonImaging;
-using BraroTec.Peldarel.Imaging.ImageProcessing.InterfaceDefinition;
 using BraroTec.Peldarel.Imaging.ImageProcessing.InterfaceImplementation;
 using BraroTec.PeldarelCpp.CpuProcessing;
 

@@ -53,7 +53,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "AdaptiveBilateral filter - not implemented yet");
+            Logging.Trace(Logging.Type.Info, "IPlibrary.Noising", "AdaptiveBilateral filter - not implemented yet");
             return inPlace;
         }
 
@@ -62,7 +62,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             if (image == null) return null;
 
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "Bilateral2 filter - not implemented yet");
+            Logging.Trace(Logging.Type.Info, "IPlibrary.Noising", "Bilateral2 filter - not implemented yet");
             return inPlace;
         }
       
@@ -242,7 +242,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "SaltAndPepper filter - not implemented yet");
+            Logging.Trace(Logging.Type.Info, "IPlibrary.Noising", "SaltAndPepper filter - not implemented yet");
             return inPlace;
         }
 
@@ -250,7 +250,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
  
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "AdaptiveMedian filter - not implemented yet");
+            Logging.Trace(Logging.Type.Info, "IPlibrary.Noising", "AdaptiveMedian filter - not implemented yet");
             return image;
         }
 
@@ -258,7 +258,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "MedianMultiband filter - not implemented yet");
+            Logging.Trace(Logging.Type.Info, "IPlibrary.Noising", "MedianMultiband filter - not implemented yet");
             return image;
         }
 
@@ -268,7 +268,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "LocallyCombined filter - not implemented yet");
+            Logging.Trace(Logging.Type.Info, "IPlibrary.Noising", "LocallyCombined filter - not implemented yet");
             return image;
         }
         #endregion INoisingIPL Members

@@ -15,7 +15,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			_ipl = ipl;
 		}
 
-		public override System.Drawing.PointF Registration(ArtImage img1, ArtImage img2, RegisteringMethod method)
+		public System.Drawing.PointF Registration(ArtImage img1, ArtImage img2, RegisteringMethod method)
 		{
 			// A missing second image yields a zero shift instead of an exception.
 			if (img2 == null)
@@ -42,7 +42,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			// cannot tell failure from no movement.
 			return new System.Drawing.PointF(0, 0);
 		}
-		public override System.Drawing.PointF RegistrationRectangles(ArtImage img1, ArtImage img2, System.Drawing.Rectangle rect1, System.Drawing.Rectangle rect2, RegisteringMethod method)
+		public System.Drawing.PointF RegistrationRectangles(ArtImage img1, ArtImage img2, System.Drawing.Rectangle rect1, System.Drawing.Rectangle rect2, RegisteringMethod method)
 		{
 			if (img2 == null)
 				return new System.Drawing.PointF(0, 0);
@@ -50,7 +50,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			var art2 = img2.SubImage(rect2);
 			return Registration(art1, art2, method);
 		}
-		public override System.Drawing.PointF RegistrationWithFilter(ArtImage img1, ArtImage img2, System.Drawing.Rectangle rect1, System.Drawing.Rectangle rect2, RegisteringMethod method, RegisteringFilter filter, double strength, double size)
+		public System.Drawing.PointF RegistrationWithFilter(ArtImage img1, ArtImage img2, System.Drawing.Rectangle rect1, System.Drawing.Rectangle rect2, RegisteringMethod method, RegisteringFilter filter, double strength, double size)
 		{
 			if (img2 == null)
 				return new System.Drawing.PointF(0, 0);
@@ -78,7 +78,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			}
 			return new System.Drawing.PointF(0, 0);
 		}
-		public override void DualExposureFilter(ArtImage srcLR, ArtImage srcHR, ArtImage dst, double GraySigma)
+		public void DualExposureFilter(ArtImage srcLR, ArtImage srcHR, ArtImage dst, double GraySigma)
 		{
 			// A negative GraySigma selects averaging, zero or positive selects the bilateral path;
 			// both paths square sigma, so its sign does not change the weights.

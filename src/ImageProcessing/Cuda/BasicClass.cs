@@ -1,7 +1,6 @@
 using BraroTec.Peldarel.Imaging.Art;
 using BraroTec.Peldarel.CommonImaging;
 using BraroTec.PeldarelCpp.Cuda;
-using BraroTec.Peldarel.Imaging.Interfaces;
 using BraroTec.Peldarel.Imaging.ImageProcessing.InterfaceImplementation;
 
 

@@ -5,7 +5,6 @@ using BraroTec.PeldarelCpp.Cuda;
 using BraroTec.Peldarel.CommonImaging;
 using BraroTec.Peldarel.Imaging.Art;
 using BraroTec.Peldarel.Imaging.ImageProcessing.Cuda;
-using BraroTec.Peldarel.Imaging.ImageProcessing.Cpp;
 using BraroTec.Peldarel.Imaging.ImageProcessing.InterfaceImplementation;
 
 namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda

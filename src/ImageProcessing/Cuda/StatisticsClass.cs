@@ -17,11 +17,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 		{
 			_ipl = ipl;
 		}
-		public override double SquareRootDifference(ArtImage src1, ArtImage src2)
+		public double SquareRootDifference(ArtImage src1, ArtImage src2)
 		{
 			return 0;
 		}
-		public override HistogramDescriptor Histogram(ArtImage src, HistogramDescriptor refHistogramDescriptor)
+		public HistogramDescriptor Histogram(ArtImage src, HistogramDescriptor refHistogramDescriptor)
 		{
 			// temporary code		
 			ArtImage toSrc = src.CloneImage(DataStorage.Memory);
@@ -30,7 +30,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 			refHistogramDescriptor = _ipl.ipl.GetIPL(DataStorage.Memory).Statistics.Histogram(toSrc, refHistogramDescriptor);
 			return refHistogramDescriptor;
 		}
-		public override void SimpleStatistics(List<ArtImage> images, System.Drawing.PointF[] shifts, ArtImage dst,
+		public void SimpleStatistics(List<ArtImage> images, System.Drawing.PointF[] shifts, ArtImage dst,
 			ref ExtendedHistogramDescriptor histogramDescriptor, bool isMedian)
 		{
 			// temporary code
@@ -38,21 +38,21 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 			// The statistics are written into dst itself, not into the memory copy made above.
 			_ipl.ipl.GetIPL(DataStorage.Memory).Statistics.SimpleStatistics(images, shifts, dst, ref histogramDescriptor, isMedian);
 		}
-		public override double Average(ArtImage src)
+		public double Average(ArtImage src)
 		{
 			// temporary code
 			ArtImage toSrc = src.CloneImage(DataStorage.Memory);
 			return _ipl.ipl.GetIPL(DataStorage.Memory).Statistics.Average(toSrc);
 		}
-		public override PointDouble GravityCenter(ArtImage src)
+		public PointDouble GravityCenter(ArtImage src)
 		{
 			return new PointDouble();
 		}
-		public override PointDouble MaximumCenter(ArtImage src)
+		public PointDouble MaximumCenter(ArtImage src)
 		{
 			return new PointDouble();
 		}
-		public override SpotParameters SpotCrossSections(ArtImage src)
+		public SpotParameters SpotCrossSections(ArtImage src)
 		{
 			return new SpotParameters();
 		}

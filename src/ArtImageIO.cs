@@ -978,12 +978,40 @@ namespace BraroTec.Peldarel.Imaging
         }
 
         /// <summary>
-        /// reserved for reading the datastructure from the databar; currently does nothing
+        /// store the text of TIFF tag 34682 under "RENDARIO": one item set per [section], holding
+        /// its "key = value" lines as trimmed strings, e.g. Rendario["Image"]["ahaha"] is "47".
         /// </summary>
         /// <param name="memento">save here</param>
         /// <param name="source">from here</param>
         private static void ReadRendarioMementos(ArtMemento memento, System.Windows.Media.Imaging.BitmapSource source)
         {
+            lock (_ReadLock)
+            {
+                BitmapMetadata metaInfo = source.Metadata as BitmapMetadata;
+                string text = metaInfo == null ? null : GetMetaInfo(metaInfo, "/ifd/{ushort=34682}") as string;
+                if (text == null)
+                    return;
+
+                Art.ArtMementoItems rendario = new Art.ArtMementoItems();
+                Art.ArtMementoItems section = null;
+                foreach (string rawLine in text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string line = rawLine.Trim(' ', '\t', '\0');
+                    if (line.StartsWith("[") && line.EndsWith("]"))
+                    {
+                        section = new Art.ArtMementoItems();
+                        rendario[line.Substring(1, line.Length - 2)] = section;
+                    }
+                    else
+                    {
+                        // Lines before the first section and lines without '=' carry no value.
+                        int equals = line.IndexOf('=');
+                        if (section != null && equals > 0)
+                            section[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
+                    }
+                }
+                memento.Add("RENDARIO", rendario);
+            }
         }
 
         /// <summary>

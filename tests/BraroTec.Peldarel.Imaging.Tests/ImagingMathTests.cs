@@ -7,8 +7,19 @@ namespace BraroTec.Peldarel.Imaging.Tests
 {
     public class ImagingMathTests
     {
-        private static unsafe PointF PeakOf(complex[] surface, int maxX, int maxY, int width, int height)
+        // A paraboloid peak at (x0, y0) on a periodic width x height surface.
+        private static unsafe PointF PeakOf(double x0, double y0, int maxX, int maxY, int width, int height)
         {
+            complex[] surface = new complex[width * height];
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    double dx = System.Math.IEEERemainder(x - x0, width);
+                    double dy = System.Math.IEEERemainder(y - y0, height);
+                    surface[y * width + x].x = (float)(100 - dx * dx - dy * dy);
+                }
+            }
             fixed (complex* data = surface)
                 return new PeakInterpolator().Interpolate(data, maxX, maxY, width, height, 5);
         }
@@ -16,18 +27,8 @@ namespace BraroTec.Peldarel.Imaging.Tests
         [Fact]
         public void PeakInterpolatorGivesTheSubPixelShiftWrappedPastHalfTheSize()
         {
-            // A peak spread over x 60..61 (0.75, 0.25) and y 3..4 (0.5, 0.5) on a raised floor:
-            // it sits at (60.25, 3.5), which in a 64-wide surface is a shift of -3.75.
-            int w = 64, h = 32;
-            complex[] surface = new complex[w * h];
-            for (int i = 0; i < surface.Length; i++)
-                surface[i].x = 10f;
-            surface[3 * w + 60].x += 3f;
-            surface[3 * w + 61].x += 1f;
-            surface[4 * w + 60].x += 3f;
-            surface[4 * w + 61].x += 1f;
-
-            PointF peak = PeakOf(surface, 60, 3, w, h);
+            // (60.25, 3.5) in a 64 x 32 surface is a shift of -3.75 across and 3.5 down.
+            PointF peak = PeakOf(60.25, 3.5, 60, 3, 64, 32);
 
             Assert.Equal(-3.75, peak.X, 4);
             Assert.Equal(3.5, peak.Y, 4);
@@ -36,15 +37,10 @@ namespace BraroTec.Peldarel.Imaging.Tests
         [Fact]
         public void PeakInterpolatorWindowWrapsRoundTheEdge()
         {
-            // Equal halves at x 0 and x 15 mark a peak half a pixel left of 0.
-            int w = 16, h = 8;
-            complex[] surface = new complex[w * h];
-            surface[2 * w + 0].x = 1f;
-            surface[2 * w + 15].x = 1f;
+            // 15.6 in a 16-wide surface peaks at index 0 and is a shift of -0.4.
+            PointF peak = PeakOf(15.6, 2, 0, 2, 16, 8);
 
-            PointF peak = PeakOf(surface, 0, 2, w, h);
-
-            Assert.Equal(-0.5, peak.X, 4);
+            Assert.Equal(-0.4, peak.X, 4);
             Assert.Equal(2.0, peak.Y, 4);
         }
 

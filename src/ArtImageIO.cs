@@ -1343,7 +1343,8 @@ namespace BraroTec.Peldarel.Imaging
                 if (CheckAndTryToCreateDirectory(name) == false)
                     return null;
 
-                using (System.IO.FileStream stream = new System.IO.FileStream(name, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite))
+                // The stream is returned open; the caller disposes it.
+                System.IO.FileStream stream = new System.IO.FileStream(name, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                 {
                     // Header plus one byte per pixel. The long casts matter here: 50000 x 50000 is
                     // 2.5e9, which overflows int.

@@ -238,8 +238,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 size.Height /= factor;
                 ArtImage scaled = src.CloneDefinition(size);
                 ProcessDescriptor descriptor = IPLClass.MakeProcessDescriptor(src);
+                // The down-scaled result is complete here; the interpolation pass refines only
+                // up-scaled images.
                 CBasic.InitializeScaledImage(src.DatastorageIntPtr, scaled.DatastorageIntPtr, descriptor, factor, 1);
-                ApplyInterpolation(scaled, descriptor, factor, method);
                 return scaled;
             }
 

@@ -404,13 +404,12 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         {
                             byte* srcPtr = sourceImage.DataBytePointer;
                             byte* dstPtrBegin = retImage.DataBytePointer;
-                            byte* dstPtr = dstPtrBegin;
-                            // Destination rows are written packed with no row stride, so for a
-                            // given destination each row takes xLast - rect.Left pixels. When the
-                            // rectangle is clipped, fewer pixels than Width times Height are
-                            // written and the rest of a new image keeps its initial contents.
+                            // Each row is written at its own destination row. When the
+                            // rectangle is clipped, the clipped part of each row keeps its
+                            // initial contents.
                             for (int y = rect.Top; y < yLast; y++)
                             {
+                                byte* dstPtr = dstPtrBegin + (y - rect.Top)*retImage.Width;
                                 byte* srcRowPtr = srcPtr + rect.Left + y*srcSizeX;
                                 for (int x = rect.Left; x < xLast; x++)
                                 {
@@ -424,9 +423,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         {
                             ushort* srcPtr = sourceImage.DataUshortPointer;
                             ushort* dstPtrBegin = retImage.DataUshortPointer;
-                            ushort* dstPtr = dstPtrBegin;
                             for (int y = rect.Top; y < yLast; y++)
                             {
+                                ushort* dstPtr = dstPtrBegin + (y - rect.Top)*retImage.Width;
                                 ushort* srcRowPtr = srcPtr + rect.Left + y*srcSizeX;
                                 for (int x = rect.Left; x < xLast; x++)
                                 {
@@ -473,12 +472,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         {
                             byte* dstPtrBegin = destImage.DataBytePointer;
                             byte* srcPtr = sourceImage.DataBytePointer;
-                            // The source pointer is never reset per row. When width is clipped
-                            // below sourceImage.Width, the next row starts right after the last
-                            // pixel copied instead of at the next source row.
-                            byte* srcRowPtr = srcPtr;
                             for (int y = 0; y < height; y++)
                             {
+                                byte* srcRowPtr = srcPtr + y*sourceImage.Width;
                                 byte* dstRowPtr = dstPtrBegin + point.X + (point.Y + y)*dstSizeX;
                                 for (int x = 0; x < width; x++)
                                 {
@@ -491,9 +487,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         {
                             ushort* dstPtrBegin = destImage.DataUshortPointer;
                             ushort* srcPtr = sourceImage.DataUshortPointer;
-                            ushort* srcRowPtr = srcPtr;
                             for (int y = 0; y < height; y++)
                             {
+                                ushort* srcRowPtr = srcPtr + y*sourceImage.Width;
                                 ushort* dstRowPtr = dstPtrBegin + point.X + (point.Y + y)*dstSizeX;
                                 for (int x = 0; x < width; x++)
                                 {

@@ -311,9 +311,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 				GetSplineCoef(ht, m_alphaY[knot_y], m_betaY[knot_y], m_alphaY[knot_y + 1],
 					m_betaY[knot_y + 1], ref a_y, ref b_y, ref c_y, ref d_y);
 
-				// knot_y has already been doubled here, so this offset is measured from twice the
-				// segment start.
-				dx = ht1 - knot_y * ht;
+				// knot_y has already been doubled here, so the segment start is taken from half of it.
+				dx = ht1 - knot_y / 2 * ht;
 				xval = a_y + dx * (b_y + dx * (c_y + d_y * dx));
 				xval = (float)(Math.Exp(xval));
 				for (int wd1 = 0; wd1 < srcWidth; wd1++)
@@ -328,7 +327,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					GetSplineCoef(wd, m_alphaX[knot], m_betaX[knot], m_alphaX[knot + 1],
 						m_betaX[knot + 1], ref a_x, ref b_x, ref c_x, ref d_x);
 
-					float lineX = wd1 - knot * wd;
+					float lineX = wd1 - knot / 2 * wd;
 					yval = a_x + lineX * (b_x + lineX * (c_x + d_x * lineX));
 					yval = (float)Math.Exp(yval);
 

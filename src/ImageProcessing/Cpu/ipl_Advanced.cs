@@ -72,8 +72,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					// kernel of 1.
 					var kerSz = (int)Math.Max(1, Math.Round(size));
 					var noise = new NoisingClass(null);
-					var src1Bilateral = noise.Bilateral(src1cropped, null, kerSz, 30, strength, 0.3, 0.7);
-					var src2Bilateral = noise.Bilateral(src2cropped, null, kerSz, 30, strength, 0.3, 0.7);
+					var src1Bilateral = noise.Bilateral(src1cropped, src1cropped.CloneFormat(), kerSz, 30, strength, 0.3, 0.7);
+					var src2Bilateral = noise.Bilateral(src2cropped, src2cropped.CloneFormat(), kerSz, 30, strength, 0.3, 0.7);
 					return Registration(src1Bilateral, src2Bilateral, method);
 			}
 			return new System.Drawing.PointF(0, 0);

@@ -53,7 +53,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "AdaptiveBilateral filter - not implemented yet");
+            // As Bilateral2, with the gray distance scaled per pixel by the local noise, the
+            // difference between the image and its pre-filtered copy.
+            ArtImage tmp = image.CloneFormat();
+            CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)PreFilterSigma);
+            CLocalFilters.AdaptiveBilateral(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
             return inPlace;
         }
 
@@ -62,7 +66,12 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             if (image == null) return null;
 
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "Bilateral2 filter - not implemented yet");
+
+            // The range weights come from a Gaussian pre-filtered copy, passed as the guide image
+            // to the combined native filter.
+            ArtImage tmp = image.CloneFormat();
+            CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)PreFilterSigma);
+            CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
             return inPlace;
         }
       
@@ -242,7 +251,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "SaltAndPepper filter - not implemented yet");
+            // Only the pixels that stand out from the local median are replaced.
+            ArtImage median = image.CloneFormat();
+            CNoiseFilters.Median(image.DatastorageIntPtr, median.DatastorageIntPtr, var, 1, Radius);
+            CLocalFilters.ReplaceOutliers(image.DatastorageIntPtr, median.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)Strength, (float)SigmaBrigthness, (float)SigmaBlackDeltaBrightness);
             return inPlace;
         }
 
@@ -250,16 +262,27 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
  
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "AdaptiveMedian filter - not implemented yet");
-            return image;
+            CLocalFilters.AdaptiveMedian(image.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)Strength, WindowRadius, (float)Grays(SigmaBrigthness, image));
+            return inPlace;
         }
 
         public ArtImage MedianMultiband(ArtImage image, ArtImage inPlace, double Strength, int bandCount, int[] KernelSize, double[] GaussianBlurs, double[] Thresholds, double[] Sigmas)
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "MedianMultiband filter - not implemented yet");
-            return image;
+            // Band k lies between the blurs GaussianBlurs[k-1] and GaussianBlurs[k].
+            ArtImage[] blurred = new ArtImage[bandCount];
+            IntPtr[] levels = new IntPtr[bandCount];
+            for (int k = 0; k < bandCount; k++)
+            {
+                blurred[k] = image.CloneFormat();
+                CBasic.GaussBlur(image.DatastorageIntPtr, blurred[k].DatastorageIntPtr, var, (float)GaussianBlurs[k]);
+                levels[k] = blurred[k].DatastorageIntPtr;
+            }
+            CLocalFilters.MedianMultiband(image.DatastorageIntPtr, levels, inPlace.DatastorageIntPtr, var, (float)Strength, KernelSize,
+                Array.ConvertAll(Thresholds, t => Grays(t, image)), Array.ConvertAll(Sigmas, t => Grays(t, image)));
+            GC.KeepAlive(blurred);
+            return inPlace;
         }
 
         public ArtImage LocallyCombined(ArtImage image, ArtImage inPlace, double Strength, int PreMedianSize, double PreGaussSigma, 
@@ -268,8 +291,38 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            Logging.Trace(Logging.Type.Information, "IPlibrary.Noising", "LocallyCombined filter - not implemented yet");
-            return image;
+            ArtImage pre = image;
+            if (PreMedianSize > 1)
+            {
+                ArtImage preMedian = image.CloneFormat();
+                CNoiseFilters.Median(pre.DatastorageIntPtr, preMedian.DatastorageIntPtr, var, 1, PreMedianSize / 2);
+                pre = preMedian;
+            }
+            if (PreGaussSigma > 0)
+            {
+                ArtImage preGauss = image.CloneFormat();
+                CBasic.GaussBlur(pre.DatastorageIntPtr, preGauss.DatastorageIntPtr, var, (float)PreGaussSigma);
+                pre = preGauss;
+            }
+            // Median for flat areas, bilateral for edges, both of the pre-filtered image; the local
+            // deviation of that image chooses between them.
+            ArtImage median = image.CloneFormat();
+            CNoiseFilters.Median(pre.DatastorageIntPtr, median.DatastorageIntPtr, var, 1, MedianSize / 2);
+            ArtImage bilateral = image.CloneFormat();
+            double grays = Grays(SigmaBrigthness, image);
+            CNoiseFilters.Bilateral(pre.DatastorageIntPtr, bilateral.DatastorageIntPtr, var, 1, KernelSize / 2, (float)(grays * grays), (float)WeightCountThreshold, (float)WeightThreshold);
+            CLocalFilters.CombineByFlatness(image.DatastorageIntPtr, pre.DatastorageIntPtr, median.DatastorageIntPtr, bilateral.DatastorageIntPtr, inPlace.DatastorageIntPtr, var,
+                (float)Strength, WindowRadius, (float)Grays(ThresholdFlat, image), (float)Grays(ThresholdEdge, image));
+            return inPlace;
+        }
+
+        /// <summary>
+        /// A relative gray value (0 to 1) in the image's gray levels, by the facade's rule, for the
+        /// values the facade passes on unconverted.
+        /// </summary>
+        private static double Grays(double relativeGray, ArtImage image)
+        {
+            return relativeGray * 255.0 * (image.ByteDepth == 2 ? 255.0 : 1.0);
         }
         #endregion INoisingIPL Members
     }

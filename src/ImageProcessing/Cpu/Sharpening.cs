@@ -460,18 +460,37 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         }
 
 
+        /// <summary>
+        /// Gaussian blur of src into dst (a new image when null). The order is not used. A blur in
+        /// place goes through tmp, or a new scratch image, and is copied back.
+        /// </summary>
         public ArtImage Gauss(ArtImage src, ArtImage dst, double sigma, int order, ArtImage tmp)
         {
             ProcessDescriptor dsc = IPLClass.MakeProcessDescriptor(src);
-            Logging.Trace(Logging.Type.Info, "IPlibrary.Sharpening", "Gauss filter - not implemented yet");
-            return src;
+            ArtImage destination = dst ?? src.CloneFormat();
+            ArtImage target = destination == src ? (tmp ?? src.CloneFormat()) : destination;
+            BraroTec.PeldarelCpp.CpuProcessing.CBasic.GaussBlur(src.DatastorageIntPtr, target.DatastorageIntPtr, dsc, (float)sigma);
+            if (target != destination)
+                destination.CopyDataFrom(target);
+            return destination;
         }
+
+        /// <summary>
+        /// Evens out the illumination by the Gaussian background of the given sigma (kept in tmp
+        /// when given): BlackCompensation stays the black level, the background is brought to
+        /// ExpectedAveragedValue, and the result is blended with src by strength. The order is not
+        /// used.
+        /// </summary>
         public ArtImage LightCompensation(ArtImage src, ArtImage dst, double sigma, int order, ArtImage tmp,
                                             int BlackCompensation, double ExpectedAveragedValue, double strength)
         {
             ProcessDescriptor dsc = IPLClass.MakeProcessDescriptor(src);
-            Logging.Trace(Logging.Type.Info, "IPlibrary.Sharpening", "LightCompensation filter - not implemented yet");
-            return src;
+            ArtImage destination = dst ?? src.CloneFormat();
+            ArtImage background = tmp ?? src.CloneFormat();
+            BraroTec.PeldarelCpp.CpuProcessing.CBasic.GaussBlur(src.DatastorageIntPtr, background.DatastorageIntPtr, dsc, (float)sigma);
+            BraroTec.PeldarelCpp.CpuProcessing.CLocalFilters.LightCompensation(src.DatastorageIntPtr, background.DatastorageIntPtr, destination.DatastorageIntPtr, dsc,
+                BlackCompensation, (float)ExpectedAveragedValue, (float)strength);
+            return destination;
         }
     }
 

@@ -75,7 +75,7 @@ namespace BraroTec.Peldarel.Imaging.Tests
         }
 
         [Fact]
-        public void AdaptiveBilateralSmoothsAFlatAreaAcrossNoEdge()
+        public void AdaptiveBilateralSmoothsAcrossNoEdgeAndTakesTheGuideForAnImpulse()
         {
             byte[] src = new byte[36], guide = new byte[36], dst = new byte[36];
             for (int i = 0; i < 36; i++)
@@ -86,12 +86,12 @@ namespace BraroTec.Peldarel.Imaging.Tests
             fixed (byte* s = src, g = guide, d = dst)
             {
                 CLocalFilters.AdaptiveBilateral((IntPtr)s, (IntPtr)g, (IntPtr)d, Desc(6, 6), 1, 1, 400, 0, 0.1f);
-                Assert.InRange(dst[14], 48, 52);
-                Assert.InRange(dst[15], 148, 152);
-                // Too few similar neighbours beside the edge for a count threshold of 0.9: kept as it is.
+                Assert.Equal(new byte[] { 50, 150 }, new[] { dst[14], dst[15] });
+                // Weights summing to 4.7 of 9 fall under 0.9 of the box: the guide value is taken.
+                guide[14] = 60;
                 CLocalFilters.AdaptiveBilateral((IntPtr)s, (IntPtr)g, (IntPtr)d, Desc(6, 6), 1, 1, 400, 0.9f, 0.1f);
             }
-            Assert.Equal(src[14], dst[14]);
+            Assert.Equal(60, dst[14]);
         }
     }
 }

@@ -67,8 +67,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
             var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
-            // The range weights come from a Gaussian pre-filtered copy, passed as the guide image
-            // to the combined native filter.
+            // The range weights measure each pixel against a Gaussian pre-filtered copy, passed in
+            // place of the median to the combined native filter.
             ArtImage tmp = image.CloneFormat();
             CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)PreFilterSigma);
             CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);

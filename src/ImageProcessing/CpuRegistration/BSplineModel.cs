@@ -172,11 +172,50 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
         }
 
         /// <summary>
-        /// The model at (x, y), in pixels of the image or in indexes of the coefficient grid.
+        /// The model at (x, y), in pixels of the image or in indexes of the coefficient grid. An
+        /// image is mirrored at its edges; a grid given as double[,] is extended point-symmetrically
+        /// about its edge coefficients, which continues a linear field beyond the grid.
         /// </summary>
         public double Evaluate(double x, double y)
         {
-            return Evaluate(coefficients, width, height, x, y, out _, out _);
+            if (coefficients2D == null)
+            {
+                return Evaluate(coefficients, width, height, x, y, out _, out _);
+            }
+            double* wx = stackalloc double[4];
+            double* wy = stackalloc double[4];
+            int ix = Weights(x, wx, null, null);
+            int iy = Weights(y, wy, null, null);
+            double value = 0;
+            for (int l = 0; l < 4; l++)
+            {
+                for (int k = 0; k < 4; k++)
+                {
+                    value += Extended(ix + k, iy + l) * wx[k] * wy[l];
+                }
+            }
+            return value;
+        }
+
+        private double Extended(int i, int j)
+        {
+            if (i < 0)
+            {
+                return 2 * Extended(0, j) - Extended(Math.Min(-i, width - 1), j);
+            }
+            if (i >= width)
+            {
+                return 2 * Extended(width - 1, j) - Extended(Math.Max(2 * width - 2 - i, 0), j);
+            }
+            if (j < 0)
+            {
+                return 2 * Extended(i, 0) - Extended(i, Math.Min(-j, height - 1));
+            }
+            if (j >= height)
+            {
+                return 2 * Extended(i, height - 1) - Extended(i, Math.Max(2 * height - 2 - j, 0));
+            }
+            return coefficients2D[i, j];
         }
 
         /// <summary>
@@ -278,6 +317,46 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 Prefilter(c, x, h, w);
             }
             return c;
+        }
+
+        /// <summary>
+        /// Coefficients of a grid model (extended point-symmetrically) that pass through the
+        /// values at the knots: the edge coefficients equal the edge values and the inner ones
+        /// solve (c[k - 1] + 4 c[k] + c[k + 1]) / 6 = v[k], along the rows and then the columns.
+        /// </summary>
+        internal static double[] GridInterpolant(double[] values, int w, int h)
+        {
+            var c = (double[])values.Clone();
+            for (int y = 0; y < h; y++)
+            {
+                SolveInner(c, y * w, w, 1);
+            }
+            for (int x = 0; x < w; x++)
+            {
+                SolveInner(c, x, h, w);
+            }
+            return c;
+        }
+
+        private static void SolveInner(double[] c, int start, int count, int stride)
+        {
+            if (count < 3)
+            {
+                return;
+            }
+            var upper = new double[count];
+            var rhs = new double[count];
+            for (int k = 1; k < count - 1; k++)
+            {
+                double r = 6 * c[start + k * stride] - (k == 1 ? c[start] : 0) - (k == count - 2 ? c[start + (count - 1) * stride] : 0);
+                double pivot = 4 - (k == 1 ? 0 : upper[k - 1]);
+                upper[k] = 1 / pivot;
+                rhs[k] = (r - (k == 1 ? 0 : rhs[k - 1])) / pivot;
+            }
+            for (int k = count - 2; k >= 1; k--)
+            {
+                c[start + k * stride] = rhs[k] - (k == count - 2 ? 0 : upper[k] * c[start + (k + 1) * stride]);
+            }
         }
 
         private static void Prefilter(double[] c, int start, int count, int stride)

@@ -6,7 +6,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
     /// Composes a coefficient grid with a deformation: output index (i, j) is the knot of a
     /// targetWidth x targetHeight grid over a width x height image; the deformation of st sends that
     /// knot to an image point, where the grid model sourceModel (over the same image) is read.
-    /// fp holds the rectangle alone.
+    /// fp receives, for its rectangle alone, the coefficients that interpolate these values, so
+    /// the result read as a coefficient grid passes through the composed map at the knots.
     /// </summary>
     public unsafe class UnwarpSplineResultTileMaker : Runable
     {
@@ -46,6 +47,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             double deformY = st.intervals / (height - 1);
             double modelX = (sourceModel.getWidth() - 3) / (width - 1);
             double modelY = (sourceModel.getHeight() - 3) / (height - 1);
+            var values = new double[rect.Width * rect.Height];
             for (int j = rect.Top; j < rect.Bottom; j++)
             {
                 double v = (j - 1) * knotY * deformY + 1;
@@ -54,8 +56,13 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                     double u = (i - 1) * knotX * deformX + 1;
                     double xs = swx.Evaluate(u, v);
                     double ys = swy.Evaluate(u, v);
-                    pixels[(j - rect.Top) * rect.Width + i - rect.Left] = (float)sourceModel.Evaluate(xs * modelX + 1, ys * modelY + 1);
+                    values[(j - rect.Top) * rect.Width + i - rect.Left] = sourceModel.Evaluate(xs * modelX + 1, ys * modelY + 1);
                 }
+            }
+            values = BSplineModel.GridInterpolant(values, rect.Width, rect.Height);
+            for (int i = 0; i < values.Length; i++)
+            {
+                pixels[i] = (float)values[i];
             }
         }
     }

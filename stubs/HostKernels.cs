@@ -1,7 +1,7 @@
 // Stand-in helper shared by stubs/Cuda.cs and stubs/OpenCl.cs, the stand-ins for the GPU device
 // layers BraroTec.PeldarelCpp.Cuda and BraroTec.PeldarelCpp.OpenCl: the host buffer that plays
 // their device memory, and the kernels that no routine of BraroTec.PeldarelCpp.CpuProcessing
-// does (lookup table, histogram, light compensation, direct deconvolution), computed on the host
+// does (lookup table, histogram, direct deconvolution), computed on the host
 // (the deconvolution transforms through the FFTW binding, stubs/fftwlib.cs).
 using System;
 using System.Runtime.InteropServices;
@@ -197,16 +197,9 @@ namespace BraroTec.PeldarelCpp
             IntPtr background = tmp != IntPtr.Zero ? tmp : Marshal.AllocHGlobal(count * sampleSize);
             try
             {
-                CBasic.GaussBlur(src, background, Describe(width, height, byteDepth), sigma);
-                for (int i = 0; i < count; i++)
-                {
-                    double s = Get(src, i, sampleSize);
-                    double b = Get(background, i, sampleSize);
-                    double even = s;
-                    if (b > blackCompensation)
-                        even = blackCompensation + (s - blackCompensation) * (expectedAveragedValue - blackCompensation) / (b - blackCompensation);
-                    Put(dst, i, sampleSize, s + strength * (even - s));
-                }
+                ProcessDescriptor desc = Describe(width, height, byteDepth);
+                CBasic.GaussBlur(src, background, desc, sigma);
+                CLocalFilters.LightCompensation(src, background, dst, desc, blackCompensation, expectedAveragedValue, strength);
             }
             finally
             {

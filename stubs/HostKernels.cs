@@ -102,54 +102,14 @@ namespace BraroTec.PeldarelCpp
         }
 
         /// <summary>
-        /// Samples per pixel: 3 for RGB, 2 for complex, else 1.
-        /// </summary>
-        private static int Channels(int byteDepth)
-        {
-            return byteDepth == 3 || byteDepth == 6 ? 3 : byteDepth == 8 ? 2 : 1;
-        }
-
-        private static unsafe double Get(IntPtr p, int i, int sampleSize)
-        {
-            switch (sampleSize)
-            {
-                case 1:
-                    return ((byte*)p)[i];
-                case 2:
-                    return ((ushort*)p)[i];
-                default:
-                    return ((float*)p)[i];
-            }
-        }
-
-        /// <summary>
-        /// Integer samples are rounded and clipped to their range; floats are stored as they are.
-        /// </summary>
-        private static unsafe void Put(IntPtr p, int i, int sampleSize, double value)
-        {
-            switch (sampleSize)
-            {
-                case 1:
-                    ((byte*)p)[i] = (byte)Math.Round(Math.Min(255.0, Math.Max(0.0, value)));
-                    break;
-                case 2:
-                    ((ushort*)p)[i] = (ushort)Math.Round(Math.Min(65535.0, Math.Max(0.0, value)));
-                    break;
-                default:
-                    ((float*)p)[i] = (float)value;
-                    break;
-            }
-        }
-
-        /// <summary>
         /// dst = lut[src] per sample: byte samples index a table of 256 bytes, 16-bit samples a
         /// table of 65536 UInt16. Float data has no table form and is left as it is.
         /// </summary>
         public static unsafe void Lut(IntPtr src, IntPtr dst, void* lut, int width, int height, int byteDepth)
         {
-            int channels = Channels(byteDepth);
-            int sampleSize = byteDepth / channels;
-            int count = width * height * channels;
+            ProcessDescriptor desc = Describe(width, height, byteDepth);
+            int sampleSize = PixelBuffer.ElementSize(desc);
+            int count = PixelBuffer.Count(desc);
             for (int i = 0; i < count; i++)
             {
                 if (sampleSize == 1)
@@ -166,9 +126,10 @@ namespace BraroTec.PeldarelCpp
         /// </summary>
         public static unsafe void Histogram(IntPtr src, int* histogram, int width, int height, int byteDepth)
         {
-            int channels = Channels(byteDepth);
-            int sampleSize = byteDepth / channels;
-            int count = width * height * channels;
+            ProcessDescriptor desc = Describe(width, height, byteDepth);
+            int channels = PixelBuffer.Channels(desc);
+            int sampleSize = PixelBuffer.ElementSize(desc);
+            int count = PixelBuffer.Count(desc);
             for (int i = 0; i < count; i++)
             {
                 int level;
@@ -191,10 +152,7 @@ namespace BraroTec.PeldarelCpp
         public static void LightCompensation(IntPtr src, IntPtr dst, IntPtr tmp, float sigma, int blackCompensation,
             float expectedAveragedValue, float strength, int width, int height, int byteDepth)
         {
-            int channels = Channels(byteDepth);
-            int sampleSize = byteDepth / channels;
-            int count = width * height * channels;
-            IntPtr background = tmp != IntPtr.Zero ? tmp : Marshal.AllocHGlobal(count * sampleSize);
+            IntPtr background = tmp != IntPtr.Zero ? tmp : Marshal.AllocHGlobal(width * height * byteDepth);
             try
             {
                 ProcessDescriptor desc = Describe(width, height, byteDepth);
@@ -217,8 +175,6 @@ namespace BraroTec.PeldarelCpp
         /// </summary>
         public static unsafe void Deconvolve(IntPtr src, IntPtr dst, float* kernel, float visibility, int width, int height, int byteDepth)
         {
-            int channels = Channels(byteDepth);
-            int sampleSize = byteDepth / channels;
             int n = width * height;
             double[] kre = new double[n], kim = new double[n];
             for (int i = 0; i < n; i++)
@@ -229,14 +185,9 @@ namespace BraroTec.PeldarelCpp
                 floor = Math.Max(floor, kre[i] * kre[i] + kim[i] * kim[i]);
             floor *= 1e-4;
 
-            double[] re = new double[n], im = new double[n];
-            for (int c = 0; c < channels; c++)
+            PixelBuffer.FilterChannels(src, dst, Describe(width, height, byteDepth), visibility, (plane, c) =>
             {
-                for (int i = 0; i < n; i++)
-                {
-                    re[i] = Get(src, i * channels + c, sampleSize);
-                    im[i] = 0;
-                }
+                double[] re = (double[])plane.Clone(), im = new double[n];
                 Fft2(re, im, width, height, false);
                 for (int i = 0; i < n; i++)
                 {
@@ -246,12 +197,8 @@ namespace BraroTec.PeldarelCpp
                     re[i] = r;
                 }
                 Fft2(re, im, width, height, true);
-                for (int i = 0; i < n; i++)
-                {
-                    double s = Get(src, i * channels + c, sampleSize);
-                    Put(dst, i * channels + c, sampleSize, s + visibility * (re[i] - s));
-                }
-            }
+                return re;
+            });
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         Lap = (grd[idx + 1].x - grd[idx - 1].x + grd[idx + wd].y - grd[idx - wd].y) / 2.0;
                         // Beta weights the pull back toward the observed image; Alpha is the step
                         // size of the explicit update.
-                        Src = Lap + (Beta * (ptr[idx] - p1[idx]));
+                        Src = Lap + (Beta * (p1[idx] - ptr[idx]));
                         ptmp[idx] = (float)(ptr[idx] + (Alpha * Src));
                     }
                 }

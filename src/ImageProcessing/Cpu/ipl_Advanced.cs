@@ -106,6 +106,19 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 				byte* pSrc1 = (byte*)srcLR.DataPointer;
 				byte* pSrc2 = (byte*)srcHR.DataPointer;
 				byte* pDst = (byte*)dst.DataPointer;
+				for (int rows = 0; rows < srcHR.Height; rows++)
+				{
+					int LowRowOffset = srcLR.Width * (rows / ratio);
+					for (int cols = 0; cols < srcHR.Width; cols++)
+					{
+						int LRi = LowRowOffset + cols / ratio;
+						double x = (*pSrc2 - pSrc1[LRi]);
+						double weight = Math.Exp(-x * x / TwoSigmaSqr);
+						*pDst = (byte)((pSrc1[LRi] + *pSrc2 * weight) / (1 + weight));
+						pDst++;
+						pSrc2++;
+					}
+				}
 				GC.KeepAlive(srcLR);
 				GC.KeepAlive(srcHR);
 				GC.KeepAlive(dst);
@@ -158,6 +171,19 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 				byte* pSrc1 = (byte*)srcLR.DataPointer;
 				byte* pSrc2 = (byte*)srcHR.DataPointer;
 				byte* pDst = (byte*)dst.DataPointer;
+				for (int rows = 0; rows < srcHR.Height; rows++)
+				{
+					int LowRowOffset = srcLR.Width * (rows / ratio);
+					for (int cols = 0; cols < srcHR.Width; cols++)
+					{
+						int LRi = LowRowOffset + cols / ratio;
+						double x = (*pSrc2 - pSrc1[LRi]);
+						double weight = Math.Exp(-x * x / TwoSigmaSqr);
+						*pDst = (byte)((pSrc1[LRi] + *pSrc2 * weight) / (1 + weight));
+						pDst++;
+						pSrc2++;
+					}
+				}
 				GC.KeepAlive(srcLR);
 				GC.KeepAlive(srcHR);
 				GC.KeepAlive(dst);

@@ -76,7 +76,8 @@ internal class SharpeningIPLclass : SharpeningIPL
 
   /// <summary>
   /// Unlike Usm and Gauss, the deconvolution and convolution calls never pass a null destination to
-  /// the backend.
+  /// the backend. The MLE calls hand it a copy of src, since their tiles are written back
+  /// without a leading band that dst must already hold.
   /// </summary>
   public ArtImage DeconvolutionMLE(
     ArtImage src, 
@@ -89,7 +90,7 @@ internal class SharpeningIPLclass : SharpeningIPL
     ArtImage destination = dst;
 
     if (dst == null)
-      destination = src.CloneFormat();
+      destination = src.CloneImage();
 
     var ipl = _ipl.GetIPL(src);
 
@@ -107,7 +108,7 @@ internal class SharpeningIPLclass : SharpeningIPL
     ArtImage destination = dst;
 
     if (dst == null)
-      destination = src.CloneFormat();
+      destination = src.CloneImage();
 
     var ipl = _ipl.GetIPL(src);
 

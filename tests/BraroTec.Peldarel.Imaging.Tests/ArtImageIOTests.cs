@@ -79,17 +79,23 @@ namespace BraroTec.Peldarel.Imaging.Tests
         }
 
         [Fact]
-        public void CreateTmpStreamWritesTheRawHeader()
+        public void CreateTmpStreamWritesTheRawHeaderAndAcceptsABareFileName()
         {
-            string name = Path.Combine(_dir, "tmp.raw");
-            // Disposing covers a stream returned open or already closed.
-            using (ArtImageIO.CreateTmpStream(name, 300, 2))
-            {
-            }
-
+            // A name with no folder lands in the current folder.
+            string name = Path.GetRandomFileName() + ".raw";
             byte[] header = new byte[20];
-            using (FileStream read = File.OpenRead(name))
-                read.Read(header, 0, header.Length);
+            try
+            {
+                using (FileStream stream = ArtImageIO.CreateTmpStream(name, 300, 2))
+                {
+                    stream.Seek(0, SeekOrigin.Begin);
+                    stream.Read(header, 0, header.Length);
+                }
+            }
+            finally
+            {
+                File.Delete(name);
+            }
             Assert.Equal("ARTBRDVC", System.Text.Encoding.ASCII.GetString(header, 0, 8));
             Assert.Equal(300, BitConverter.ToInt32(header, 8));
             Assert.Equal(2, BitConverter.ToInt32(header, 12));

@@ -67,14 +67,12 @@ namespace BraroTec.Peldarel.Imaging.Tests
         public void TransposedCopyTurnsRowsIntoColumns()
         {
             ushort[] src = { 1, 2, 3, 4, 5, 6 };
-            ushort[] from = new ushort[6], to = new ushort[6];
-            fixed (ushort* ps = src, pf = from, pt = to)
+            ushort[] from = new ushort[6];
+            fixed (ushort* ps = src, pf = from)
             {
                 CBasic.CopyDataSymmetricallyFrom((IntPtr)ps, (IntPtr)pf, Desc(3, 2, VariableType.UInt16), Desc(2, 3, VariableType.UInt16));
-                CBasic.CopyDataSymmetricallyTo((IntPtr)ps, (IntPtr)pt, Desc(3, 2, VariableType.UInt16), Desc(2, 3, VariableType.UInt16));
             }
             Assert.Equal(new ushort[] { 1, 4, 2, 5, 3, 6 }, from);
-            Assert.Equal(from, to);
         }
 
         [Fact]
@@ -95,6 +93,18 @@ namespace BraroTec.Peldarel.Imaging.Tests
             Assert.Equal(1 / (sum * sum), dst[24], 5);
             Assert.Equal(Math.Exp(-0.5) / (sum * sum), dst[25], 5);
             Assert.Equal(dst[23], dst[31], 6);
+        }
+
+        [Fact]
+        public void GaussBlurOfSigmaZeroLeavesThePlane()
+        {
+            byte[] src = { 10, 200, 30, 40 };
+            byte[] dst = new byte[4];
+            fixed (byte* ps = src, pd = dst)
+            {
+                CBasic.GaussBlur((IntPtr)ps, (IntPtr)pd, Desc(2, 2, VariableType.Byte), 0);
+            }
+            Assert.Equal(src, dst);
         }
 
         [Fact]

@@ -34,10 +34,14 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 for (int row = col + 1; row < n; row++)
                 {
                     if (Math.Abs(a[row, col]) > Math.Abs(a[pivot, col]))
+                    {
                         pivot = row;
+                    }
                 }
                 if (a[pivot, col] == 0.0)
+                {
                     throw new InvalidOperationException("Matrix is singular");
+                }
                 if (pivot != col)
                 {
                     SwapRows(a, pivot, col);
@@ -47,9 +51,13 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 {
                     double factor = a[row, col] / a[col, col];
                     for (int k = col; k < n; k++)
+                    {
                         a[row, k] -= factor * a[col, k];
+                    }
                     for (int k = 0; k < m; k++)
+                    {
                         x[row, k] -= factor * x[col, k];
+                    }
                 }
             }
 
@@ -59,7 +67,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 {
                     double sum = x[row, k];
                     for (int j = row + 1; j < n; j++)
+                    {
                         sum -= a[row, j] * x[j, k];
+                    }
                     x[row, k] = sum / a[row, row];
                 }
             }

@@ -12,13 +12,7 @@ namespace fftwlib
     [Flags]
     public enum fftw_flags : uint
     {
-        Measure = 0,
-        DestroyInput = 1,
-        Unaligned = 2,
-        ConserveMemory = 4,
-        Exhaustive = 8,
         PreserveInput = 16,
-        Patient = 32,
         Estimate = 64
     }
 

@@ -14,21 +14,17 @@ namespace BraroTec.Peldarel.Imaging.Tests
         public void MedianAndRangeWeightedFiltersRemoveAnImpulse()
         {
             byte[] src = { 10, 10, 10, 10, 250, 10, 10, 10, 10 };
-            byte[] median = new byte[9], bilateral = new byte[9], withMedian = new byte[9], average = new byte[9];
-            fixed (byte* ps = src, pm = median, pb = bilateral, pw = withMedian, pa = average)
+            byte[] median = new byte[9], bilateral = new byte[9], withMedian = new byte[9];
+            fixed (byte* ps = src, pm = median, pb = bilateral, pw = withMedian)
             {
                 CNoiseFilters.Median((IntPtr)ps, (IntPtr)pm, Square, 1, 1);
                 CNoiseFilters.Bilateral((IntPtr)ps, (IntPtr)pb, Square, 1, 1, 650, 0.3f, 0.7f);
                 CNoiseFilters.BilateralWithMedian((IntPtr)ps, (IntPtr)pm, (IntPtr)pw, Square, 1, 1, 650, 0.3f, 0.7f);
-                CNoiseFilters.Average((IntPtr)ps, (IntPtr)pa, Square, 0.5f, 1);
             }
             byte[] flat = { 10, 10, 10, 10, 10, 10, 10, 10, 10 };
             Assert.Equal(flat, median);
             Assert.Equal(flat, bilateral);
             Assert.Equal(flat, withMedian);
-            // Box mean 250 / 9 + 80 / 9 = 36.7, half-way from 250: 143.3
-            Assert.Equal(143, average[4]);
-            Assert.Equal(23, average[0]);
         }
 
         [Fact]

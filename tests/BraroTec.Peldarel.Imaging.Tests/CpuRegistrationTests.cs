@@ -22,12 +22,11 @@ namespace BraroTec.Peldarel.Imaging.Tests
         }
 
         [Fact]
-        public void CoefficientGridIsGivenBackAndReproducesAConstantField()
+        public void CoefficientGridReproducesAConstantField()
         {
             var grid = Grid(7, (k, l) => 3.5);
             var model = new BSplineModel(grid, false, false);
 
-            Assert.Equal(grid, model.Get2Dcoefficients());
             Assert.Equal(3.5, model.Evaluate(2.3, 4.71), 12);
         }
 

@@ -1,12 +1,11 @@
 namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 {
     using BraroTec.Peldarel.CommonImaging;
+    using BraroTec.ProcessingService.Common.IO;
 
     using System;
     using System.Collections.Generic;
     using System.Drawing;
-    using System.IO;
-    using System.Xml.Serialization;
 
     /// <summary>
     /// Elastic registration of a source onto a target image. The direct deformation g maps target
@@ -146,10 +145,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
         private static void Save(string fileName, SplineTransformation st)
         {
-            using (var stream = File.Create(fileName))
-            {
-                new XmlSerializer(typeof(SplineTransformation)).Serialize(stream, st);
-            }
+            SerializationHelper.SerializeXmlAndOverride(fileName, st, null);
         }
 
         private FloatProcessor Warp(BSplineModel from, BSplineModel onto, double[,] cx, double[,] cy)
@@ -602,6 +598,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 int nn = n * n;
                 double e = 0;
                 double count = q * q;
+                // The basis products of the 4 x 4 knots of the current sample, index l * 4 + k.
+                var bxx = new double[16];
+                var bxy = new double[16];
+                var byy = new double[16];
                 for (int b = 0; b < q; b++)
                 {
                     for (int a = 0; a < q; a++)
@@ -613,15 +613,16 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                             for (int k = 0; k < 4; k++)
                             {
                                 int i = off + (first[b] + l) * n + first[a] + k;
-                                double bxx = st[4 * a + k] * wt[4 * b + l] * ax * ax;
-                                double bxy = dt[4 * a + k] * dt[4 * b + l] * ax * ay;
-                                double byy = wt[4 * a + k] * st[4 * b + l] * ay * ay;
-                                xxx += c[i] * bxx;
-                                xxy += c[i] * bxy;
-                                xyy += c[i] * byy;
-                                yxx += c[i + nn] * bxx;
-                                yxy += c[i + nn] * bxy;
-                                yyy += c[i + nn] * byy;
+                                int j = 4 * l + k;
+                                bxx[j] = st[4 * a + k] * wt[4 * b + l] * ax * ax;
+                                bxy[j] = dt[4 * a + k] * dt[4 * b + l] * ax * ay;
+                                byy[j] = wt[4 * a + k] * st[4 * b + l] * ay * ay;
+                                xxx += c[i] * bxx[j];
+                                xxy += c[i] * bxy[j];
+                                xyy += c[i] * byy[j];
+                                yxx += c[i + nn] * bxx[j];
+                                yxy += c[i + nn] * bxy[j];
+                                yyy += c[i + nn] * byy[j];
                             }
                         }
                         double divX = xxx + yxy;
@@ -635,11 +636,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                             for (int k = 0; k < 4; k++)
                             {
                                 int i = off + (first[b] + l) * n + first[a] + k;
-                                double bxx = st[4 * a + k] * wt[4 * b + l] * ax * ax;
-                                double bxy = dt[4 * a + k] * dt[4 * b + l] * ax * ay;
-                                double byy = wt[4 * a + k] * st[4 * b + l] * ay * ay;
-                                grad[i] += f * (divWeight * (divX * bxx + divY * bxy) - curlWeight * (curlX * bxy + curlY * byy));
-                                grad[i + nn] += f * (divWeight * (divX * bxy + divY * byy) + curlWeight * (curlX * bxx + curlY * bxy));
+                                int j = 4 * l + k;
+                                grad[i] += f * (divWeight * (divX * bxx[j] + divY * bxy[j]) - curlWeight * (curlX * bxy[j] + curlY * byy[j]));
+                                grad[i + nn] += f * (divWeight * (divX * bxy[j] + divY * byy[j]) + curlWeight * (curlX * bxx[j] + curlY * bxy[j]));
                             }
                         }
                     }

@@ -322,7 +322,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         /// </summary>
         private static double Grays(double relativeGray, ArtImage image)
         {
-            return relativeGray * 255.0 * (image.ByteDepth == 2 ? 255.0 : 1.0);
+            return InterfaceImplementation.NoisingIPLclass.GetGrays(relativeGray, image.ByteDepth);
         }
         #endregion INoisingIPL Members
     }

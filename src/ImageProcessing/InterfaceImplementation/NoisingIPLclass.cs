@@ -25,7 +25,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.InterfaceImplementation
         /// bytes the value is scaled by 255 twice, so 1.0 gives 65025 rather than 255. Any other
         /// byte depth uses the 8-bit scale.
         /// </summary>
-        private double GetGrays(double relativeGray, int bytes)
+        internal static double GetGrays(double relativeGray, int bytes)
         {
             double res = relativeGray * 255.0;
             if (2 == bytes)

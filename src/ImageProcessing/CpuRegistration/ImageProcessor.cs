@@ -1,6 +1,7 @@
 namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 {
     using BraroTec.Peldarel.Imaging.Art;
+    using BraroTec.PeldarelCpp.CpuProcessing;
 
     using System;
 
@@ -83,15 +84,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
         internal double[] GetValues()
         {
             var values = new double[image.Width * image.Height];
-            void* p = image.DataPointer;
+            IntPtr p = (IntPtr)image.DataPointer;
             for (int i = 0; i < values.Length; i++)
             {
-                switch (image.ByteDepth)
-                {
-                    case 1: values[i] = ((byte*)p)[i]; break;
-                    case 2: values[i] = ((ushort*)p)[i]; break;
-                    default: values[i] = ((float*)p)[i]; break;
-                }
+                values[i] = PixelBuffer.Read(p, i, image.ByteDepth);
             }
             return values;
         }

@@ -59,6 +59,7 @@ namespace BraroTec.Peldarel.Imaging.Tests
         {
             ArtMemento memento = new ArtMemento();
             Assert.Null(memento.RendarioString);
+            Assert.Equal("", memento.RendarioStringValue("Image", "Height"));
             memento.Add("/ifd/{ushort=34682}", "[Image]\r\nWidth = 512\r\nHeight = 384\r\n[Beam]\r\nHV = 5000\r\n");
 
             Assert.Equal("384", memento.RendarioStringValue("Image", "Height").Trim());

@@ -406,6 +406,10 @@ namespace BraroTec.Peldarel.Imaging
                 // Drops the leading dot. A file name without an extension throws here.
                 extension = extension.Substring(1);
                 extension = extension.ToLower();
+                // The TIFF and JPEG encoders' MIME types are image/tiff and image/jpeg, so the
+                // short extensions are widened before the lookup.
+                if (extension == "tif") extension = "tiff";
+                if (extension == "jpg") extension = "jpeg";
                 ImageCodecInfo myImageCodecInfo = null;
 
                 ImageCodecInfo[] codecs;

@@ -51,19 +51,24 @@ namespace BraroTec.Peldarel.Imaging.Tests
         }
 
         [Fact]
-        public void SaveBitmapToFileWritesThePngCodecAndSkipsTifWhichIsNoMimeSubtype()
+        public void SaveBitmapToFileWritesTheCodecItsExtensionNames()
         {
             string png = Path.Combine(_dir, "a.png");
             string tif = Path.Combine(_dir, "a.tif");
+            string jpg = Path.Combine(_dir, "a.jpg");
             using (Bitmap bmp = Filled(5, 3, Color.Blue))
             {
                 ArtImageIO.SaveBitmapToFile(png, bmp);
                 ArtImageIO.SaveBitmapToFile(tif, bmp);
+                ArtImageIO.SaveBitmapToFile(jpg, bmp);
             }
 
             using (Image read = Image.FromFile(png))
                 Assert.Equal(ImageFormat.Png.Guid, read.RawFormat.Guid);
-            Assert.False(File.Exists(tif));
+            using (Image read = Image.FromFile(tif))
+                Assert.Equal(ImageFormat.Tiff.Guid, read.RawFormat.Guid);
+            using (Image read = Image.FromFile(jpg))
+                Assert.Equal(ImageFormat.Jpeg.Guid, read.RawFormat.Guid);
         }
 
         [Fact]

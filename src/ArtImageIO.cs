@@ -484,9 +484,10 @@ namespace BraroTec.Peldarel.Imaging
                     string extension = Path.GetExtension(filename);
                     extension = extension.Substring(1);
                     extension = extension.ToLower();
-                    // The TIFF encoder's MIME type is image/tiff, so the short extension is
-                    // widened before the lookup.
+                    // The TIFF and JPEG encoders' MIME types are image/tiff and image/jpeg, so
+                    // the short extensions are widened before the lookup.
                     if (extension == "tif") extension = "tiff";
+                    if (extension == "jpg") extension = "jpeg";
 
                     ImageCodecInfo myImageCodecInfo = null;
 
@@ -524,7 +525,7 @@ namespace BraroTec.Peldarel.Imaging
                     {
                         bmp.Save(filename, ImageFormat.Tiff);
                     }
-                    else bmp.Save(filename);
+                    else bmp.Save(filename, myImageCodecInfo, null);
                 }
                 catch (Exception Error)
                 {

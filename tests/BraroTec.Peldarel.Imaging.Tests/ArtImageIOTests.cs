@@ -40,6 +40,23 @@ namespace BraroTec.Peldarel.Imaging.Tests
         }
 
         [Fact]
+        public void SaveImageToFileWritesJpgAndBmpInTheFormatTheirExtensionNames()
+        {
+            string jpg = Path.Combine(_dir, "a.jpg");
+            string bmp = Path.Combine(_dir, "a.bmp");
+            using (Bitmap image = Filled(8, 6, Color.Red))
+            {
+                ArtImageIO.SaveImageToFile(jpg, image);
+                ArtImageIO.SaveImageToFile(bmp, image);
+            }
+
+            using (Image read = Image.FromFile(jpg))
+                Assert.Equal(ImageFormat.Jpeg.Guid, read.RawFormat.Guid);
+            using (Image read = Image.FromFile(bmp))
+                Assert.Equal(ImageFormat.Bmp.Guid, read.RawFormat.Guid);
+        }
+
+        [Fact]
         public void SaveImageToFileWithAnUnknownExtensionKeepsTheOldFile()
         {
             Directory.CreateDirectory(_dir);

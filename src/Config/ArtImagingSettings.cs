@@ -14,7 +14,7 @@ namespace BraroTec.Peldarel.Imaging.Config
     {
         /// <summary>
         /// The rest of the library reads this shared instance. LoadGlobalPresets replaces it
-        /// wholesale.
+        /// wholesale, or keeps it when the file cannot be read.
         /// </summary>
         [XmlIgnore]
         public static ArtImagingSettings global = new ArtImagingSettings();
@@ -46,8 +46,9 @@ namespace BraroTec.Peldarel.Imaging.Config
 
         public static void LoadGlobalPresets(string filename)
         {
-            // Load returns null when reading fails, so after a failed load global is null.
-            global = Load(filename);
+            // Load returns null when reading fails; the settings in force are kept then, as the
+            // readers of global take it to be set.
+            global = Load(filename) ?? global;
         }
 
         public static ArtImagingSettings Load(string filename)

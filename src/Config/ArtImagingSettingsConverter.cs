@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace BraroTec.Peldarel.Imaging.Config
 {
@@ -7,7 +8,7 @@ namespace BraroTec.Peldarel.Imaging.Config
     {
         /// <summary>
         /// Reports that it can convert to ArtImagingSettings and from string, so a property grid
-        /// shows the settings as expandable. The conversion itself is left to the base class.
+        /// shows the settings as expandable. Strings are read by ConvertFrom below.
         /// </summary>
         public override bool CanConvertTo(ITypeDescriptorContext context, System.Type destinationType)
         {
@@ -26,6 +27,31 @@ namespace BraroTec.Peldarel.Imaging.Config
             }
 
             return base.CanConvertFrom(context, sourceType);
+        }
+
+        /// <summary>
+        /// Reads the text that ConvertTo writes: the four switches in the order of their
+        /// properties, split by the culture's list separator.
+        /// </summary>
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            string text = value as string;
+            if (text != null)
+            {
+                string[] v = text.Split(new string[] { (culture ?? CultureInfo.CurrentCulture).TextInfo.ListSeparator }, StringSplitOptions.None);
+                return new ArtImagingSettings { LoadXtImageDatabar = bool.Parse(v[0]), ReadAllMetadata = bool.Parse(v[1]), ReadFeiMetadata = bool.Parse(v[2]), RestoreXtImageDatabar = bool.Parse(v[3]) };
+            }
+            return base.ConvertFrom(context, culture, value);
+        }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, System.Type destinationType)
+        {
+            ArtImagingSettings s = value as ArtImagingSettings;
+            if (destinationType == typeof(string) && s != null)
+            {
+                return string.Join((culture ?? CultureInfo.CurrentCulture).TextInfo.ListSeparator + " ", s.LoadXtImageDatabar, s.ReadAllMetadata, s.ReadFeiMetadata, s.RestoreXtImageDatabar);
+            }
+            return base.ConvertTo(context, culture, value, destinationType);
         }
     }
 }

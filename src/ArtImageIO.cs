@@ -67,7 +67,7 @@ namespace BraroTec.Peldarel.Imaging
 
                 // The stream is handed to the caller through imageStream, because the returned
                 // frame may still read from it.
-                imageStream = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                imageStream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 string extension = Path.GetExtension(FileName);
                 switch (extension.ToLower())
@@ -107,7 +107,7 @@ namespace BraroTec.Peldarel.Imaging
         {
             lock (_ReadLock)
             {
-                using (Stream imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (Stream imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     return TryToGetBitmapSource(imageStreamSource);
             }
         }
@@ -181,7 +181,7 @@ namespace BraroTec.Peldarel.Imaging
                 Stream imageStreamSource = null;
                 try
                 {
-                    imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     return GetBitmapSource(imageStreamSource, FileName);
                 }
                 catch (Exception Error)

@@ -121,47 +121,52 @@ namespace BraroTec.Peldarel.Imaging
         {
             lock (_ReadLock)
             {
-                // Every decoder is tried, even after one succeeds. A later success overwrites an
-                // earlier one, so the result comes from the last decoder that accepted the stream.
-                // All decoders read the same stream without rewinding it.
-                BitmapSource source = null;
+                // The decoders are tried in turn, each from the start of the stream, and the first
+                // that accepts it gives the result. OnLoad decodes at once, so the result does not
+                // read from the stream after it is closed.
                 try
                 {
-                    GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bgif.Frames[0];
+                    imageStreamSource.Position = 0;
+                    GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bgif.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bpng.Frames[0];
+                    imageStreamSource.Position = 0;
+                    PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bpng.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = btif.Frames[0];
+                    imageStreamSource.Position = 0;
+                    TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return btif.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bjpg.Frames[0];
+                    imageStreamSource.Position = 0;
+                    JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bjpg.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bbmp.Frames[0];
+                    imageStreamSource.Position = 0;
+                    BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bbmp.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bwdp.Frames[0];
+                    imageStreamSource.Position = 0;
+                    WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bwdp.Frames[0];
                 }
                 catch (Exception) { }
-                return source;
+                return null;
             }
         }
 
@@ -210,34 +215,36 @@ namespace BraroTec.Peldarel.Imaging
             {
                 try
                 {
+                    // OnLoad decodes at once, so the result does not read from the stream after
+                    // the caller closes it.
                     BitmapSource source = null;
                     string extension = Path.GetExtension(FileName);
                     switch (extension.ToLower())
                     {
                         case ".gif":
-                            GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bgif.Frames[0];
                             break;
                         // .pgm is decoded with the PNG decoder.
                         case ".pgm":
                         case ".png":
-                            PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bpng.Frames[0];
                             break;
                         case ".tif":
-                            TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = btif.Frames[0];
                             break;
                         case ".jpg":
-                            JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bjpg.Frames[0];
                             break;
                         case ".bmp":
-                            BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bbmp.Frames[0];
                             break;
                         case ".wdp":
-                            WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bwdp.Frames[0];
                             break;
                         default:

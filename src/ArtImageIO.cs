@@ -342,7 +342,8 @@ namespace BraroTec.Peldarel.Imaging
                         float Ratio = max / (float)size.Width;
                         Size size2 = new Size((int)(dotnetBmp.Width / Ratio), (int)(dotnetBmp.Height / Ratio));
                         System.Drawing.Bitmap sm = (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(size2.Width, size2.Height, null, IntPtr.Zero);
-                        return (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(size2.Width, size2.Height, null, IntPtr.Zero);
+                        dotnetBmp.Dispose();
+                        return sm;
                     }
                 }
                 catch (Exception Error)

@@ -366,7 +366,8 @@ namespace BraroTec.Peldarel.Imaging
                 try
                 {
                     BitmapSource bms = GetBitmapSource(FileName);
-                    using (MemoryStream s = new MemoryStream())
+                    // The stream is left open: the bitmap reads from it for as long as it lives.
+                    MemoryStream s = new MemoryStream();
                     {
                         BmpBitmapEncoder bbmp = new BmpBitmapEncoder();
                         bbmp.Frames.Add(BitmapFrame.Create(bms));

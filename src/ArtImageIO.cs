@@ -644,7 +644,7 @@ namespace BraroTec.Peldarel.Imaging
                             try
                             {
                                 bms = GetBitmapSource(imageStreamSource, filename);
-                                if (bms == null) { imageStreamSource.Close(); CommonImaging.Logging.Trace(CommonImaging.Logging.Type.Error, "", $"GetBitmapSource({filenameonly}) return NULL"); return; }
+                                if (bms == null) { imageStreamSource.Close(); CommonImaging.Logging.Trace(CommonImaging.Logging.Type.Error, "", $"GetBitmapSource({filenameonly}) return NULL"); img = null; return; }
                             }
                             catch (Win32Exception Error)
                             {

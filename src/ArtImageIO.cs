@@ -1190,12 +1190,13 @@ namespace BraroTec.Peldarel.Imaging
                     return true;
                 }
 
+                bool failed = false;
                 try
                 {
                     FileSafetyUtils.CreateOrOverwrite(filename, (stream) =>
                     {
                         // The stream is closed inside the callback once encoding is done.
-                        WriteImageToStream(stream, image, ".tif", keepMetadata);
+                        failed = WriteImageToStream(stream, image, ".tif", keepMetadata);
                         stream.Flush();
                         stream.Close();
                         CommonImaging.Logging.Trace(CommonImaging.Logging.Type.Debug, "", "WriteImageToFile finished");
@@ -1208,7 +1209,7 @@ namespace BraroTec.Peldarel.Imaging
                     return true;
                 }
 
-                return false;
+                return failed;
 
             }
         }

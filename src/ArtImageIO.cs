@@ -1283,22 +1283,24 @@ namespace BraroTec.Peldarel.Imaging
                     case ".bmp":
                         BmpBitmapEncoder bmpenc = new BmpBitmapEncoder();
                         enc = bmpenc;
-                        format = "bmp";
+                        // BMP holds no metadata, so it gets no metadata block.
+                        format = null;
                         break;
                     case ".wdp":
                         WmpBitmapEncoder wdpenc = new WmpBitmapEncoder();
                         enc = wdpenc;
-                        format = "wdp";
+                        format = "wmphoto";
                         break;
                     // An unsupported extension returns true (failure) without writing anything.
                     default:
                         return true;
                 }
 
-                BitmapMetadata meta = new BitmapMetadata(format);
+                BitmapMetadata meta = format == null ? null : new BitmapMetadata(format);
 
                 // Tag 34682 is written only for TIFF. If the image has no text of its own, a fixed
-                // default comment is stored instead. Other formats get an empty metadata block.
+                // default comment is stored instead. Other formats but BMP get an empty metadata
+                // block.
                 if ((keepMetadata == true) && (meta != null))
                 {
                     if (istiff == true)

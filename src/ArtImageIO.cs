@@ -67,7 +67,7 @@ namespace BraroTec.Peldarel.Imaging
 
                 // The stream is handed to the caller through imageStream, because the returned
                 // frame may still read from it.
-                imageStream = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                imageStream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 string extension = Path.GetExtension(FileName);
                 switch (extension.ToLower())
@@ -107,7 +107,7 @@ namespace BraroTec.Peldarel.Imaging
         {
             lock (_ReadLock)
             {
-                using (Stream imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (Stream imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     return TryToGetBitmapSource(imageStreamSource);
             }
         }
@@ -121,47 +121,52 @@ namespace BraroTec.Peldarel.Imaging
         {
             lock (_ReadLock)
             {
-                // Every decoder is tried, even after one succeeds. A later success overwrites an
-                // earlier one, so the result comes from the last decoder that accepted the stream.
-                // All decoders read the same stream without rewinding it.
-                BitmapSource source = null;
+                // The decoders are tried in turn, each from the start of the stream, and the first
+                // that accepts it gives the result. OnLoad decodes at once, so the result does not
+                // read from the stream after it is closed.
                 try
                 {
-                    GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bgif.Frames[0];
+                    imageStreamSource.Position = 0;
+                    GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bgif.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bpng.Frames[0];
+                    imageStreamSource.Position = 0;
+                    PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bpng.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = btif.Frames[0];
+                    imageStreamSource.Position = 0;
+                    TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return btif.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bjpg.Frames[0];
+                    imageStreamSource.Position = 0;
+                    JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bjpg.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bbmp.Frames[0];
+                    imageStreamSource.Position = 0;
+                    BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bbmp.Frames[0];
                 }
                 catch (Exception) { }
                 try
                 {
-                    WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    source = bwdp.Frames[0];
+                    imageStreamSource.Position = 0;
+                    WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                    return bwdp.Frames[0];
                 }
                 catch (Exception) { }
-                return source;
+                return null;
             }
         }
 
@@ -181,7 +186,7 @@ namespace BraroTec.Peldarel.Imaging
                 Stream imageStreamSource = null;
                 try
                 {
-                    imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    imageStreamSource = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     return GetBitmapSource(imageStreamSource, FileName);
                 }
                 catch (Exception Error)
@@ -210,34 +215,36 @@ namespace BraroTec.Peldarel.Imaging
             {
                 try
                 {
+                    // OnLoad decodes at once, so the result does not read from the stream after
+                    // the caller closes it.
                     BitmapSource source = null;
                     string extension = Path.GetExtension(FileName);
                     switch (extension.ToLower())
                     {
                         case ".gif":
-                            GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            GifBitmapDecoder bgif = new GifBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bgif.Frames[0];
                             break;
                         // .pgm is decoded with the PNG decoder.
                         case ".pgm":
                         case ".png":
-                            PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            PngBitmapDecoder bpng = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bpng.Frames[0];
                             break;
                         case ".tif":
-                            TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            TiffBitmapDecoder btif = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = btif.Frames[0];
                             break;
                         case ".jpg":
-                            JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            JpegBitmapDecoder bjpg = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bjpg.Frames[0];
                             break;
                         case ".bmp":
-                            BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            BmpBitmapDecoder bbmp = new BmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bbmp.Frames[0];
                             break;
                         case ".wdp":
-                            WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                            WmpBitmapDecoder bwdp = new WmpBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                             source = bwdp.Frames[0];
                             break;
                         default:
@@ -335,7 +342,8 @@ namespace BraroTec.Peldarel.Imaging
                         float Ratio = max / (float)size.Width;
                         Size size2 = new Size((int)(dotnetBmp.Width / Ratio), (int)(dotnetBmp.Height / Ratio));
                         System.Drawing.Bitmap sm = (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(size2.Width, size2.Height, null, IntPtr.Zero);
-                        return (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(size2.Width, size2.Height, null, IntPtr.Zero);
+                        dotnetBmp.Dispose();
+                        return sm;
                     }
                 }
                 catch (Exception Error)
@@ -358,7 +366,8 @@ namespace BraroTec.Peldarel.Imaging
                 try
                 {
                     BitmapSource bms = GetBitmapSource(FileName);
-                    using (MemoryStream s = new MemoryStream())
+                    // The stream is left open: the bitmap reads from it for as long as it lives.
+                    MemoryStream s = new MemoryStream();
                     {
                         BmpBitmapEncoder bbmp = new BmpBitmapEncoder();
                         bbmp.Frames.Add(BitmapFrame.Create(bms));
@@ -406,6 +415,10 @@ namespace BraroTec.Peldarel.Imaging
                 // Drops the leading dot. A file name without an extension throws here.
                 extension = extension.Substring(1);
                 extension = extension.ToLower();
+                // The TIFF and JPEG encoders' MIME types are image/tiff and image/jpeg, so the
+                // short extensions are widened before the lookup.
+                if (extension == "tif") extension = "tiff";
+                if (extension == "jpg") extension = "jpeg";
                 ImageCodecInfo myImageCodecInfo = null;
 
                 ImageCodecInfo[] codecs;
@@ -480,9 +493,10 @@ namespace BraroTec.Peldarel.Imaging
                     string extension = Path.GetExtension(filename);
                     extension = extension.Substring(1);
                     extension = extension.ToLower();
-                    // The TIFF encoder's MIME type is image/tiff, so the short extension is
-                    // widened before the lookup.
+                    // The TIFF and JPEG encoders' MIME types are image/tiff and image/jpeg, so
+                    // the short extensions are widened before the lookup.
                     if (extension == "tif") extension = "tiff";
+                    if (extension == "jpg") extension = "jpeg";
 
                     ImageCodecInfo myImageCodecInfo = null;
 
@@ -520,7 +534,7 @@ namespace BraroTec.Peldarel.Imaging
                     {
                         bmp.Save(filename, ImageFormat.Tiff);
                     }
-                    else bmp.Save(filename);
+                    else bmp.Save(filename, myImageCodecInfo, null);
                 }
                 catch (Exception Error)
                 {
@@ -630,7 +644,7 @@ namespace BraroTec.Peldarel.Imaging
                             try
                             {
                                 bms = GetBitmapSource(imageStreamSource, filename);
-                                if (bms == null) { imageStreamSource.Close(); CommonImaging.Logging.Trace(CommonImaging.Logging.Type.Error, "", $"GetBitmapSource({filenameonly}) return NULL"); return; }
+                                if (bms == null) { imageStreamSource.Close(); CommonImaging.Logging.Trace(CommonImaging.Logging.Type.Error, "", $"GetBitmapSource({filenameonly}) return NULL"); img = null; return; }
                             }
                             catch (Win32Exception Error)
                             {
@@ -1176,12 +1190,13 @@ namespace BraroTec.Peldarel.Imaging
                     return true;
                 }
 
+                bool failed = false;
                 try
                 {
                     FileSafetyUtils.CreateOrOverwrite(filename, (stream) =>
                     {
                         // The stream is closed inside the callback once encoding is done.
-                        WriteImageToStream(stream, image, ".tif", keepMetadata);
+                        failed = WriteImageToStream(stream, image, ".tif", keepMetadata);
                         stream.Flush();
                         stream.Close();
                         CommonImaging.Logging.Trace(CommonImaging.Logging.Type.Debug, "", "WriteImageToFile finished");
@@ -1194,7 +1209,7 @@ namespace BraroTec.Peldarel.Imaging
                     return true;
                 }
 
-                return false;
+                return failed;
 
             }
         }
@@ -1268,22 +1283,24 @@ namespace BraroTec.Peldarel.Imaging
                     case ".bmp":
                         BmpBitmapEncoder bmpenc = new BmpBitmapEncoder();
                         enc = bmpenc;
-                        format = "bmp";
+                        // BMP holds no metadata, so it gets no metadata block.
+                        format = null;
                         break;
                     case ".wdp":
                         WmpBitmapEncoder wdpenc = new WmpBitmapEncoder();
                         enc = wdpenc;
-                        format = "wdp";
+                        format = "wmphoto";
                         break;
                     // An unsupported extension returns true (failure) without writing anything.
                     default:
                         return true;
                 }
 
-                BitmapMetadata meta = new BitmapMetadata(format);
+                BitmapMetadata meta = format == null ? null : new BitmapMetadata(format);
 
                 // Tag 34682 is written only for TIFF. If the image has no text of its own, a fixed
-                // default comment is stored instead. Other formats get an empty metadata block.
+                // default comment is stored instead. Other formats but BMP get an empty metadata
+                // block.
                 if ((keepMetadata == true) && (meta != null))
                 {
                     if (istiff == true)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Xml.Serialization;
 using BraroTec.Peldarel.CommonImaging;
@@ -279,7 +280,8 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
    {
       /// <summary>
       /// Runs action on every element on pool threads, one batch at a time, and returns only after
-      /// each batch has finished.
+      /// each batch has finished. An exception of action is thrown again here once its batch has
+      /// finished, and the later batches do not run.
       /// </summary>
       public static void EachParallel<T>(this IEnumerable<T> list, Action<T> action)
       {
@@ -315,6 +317,7 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
 
             // multithread and wait
             ManualResetEvent[] resetEvents = new ManualResetEvent[current.Count()];
+            ExceptionDispatchInfo error = null;
             int resCounter = 0;
             foreach (var item in current)
             {
@@ -326,16 +329,31 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
                                       // callback signals its own event even though resCounter
                                       // keeps changing.
                                       int index = (int)(((object[])data)[0]);
-                                      // If action throws, Set is never reached and WaitAll blocks;
-                                      // the exception also escapes on a pool thread.
-                                      action((T)(((object[])data)[1]));
-                                      resetEvents[index].Set();
+                                      // An exception is kept for the calling thread, and the event
+                                      // is set whatever action does.
+                                      try
+                                      {
+                                         action((T)(((object[])data)[1]));
+                                      }
+                                      catch (Exception ex)
+                                      {
+                                         error = ExceptionDispatchInfo.Capture(ex);
+                                      }
+                                      finally
+                                      {
+                                         resetEvents[index].Set();
+                                      }
                                    }), new object[] { resCounter, item });
                resCounter++;
             }
             // WaitHandle.WaitAll accepts at most 64 handles, so the batch size must stay at or
             // below 64.
             WaitHandle.WaitAll(resetEvents);
+            foreach (ManualResetEvent resetEvent in resetEvents)
+            {
+               resetEvent.Dispose();
+            }
+            error?.Throw();
          }
       }
    }

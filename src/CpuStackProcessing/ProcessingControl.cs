@@ -131,8 +131,8 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
 		   return FileSafetyUtils.TryOpenReader(filename,
          reader =>
 		   {
-            // The known types come from the steps currently loaded, so the file may only hold step
-            // types already present in this collection.
+            // The known types are the library's steps, named on ProcessingStep, and the types of the
+            // steps currently loaded.
             XmlSerializer ser = new XmlSerializer(typeof (List<List<ProcessingStep>>), GetProcessingTypes());
             return ser.Deserialize(reader) as List<List<ProcessingStep>>;
          },

@@ -13,8 +13,10 @@ using System.IO;
 namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
 {
    /// <summary>
-   /// Abstract class for processing step
+   /// Abstract class for processing step; the library's derived steps are named with XmlInclude so
+   /// that a saved step list reads back into any control.
    /// </summary>
+   [XmlInclude(typeof(StackProcessing.TurboRegistration))]
    public class ProcessingStep
    {
       /// <summary>

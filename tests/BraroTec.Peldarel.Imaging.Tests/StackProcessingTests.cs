@@ -59,7 +59,7 @@ namespace BraroTec.Peldarel.Imaging.Tests
             control.SaveToXml(file);
 
             ProcessingControl loaded = new ProcessingControl();
-            loaded.ProcessingSteps.Add(new TurboRegistration());
+            loaded.ProcessingSteps.Add(new ProcessingStep { Comment = "replaced" });
             loaded.LoadFromXml(file);
 
             Assert.Equal(2, loaded.ProcessingSteps.Count);

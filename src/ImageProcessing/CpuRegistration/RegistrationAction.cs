@@ -232,7 +232,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
         /// <summary>
         /// Builds the difference previews. res[0] holds target minus source, and res[1] holds
         /// source minus target, or null in Mono mode. When a model reports sub-output, its
-        /// subsampled image and size are used instead of the full ones.
+        /// subsampled image and size are used instead of the full ones. Pixels are paired at the
+        /// same full-resolution place, and where the other image has none the difference is 0.
         /// </summary>
         public unsafe ImagePlus[] initializeOutputIPs()
         {
@@ -288,13 +289,15 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             for (int y_t = 0; y_t < h_t; y_t++)
             {
                 int offset_s_t = y_t * w_t;
-                int offset_s_s = y_t * w_s;
-                int offset_sub_s_t = y_t * scale_y_s;
+                // Full-resolution row, and the source row at it
                 int offset_sub_t_t = y_t * scale_y_t;
+                int offset_sub_s_t = offset_sub_t_t / scale_y_s;
+                int offset_s_s = offset_sub_s_t * w_s;
                 for (int x_t = 0; x_t < w_t; x_t++)
                 {
                     // Each image is read row by row, using its own row width as the stride.
-                    fp_pixels[x_t + offset_s_t] = (float)(target_image[offset_s_t + x_t] - source_image[offset_s_s + x_t]);
+                    int x_s = x_t * scale_x_t / scale_x_s;
+                    fp_pixels[x_t + offset_s_t] = x_s < w_s && offset_sub_s_t < h_s ? (float)(target_image[offset_s_t + x_t] - source_image[offset_s_s + x_s]) : 0;
                 }
             }
             // Recomputes the display range, because the pixels were written directly.
@@ -309,13 +312,15 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 float* fp2_pixels = (float*)fp2.GetPixels();
                 for (int y_s = 0; y_s < h_s; y_s++)
                 {
-                    int offset_t_s = y_s * w_t;
                     int offset_s_s = y_s * w_s;
+                    // Full-resolution row, and the target row at it
                     int offset_sub_s_s = y_s * scale_y_s;
-                    int offset_sub_t_s = y_s * scale_y_t;
+                    int offset_sub_t_s = offset_sub_s_s / scale_y_t;
+                    int offset_t_s = offset_sub_t_s * w_t;
                     for (int x_s = 0; x_s < w_s; x_s++)
                     {
-                        fp2_pixels[x_s + offset_s_s] = (float)(source_image[offset_s_s + x_s] - target_image[offset_t_s + x_s]);
+                        int x_t = x_s * scale_x_s / scale_x_t;
+                        fp2_pixels[x_s + offset_s_s] = x_t < w_t && offset_sub_t_s < h_t ? (float)(source_image[offset_s_s + x_s] - target_image[offset_t_s + x_t]) : 0;
                     }
                 }
                 fp2.ResetMinAndMax();

@@ -184,14 +184,14 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
     }
 
     /// <summary>
-    /// Reports string as an accepted source type. Every other query goes to
-    /// ExpandableObjectConverter.
+    /// Reports BUnwarpParameters as an accepted destination type and string as an accepted source
+    /// type. Every other query goes to ExpandableObjectConverter.
     /// </summary>
     public class BUnwarpParametersConverter : ExpandableObjectConverter
     {
         public override bool CanConvertTo(System.ComponentModel.ITypeDescriptorContext context, Type destinationType)
         {
-            if (destinationType == typeof(BUnwarpParametersConverter))
+            if (destinationType == typeof(BUnwarpParameters))
             {
                 return true;
             }

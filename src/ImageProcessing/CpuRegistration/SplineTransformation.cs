@@ -15,7 +15,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
         /// <summary>
         /// Format is d1 and d2 followed by the values with x varying fastest, all separated by
         /// spaces. E.g. a 2x1 array {1,2} gives "2 1 1 2". Numbers are formatted with the current
-        /// culture.
+        /// culture and 17 significant digits, so they read back exactly.
         /// </summary>
         string GetArrayString(double[,] vals)
         {
@@ -27,7 +27,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             {
                 for (int x = 0; x < d1; x++)
                 {
-                    output = output + " " + vals[x, y];
+                    output = output + " " + vals[x, y].ToString("G17");
                 }
             }
             return output;

@@ -258,7 +258,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
         public override string ToString()
         {
-            var imageParamsString = image.ToString();
+            var imageParamsString = image?.ToString() ?? "no image";
             if (!string.IsNullOrWhiteSpace(title))
             {
                 imageParamsString += ", " + title;

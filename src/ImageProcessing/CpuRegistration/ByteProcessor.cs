@@ -63,7 +63,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
         public void push_back(double x)
         {
             // When full, the oldest value is dropped first. With capacity 3, pushing 1, 2, 3, 4
-            // leaves 2, 3, 4 with a sum of 9.
+            // leaves 2, 3, 4 with a sum of 9. A queue without slots keeps nothing.
+            if (Capacity == 0)
+                return;
             if (currentLength == Capacity)
                 // the queue is full and the element is removed before inserting a new one.
                 pop_front();

@@ -521,11 +521,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             }
             // Main cycle
             int dstSizeX = destImage.Width;
-            // The copied size is the smallest of the source size, the rectangle size and the room
-            // left in the destination. The rectangle is not offset-checked against the source
-            // bounds, so Left plus width must stay within sourceImage.Width.
-            int width = Math.Min(Math.Min(sourceImage.Width, srcRectangle.Width), dstSizeX - point.X);
-            int height = Math.Min(Math.Min(sourceImage.Height, srcRectangle.Height), destImage.Height - point.Y);
+            // The copied size is the smallest of the room left in the source right of and below the
+            // rectangle's top-left, the rectangle size and the room left in the destination, so a
+            // rectangle running past the source's right or bottom edge is clipped there.
+            int width = Math.Min(Math.Min(sourceImage.Width - srcRectangle.Left, srcRectangle.Width), dstSizeX - point.X);
+            int height = Math.Min(Math.Min(sourceImage.Height - srcRectangle.Top, srcRectangle.Height), destImage.Height - point.Y);
 
             unsafe
             {

@@ -84,7 +84,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
               ushort* pgray8imageOut = gray8image.DataUshortPointer;
               for (int i = 0; i < count; i++)
               {
-                  *pgray8imageOut++ = (ushort) *pgray8imageIn++;
+                  *pgray8imageOut++ = (ushort) Math.Min(Math.Max(*pgray8imageIn++, 0), 65535);
               }
           }
           else
@@ -93,7 +93,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
               byte* pgray8imageOut = gray8image.DataBytePointer;
               for (int i = 0; i < count; i++)
               {
-                  *pgray8imageOut++ = (byte) *pgray8imageIn++;
+                  *pgray8imageOut++ = (byte) Math.Min(Math.Max(*pgray8imageIn++, 0), 255);
               }
           }
 

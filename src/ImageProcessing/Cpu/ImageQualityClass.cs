@@ -244,10 +244,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 				// Keeps the image alive until the loop has finished reading through the raw
 				// pointer.
 				GC.KeepAlive(image);
+				double count = image.Height * (imageWidth - 2.0);
 				//Set up the variance calc
-				sum = sum * sum;
+				sum = sum * sum / count;
 				//Return the result 
-				return (sumSq - sum);
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -288,10 +289,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 				}
 				GC.KeepAlive(image);
+				double count = (image.Height - 2.0) * imageWidth;
 				//Set up the variance calc
-				sum = sum * sum;
+				sum = sum * sum / count;
 				//Return the result 
-				return (sumSq - sum);
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -332,10 +334,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 				}
 				GC.KeepAlive(image);
+				double count = (image.Height - 2.0) * (imageWidth - 2.0);
 				//Set up the variance calc
-				sum = sum * sum;
+				sum = sum * sum / count;
 				//Return the result 
-				return (sumSq - sum);
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -373,8 +376,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					data += imageWidth;
 				}
 				GC.KeepAlive(image);
-				sum = sum * sum;
-				return (sumSq - sum);
+				double count = (double)image.Height * imageWidth;
+				sum = sum * sum / count;
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -411,10 +415,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					data += imageWidth;
 				}
 				GC.KeepAlive(image);
+				double count = image.Height * (imageWidth - 1.0);
 				//Set up the variance calc
-				sum = sum * sum;
+				sum = sum * sum / count;
 				//Return the result 
-				return (sumSq - sum);
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -451,10 +456,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					}
 				}
 				GC.KeepAlive(image);
+				double count = (image.Height - 1.0) * (imageWidth - 1.0);
 				//Set up the variance calc
-				sum = sum * sum;
+				sum = sum * sum / count;
 				//Return the result 
-				return (sumSq - sum);
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -494,10 +500,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 				}
 				GC.KeepAlive(image);
+				double count = (image.Height - 1.0) * (imageWidth - 1.0);
 				//Set up the variance calc
-				sum = sum * sum;
+				sum = sum * sum / count;
 				//Return the result 
-				return (sumSq - sum);
+				return (sumSq - sum) / count;
 			}
 			catch (Exception exception)
 			{
@@ -692,10 +699,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 			}
 			GC.KeepAlive(image);
+			double count = image.Height * (imageWidth - 2.0);
 			//Set up the variance calc
-			sum = sum * sum;
+			sum = sum * sum / count;
 			//Return the result 
-			return (sumSq - sum);
+			return (sumSq - sum) / count;
 		}
 
 

@@ -22,15 +22,15 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.InterfaceImplementation
 
         /// <summary>
         /// Converts a relative gray value in the 0 to 1 range into absolute gray levels. With 2
-        /// bytes the value is scaled by 255 twice, so 1.0 gives 65025 rather than 255. Any other
-        /// byte depth uses the 8-bit scale.
+        /// bytes the value is scaled by 255 and then by 257, so 1.0 gives 65535 rather than 255.
+        /// Any other byte depth uses the 8-bit scale.
         /// </summary>
         internal static double GetGrays(double relativeGray, int bytes)
         {
             double res = relativeGray * 255.0;
             if (2 == bytes)
             {
-                res *= 255.0;
+                res *= 257.0;
             }
             return res;
         }

@@ -261,8 +261,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					int index = intWidth * i + j;
 					if (i < offset)
 						dstPtr[index].x = srcPtr[j + (2 * offset - 2 - i) * width];
-					else if (i > height + offset)
-						dstPtr[index].x = srcPtr[j + (height - (i - (offset + height))) * width];
+					else if (i >= height + offset)
+						dstPtr[index].x = srcPtr[j + (height - 1 - (i - (offset + height))) * width];
 					else
 						dstPtr[index].x = srcPtr[j + (i - offset) * width];
 					// The imaginary part is zeroed so the FFT sees a purely real signal.
@@ -288,8 +288,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					int index = intWidth * i + j;
 					if (i < offset)
 						dstPtr[index].x = srcPtr[j + (2 * offset - 2 - i) * width];
-					else if (i > height + offset)
-						dstPtr[index].x = srcPtr[j + (height - (i - (offset + height))) * width];
+					else if (i >= height + offset)
+						dstPtr[index].x = srcPtr[j + (height - 1 - (i - (offset + height))) * width];
 					else
 						dstPtr[index].x = srcPtr[j + (i - offset) * width];
 					dstPtr[index].y = 0f;

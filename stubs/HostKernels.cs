@@ -215,7 +215,7 @@ namespace BraroTec.PeldarelCpp
                 c[i].x = (float)re[i];
                 c[i].y = (float)im[i];
             }
-            IntPtr plan = fftwf.dft_2d(width, height, buffer, buffer, inverse ? fftw_direction.Backward : fftw_direction.Forward, fftw_flags.Estimate);
+            IntPtr plan = fftwf.dft_2d(height, width, buffer, buffer, inverse ? fftw_direction.Backward : fftw_direction.Forward, fftw_flags.Estimate);
             fftwf.execute(plan);
             fftwf.destroy_plan(plan);
             double scale = inverse ? 1.0 / n : 1.0;

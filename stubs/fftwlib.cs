@@ -26,9 +26,9 @@ namespace fftwlib
     }
 
     /// <summary>
-    /// Single-precision FFTW. The 2-D plans take nx, the row length (image width), and ny, the row
-    /// count (image height), of a buffer stored row after row; FFTW receives them as n0 = ny,
-    /// n1 = nx. The real-to-complex spectrum holds ny rows of nx / 2 + 1 complex values.
+    /// Single-precision FFTW. The 2-D plans take nx, the row count (image height), and ny, the row
+    /// length (image width), of a buffer stored row after row, in FFTW's own order (n0 = nx,
+    /// n1 = ny). The real-to-complex spectrum holds nx rows of ny / 2 + 1 complex values.
     /// </summary>
     public class fftwf
     {
@@ -41,17 +41,17 @@ namespace fftwlib
 
         public static IntPtr dft_2d(int nx, int ny, IntPtr input, IntPtr output, fftw_direction direction, fftw_flags flags)
         {
-            return fftwf_plan_dft_2d(ny, nx, input, output, (int)direction, (uint)flags);
+            return fftwf_plan_dft_2d(nx, ny, input, output, (int)direction, (uint)flags);
         }
 
         public static IntPtr dft_r2c_2d(int nx, int ny, IntPtr input, IntPtr output, fftw_flags flags)
         {
-            return fftwf_plan_dft_r2c_2d(ny, nx, input, output, (uint)flags);
+            return fftwf_plan_dft_r2c_2d(nx, ny, input, output, (uint)flags);
         }
 
         public static IntPtr dft_c2r_2d(int nx, int ny, IntPtr input, IntPtr output, fftw_flags flags)
         {
-            return fftwf_plan_dft_c2r_2d(ny, nx, input, output, (uint)flags);
+            return fftwf_plan_dft_c2r_2d(nx, ny, input, output, (uint)flags);
         }
 
         [DllImport(Library, EntryPoint = "fftwf_free")]

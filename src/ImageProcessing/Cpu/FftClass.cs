@@ -35,7 +35,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         // the fourier transform requires a Float type
         ArtImage floatImage = image.CloneImageDefinition(ArtPixelFormats.Float);
         // prepares the transform
-        IntPtr plan = fftwf.dft_r2c_2d(image.Width, image.Height, floatImage.DatastorageIntPtr, spectrum.DatastorageIntPtr, fftw_flags.Estimate | fftw_flags.PreserveInput);
+        IntPtr plan = fftwf.dft_r2c_2d(image.Height, image.Width, floatImage.DatastorageIntPtr, spectrum.DatastorageIntPtr, fftw_flags.Estimate | fftw_flags.PreserveInput);
         // the transform 
         fftwf.execute(plan);
         // releases the plan
@@ -68,7 +68,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
       {
         Logging.Trace(Logging.Type.Debug, "IFFT", string.Format("Info: {0}, {1}", (long)spectrum.DataPointer, (long)image.DataPointer));
         // prepares the transform
-        IntPtr plan = fftwf.dft_c2r_2d(spectrum.Width, spectrum.Height, spectrum.DatastorageIntPtr, image.DatastorageIntPtr, fftw_flags.Estimate);
+        IntPtr plan = fftwf.dft_c2r_2d(spectrum.Height, spectrum.Width, spectrum.DatastorageIntPtr, image.DatastorageIntPtr, fftw_flags.Estimate);
         Logging.Trace(Logging.Type.Debug, "IFFT", "Plan created");
         // the inverse transform
         fftwf.execute(plan);

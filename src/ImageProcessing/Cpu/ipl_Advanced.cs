@@ -338,7 +338,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					{
 						// In-place forward transform; the Estimate flag builds the plan without
 						// timing runs, so the input already written to the buffer is kept.
-						plan = fftwlib.fftwf.dft_2d(dimX, dimY, ptr1, ptr1, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
+						plan = fftwlib.fftwf.dft_2d(dimY, dimX, ptr1, ptr1, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
 						fftwlib.fftwf.execute(plan);
 						fftwlib.fftwf.destroy_plan(plan); plan = IntPtr.Zero;
 					}
@@ -351,7 +351,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 					try
 					{
-						plan = fftwlib.fftwf.dft_2d(dimX, dimY, ptr2, ptr2, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
+						plan = fftwlib.fftwf.dft_2d(dimY, dimX, ptr2, ptr2, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
 						fftwlib.fftwf.execute(plan);
 						fftwlib.fftwf.destroy_plan(plan); plan = IntPtr.Zero;
 					}
@@ -368,7 +368,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 					try
 					{
-						plan = fftwlib.fftwf.dft_2d(dimX, dimY, result_ptr, result_ptr, fftwlib.fftw_direction.Backward, fftwlib.fftw_flags.Estimate);
+						plan = fftwlib.fftwf.dft_2d(dimY, dimX, result_ptr, result_ptr, fftwlib.fftw_direction.Backward, fftwlib.fftw_flags.Estimate);
 						fftwlib.fftwf.execute(plan);
 						fftwlib.fftwf.destroy_plan(plan); plan = IntPtr.Zero;
 					}

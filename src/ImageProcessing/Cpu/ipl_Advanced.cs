@@ -261,8 +261,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					int index = intWidth * i + j;
 					if (i < offset)
 						dstPtr[index].x = srcPtr[j + (2 * offset - 2 - i) * width];
-					else if (i > height + offset)
-						dstPtr[index].x = srcPtr[j + (height - (i - (offset + height))) * width];
+					else if (i >= height + offset)
+						dstPtr[index].x = srcPtr[j + (height - 1 - (i - (offset + height))) * width];
 					else
 						dstPtr[index].x = srcPtr[j + (i - offset) * width];
 					// The imaginary part is zeroed so the FFT sees a purely real signal.
@@ -288,8 +288,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					int index = intWidth * i + j;
 					if (i < offset)
 						dstPtr[index].x = srcPtr[j + (2 * offset - 2 - i) * width];
-					else if (i > height + offset)
-						dstPtr[index].x = srcPtr[j + (height - (i - (offset + height))) * width];
+					else if (i >= height + offset)
+						dstPtr[index].x = srcPtr[j + (height - 1 - (i - (offset + height))) * width];
 					else
 						dstPtr[index].x = srcPtr[j + (i - offset) * width];
 					dstPtr[index].y = 0f;
@@ -338,7 +338,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					{
 						// In-place forward transform; the Estimate flag builds the plan without
 						// timing runs, so the input already written to the buffer is kept.
-						plan = fftwlib.fftwf.dft_2d(dimX, dimY, ptr1, ptr1, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
+						plan = fftwlib.fftwf.dft_2d(dimY, dimX, ptr1, ptr1, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
 						fftwlib.fftwf.execute(plan);
 						fftwlib.fftwf.destroy_plan(plan); plan = IntPtr.Zero;
 					}
@@ -351,7 +351,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 					try
 					{
-						plan = fftwlib.fftwf.dft_2d(dimX, dimY, ptr2, ptr2, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
+						plan = fftwlib.fftwf.dft_2d(dimY, dimX, ptr2, ptr2, fftwlib.fftw_direction.Forward, fftwlib.fftw_flags.Estimate);
 						fftwlib.fftwf.execute(plan);
 						fftwlib.fftwf.destroy_plan(plan); plan = IntPtr.Zero;
 					}
@@ -368,7 +368,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 					try
 					{
-						plan = fftwlib.fftwf.dft_2d(dimX, dimY, result_ptr, result_ptr, fftwlib.fftw_direction.Backward, fftwlib.fftw_flags.Estimate);
+						plan = fftwlib.fftwf.dft_2d(dimY, dimX, result_ptr, result_ptr, fftwlib.fftw_direction.Backward, fftwlib.fftw_flags.Estimate);
 						fftwlib.fftwf.execute(plan);
 						fftwlib.fftwf.destroy_plan(plan); plan = IntPtr.Zero;
 					}

@@ -244,7 +244,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 			{
 				CBasic Lib = new CBasic();
 
-				// AddScalar always clips, while MultiplyByScalar below always passes false.
+				// AddScalar always clips, while MultiplyByScalar below clips only when asked.
 				Lib.AddScalar( _srcObject, _dstObject, _scalar, true, _processDesc );
 
 				return 0;
@@ -258,12 +258,12 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 		#endregion
 		#region MultiplyByScalar
 		/// <summary>
-		/// The clip argument is ignored here. ParamsMultiplyByScalar does not take it, and the
-		/// kernel always runs without clipping.
+		/// Only OperationClipping.Saturate turns clipping on, as in LinearOffsetGain; otherwise the
+		/// kernel runs without clipping.
 		/// </summary>
 		public ArtImage MultiplyByScalar( ArtImage src, double scalar, ArtImage dst, OperationClipping clip )
 		{
-			ParamsMultiplyByScalar paramsToImageProcessingLibrary = new ParamsMultiplyByScalar( src, dst, scalar );
+			ParamsMultiplyByScalar paramsToImageProcessingLibrary = new ParamsMultiplyByScalar( src, dst, scalar, clip );
 
 			IPLclass.cudaLibrary.command( paramsToImageProcessingLibrary );
 
@@ -276,7 +276,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 			{
 			}
 
-			public ParamsMultiplyByScalar( ArtImage src, ArtImage dst, double scalar )
+			public ParamsMultiplyByScalar( ArtImage src, ArtImage dst, double scalar, OperationClipping clip )
 			{
 				ArtDataStorageCUDAMemory artImageStrage = src.Storage as ArtDataStorageCUDAMemory;
 				_srcObject = artImageStrage.MemObject;
@@ -290,6 +290,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 				_dstObject.PixelFormat = ImageProcessingLibrary.GetCudaFormat( dst.Format );
 
 				_scalar = (float)scalar;
+				_isClipping = clip == OperationClipping.Saturate;
 
 				_processDesc = IPLClass.MakeProcessDescriptor( src );
 			}
@@ -298,7 +299,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 			{
 				CBasic Lib = new CBasic();
 
-				Lib.MultiplyByScalar( _srcObject, _dstObject, _scalar, false, _processDesc );
+				Lib.MultiplyByScalar( _srcObject, _dstObject, _scalar, _isClipping, _processDesc );
 
 				return 0;
 			}
@@ -306,6 +307,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 			private CCudaMemObject	_srcObject;
 			private CCudaMemObject	_dstObject;
 			private float  _scalar;
+			private bool _isClipping;
 			private ProcessDescriptor		_processDesc;
 		}
 		#endregion

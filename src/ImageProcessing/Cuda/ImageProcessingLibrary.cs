@@ -1,5 +1,6 @@
 using System;
 
+using System.Runtime.ExceptionServices;
 using System.Threading;
 
 using BraroTec.Peldarel.Imaging.Art;
@@ -408,6 +409,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
         int gpuIndex;
         ParamsForCudaThread globalParams;
         int returnValue;
+        ExceptionDispatchInfo commandException;
 
         public ImageProcessingLibrary()
         {
@@ -478,8 +480,17 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                         // Runs on every command because a CUDA context is bound to the calling
                         // thread. All device work for this card is routed to this one thread, so
                         // the card selection always applies to the code below.
-                        testDevice.SetDevice(gpuIndex); //CUDA context bound to a Thread
-                        returnValue = globalParams.ExeFunction();
+                        // An exception is handed to the caller in command(), so the worker lives on
+                        // and completion is still signalled.
+                        try
+                        {
+                            testDevice.SetDevice(gpuIndex); //CUDA context bound to a Thread
+                            returnValue = globalParams.ExeFunction();
+                        }
+                        catch (Exception e)
+                        {
+                            commandException = ExceptionDispatchInfo.Capture(e);
+                        }
                         break;
                 }
                 // Reset the start event before signalling completion. Both are manual-reset
@@ -498,12 +509,16 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             lock (_lock)
             {
                 globalParams = pars;
+                commandException = null;
                 commandStoppedEvent.Reset();
                 commandStartEvent.Set();
                 // Blocks with no timeout until the worker finishes. The call is synchronous, so
                 // pointers and pinned buffers held by the params stay valid for the whole native
                 // call.
                 WaitHandle.WaitAny(new ManualResetEvent[] { commandStoppedEvent });
+                // The command's exception is rethrown here, on the caller's thread.
+                if (commandException != null)
+                    commandException.Throw();
                 return returnValue;
             }
         }

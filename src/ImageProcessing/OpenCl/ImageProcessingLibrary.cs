@@ -49,19 +49,15 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.OpenCl
       #endregion constructor
 
       /// <summary>
-      /// Sets up the OpenCL object before compiling the three filter groups; any exception is
-      /// swallowed, so a failed setup is only noticed when a filter is called.
+      /// Sets up the OpenCL object before compiling the three filter groups; an exception goes on
+      /// to IPLclass.Initialize, which reports the failed setup as false.
       /// </summary>
       public void Initialize()
       {
-         try
-         {
-            COpenClObject.Initialize();
-            COpenClFilterSimple.Compile();
-            COpenClFilterNoise.Compile();
-            COpenClFilterDeconvolution.Compile();
-         }
-         catch (Exception) { }
+         COpenClObject.Initialize();
+         COpenClFilterSimple.Compile();
+         COpenClFilterNoise.Compile();
+         COpenClFilterDeconvolution.Compile();
       }
 
       /// <summary>

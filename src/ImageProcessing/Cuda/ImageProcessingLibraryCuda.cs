@@ -127,7 +127,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                         cudaLibraries.Add(iplCuda);
                     }
                 }
-                return true;
+                // With no device there is no library for cudaLibrary to hand out.
+                return cudaLibraries.Count > 0;
             }
             catch (Exception)
             {

@@ -104,7 +104,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
         {
             get
             {
-                if (cudaLibraries == null)
+                if (cudaLibraries == null || cudaLibraries.Count == 0)
                     return null;
                 return cudaLibraries[0];
             }

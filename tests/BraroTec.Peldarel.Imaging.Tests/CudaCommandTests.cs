@@ -1,4 +1,5 @@
 using System;
+using BraroTec.Peldarel.Imaging.Art;
 using BraroTec.Peldarel.Imaging.ImageProcessing.Cuda;
 using Xunit;
 
@@ -27,6 +28,13 @@ namespace BraroTec.Peldarel.Imaging.Tests
             {
                 library.Uninitialize();
             }
+        }
+
+        [Fact]
+        public void CudaStorageIsFreedWithoutAnInitializedLibrary()
+        {
+            ArtDataStorageCUDAMemory storage = new ArtDataStorageCUDAMemory();
+            Assert.Equal(0, storage.Free());
         }
     }
 }

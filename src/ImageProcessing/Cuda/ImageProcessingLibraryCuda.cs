@@ -161,7 +161,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
         public static void Release(ArtDataStorage storage)
         {
-            cudaLibrary.Release(storage);
+            // Before Initialize or after Uninitialize no worker is left to release on; the
+            // storage's finalizer still calls this, e.g. at exit.
+            if (cudaLibrary != null)
+                cudaLibrary.Release(storage);
         }
 
         public static void CopyDataFromMem2Cuda(ArtData src, ArtData dst)

@@ -96,8 +96,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.OpenCl
                 library = new ImageProcessingLibrary();
                 if (library != null)
                 {
-                    library.Initialize();
-                    return true;
+                    return library.Initialize();
                 }
             }
             catch (Exception)

@@ -49,15 +49,20 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.OpenCl
       #endregion constructor
 
       /// <summary>
-      /// Sets up the OpenCL object before compiling the three filter groups; an exception goes on
-      /// to IPLclass.Initialize, which reports the failed setup as false.
+      /// Sets up the OpenCL object before compiling the three filter groups; returns false when
+      /// the setup or a compile throws, so IPLclass.Initialize reports the failure.
       /// </summary>
-      public void Initialize()
+      public bool Initialize()
       {
-         COpenClObject.Initialize();
-         COpenClFilterSimple.Compile();
-         COpenClFilterNoise.Compile();
-         COpenClFilterDeconvolution.Compile();
+         try
+         {
+            COpenClObject.Initialize();
+            COpenClFilterSimple.Compile();
+            COpenClFilterNoise.Compile();
+            COpenClFilterDeconvolution.Compile();
+            return true;
+         }
+         catch (Exception) { return false; }
       }
 
       /// <summary>

@@ -104,7 +104,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
         {
             get
             {
-                if (cudaLibraries == null)
+                if (cudaLibraries == null || cudaLibraries.Count == 0)
                     return null;
                 return cudaLibraries[0];
             }
@@ -127,7 +127,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                         cudaLibraries.Add(iplCuda);
                     }
                 }
-                return true;
+                // With no device there is no library for cudaLibrary to hand out.
+                return cudaLibraries.Count > 0;
             }
             catch (Exception)
             {
@@ -160,7 +161,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
         public static void Release(ArtDataStorage storage)
         {
-            cudaLibrary.Release(storage);
+            // Before Initialize or after Uninitialize no worker is left to release on; the
+            // storage's finalizer still calls this, e.g. at exit.
+            if (cudaLibrary != null)
+                cudaLibrary.Release(storage);
         }
 
         public static void CopyDataFromMem2Cuda(ArtData src, ArtData dst)

@@ -49,10 +49,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.OpenCl
       #endregion constructor
 
       /// <summary>
-      /// Sets up the OpenCL object before compiling the three filter groups; any exception is
-      /// swallowed, so a failed setup is only noticed when a filter is called.
+      /// Sets up the OpenCL object before compiling the three filter groups; returns false when
+      /// the setup or a compile throws, so IPLclass.Initialize reports the failure.
       /// </summary>
-      public void Initialize()
+      public bool Initialize()
       {
          try
          {
@@ -60,8 +60,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.OpenCl
             COpenClFilterSimple.Compile();
             COpenClFilterNoise.Compile();
             COpenClFilterDeconvolution.Compile();
+            return true;
          }
-         catch (Exception) { }
+         catch (Exception) { return false; }
       }
 
       /// <summary>

@@ -279,19 +279,20 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         ArtImage imageToBurn = rdst.CloneImageDefinition(im.Format);
                         imageToBurn.CopyDataFrom(rdst);
                         db.ReleaseMLE();
-                        // Every tile except the first in each direction skips a 64-pixel band at
-                        // its leading edges when written back. The first tile keeps its whole
-                        // area, so the image edge is still covered.
+                        // Every tile except the first in each direction skips a band at its
+                        // leading edges when written back: 64 pixels, or its overlap with the
+                        // previous tile when that is narrower, so no pixel is left unwritten. The
+                        // first tile keeps its whole area, so the image edge is still covered.
                         const int maxBorder = 64;
-                        int borderOffsetX = maxBorder;
-                        int borderOffsetY = maxBorder;
+                        int borderOffsetX = Math.Min(maxBorder, i * fragmentedImageSize - squareX);
+                        int borderOffsetY = Math.Min(maxBorder, j * fragmentedImageSize - squareY);
                         if (i == 0)
                             borderOffsetX = 0;
                         if (j == 0)
                             borderOffsetY = 0;
                         // Tiles are written back in order, i outer and j inner, so a later tile
                         // overwrites the parts it overlaps in the output, except for its skipped
-                        // 64-pixel leading band.
+                        // leading band.
                         dst.BurnImage(new Point(squareX + borderOffsetX, squareY + borderOffsetY),
                                             new Rectangle(borderOffsetX, borderOffsetY, fragmentedImageSize - borderOffsetX, fragmentedImageSize - borderOffsetY),
                                             imageToBurn);
@@ -361,10 +362,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         imageToBurn.CopyDataFrom(rdst);
                         db.ReleaseMLE();
                         // As in DeconvolutionMLE, only the first tile in each direction keeps its
-                        // leading 64-pixel band.
+                        // leading band.
                         const int maxBorder = 64;
-                        int borderOffsetX = maxBorder;
-                        int borderOffsetY = maxBorder;
+                        int borderOffsetX = Math.Min(maxBorder, i * fragmentedImageSize - squareX);
+                        int borderOffsetY = Math.Min(maxBorder, j * fragmentedImageSize - squareY);
                         if (i == 0)
                             borderOffsetX = 0;
                         if (j == 0)
@@ -438,8 +439,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         // Release happens only after the result has been copied into imageToBurn.
                         db.ReleaseAPEX();
                         const int maxBorder = 64;
-                        int borderOffsetX = maxBorder;
-                        int borderOffsetY = maxBorder;
+                        int borderOffsetX = Math.Min(maxBorder, i * fragmentedImageSize - squareX);
+                        int borderOffsetY = Math.Min(maxBorder, j * fragmentedImageSize - squareY);
                         if (i == 0)
                             borderOffsetX = 0;
                         if (j == 0)

@@ -76,8 +76,8 @@ internal class SharpeningIPLclass : SharpeningIPL
 
   /// <summary>
   /// Unlike Usm and Gauss, the deconvolution and convolution calls never pass a null destination to
-  /// the backend. The MLE calls hand it a copy of src, since their tiles are written back
-  /// without a leading band that dst must already hold.
+  /// the backend. The MLE calls hand it a copy of src, as the CPU backend itself does when dst is
+  /// null.
   /// </summary>
   public ArtImage DeconvolutionMLE(
     ArtImage src, 

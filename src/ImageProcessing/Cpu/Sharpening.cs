@@ -529,9 +529,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                     result = AdvancedMath.BesselJ0(arg);
                     break;
                 case PsvKernelShapeType.BesselJ1:
-                    // At the origin, arg is replaced by 0.1 to avoid 0/0 in J1(arg)/arg. The
+                    // At the centre, arg is replaced by 0.1 to avoid 0/0 in J1(arg)/arg. The
                     // earlier assignment of 1.0 is overwritten.
-                    if (x == 0 && y == 0)
+                    if (radius == 0.0)
                     {
                         result = 1.0;
                         arg = 0.1;
@@ -569,10 +569,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             int width = kernel.Width;
             int height = kernel.Height;
             int totalSize = height * width;
-            // The half-extent is capped at half the kernel size, so the centred patch stays inside
-            // the buffer.
-            int fgWidth = Math.Min(parms.KernelSize, width / 2);
-            int fgHeight = Math.Min(parms.KernelSize, height / 2);
+            // The half-extent is capped below half the kernel size, so the centred patch, 2 * fg + 1
+            // wide, stays inside the buffer.
+            int fgWidth = Math.Min(parms.KernelSize, (width - 1) / 2);
+            int fgHeight = Math.Min(parms.KernelSize, (height - 1) / 2);
             int x, k;
             float* dst;
 
@@ -602,7 +602,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             }
 
             ///Here we solely adding intensity at the location of the focal spot:
-            dst[0] = dst[0] + (float)parms.RelativePeak;
+            dst[k * width + x] = dst[k * width + x] + (float)parms.RelativePeak;
             return kernel;
         }
         /// <summary>

@@ -300,7 +300,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			complex* sptr = (complex*)kernelSpectrum.DataPointer;
 			//////// Spline for Y ////////
 			//////////////////////////////
-			for (int ht1 = 0; ht1 < halfImage; ht1++)
+			for (int ht1 = 0; ht1 <= halfImage; ht1++)
 			{
 				int _row = ht1 * imgWidth;
 				int knot_y = ht1 / ht;
@@ -343,17 +343,18 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			//            Spline for X
 			/////////////////////////////////////////
 			GetSplineCoef(wd, m_alphaX[0], m_betaX[0], m_alphaX[1], m_betaX[1], ref a_x, ref b_x, ref c_x, ref d_x);
-			// DC takes the constant term of the first X segment, which stays in log scale with no
-			// Exp applied.
-			sptr->x = a_x;
+			// DC takes the constant term of the first X segment, taken out of log scale like every
+			// other sample.
+			sptr->x = (float)Math.Exp(a_x);
 			sptr->y = 0;
 
-			for (int ht1 = 0; ht1 < halfImage; ht1++)
+			for (int ht1 = 1; ht1 <= halfImage; ht1++)
 			{
 				int _row = ht1 * imgWidth;
 				// Mirrors the top half into the bottom rows so the generated magnitude is
-				// symmetric in the vertical direction.
-				int _row1 = (imgHeight - ht1 - 1) * imgWidth;
+				// symmetric in the vertical direction: row r goes to row height - r, as in the
+				// spectrum of a real kernel, and row 0 stays alone.
+				int _row1 = (imgHeight - ht1) * imgWidth;
 				for (int wd1 = 0; wd1 < srcWidth; wd1++)
 				{
 					sptr[wd1 + _row1].x = sptr[wd1 + _row].x;

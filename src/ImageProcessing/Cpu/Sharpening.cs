@@ -894,7 +894,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             catch (Exception bonus)
             {
                 Logging.Trace(Logging.Type.Error, "Gravity", "Exception:" + bonus.Message);
-                return new PointDouble();
+                throw;
             }
         }
 

@@ -83,7 +83,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			catch (Exception ex)
 			{
                 Logging.Trace(Logging.Type.Error, "Deconvolution", "Deconvolution error:" + ex.Message + "\r\n" + ex.StackTrace);
-			
+                throw;
 			
 			}
 		}

@@ -279,19 +279,20 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         ArtImage imageToBurn = rdst.CloneImageDefinition(im.Format);
                         imageToBurn.CopyDataFrom(rdst);
                         db.ReleaseMLE();
-                        // Every tile except the first in each direction skips a 64-pixel band at
-                        // its leading edges when written back. The first tile keeps its whole
-                        // area, so the image edge is still covered.
+                        // Every tile except the first in each direction skips a band at its
+                        // leading edges when written back: 64 pixels, or its overlap with the
+                        // previous tile when that is narrower, so no pixel is left unwritten. The
+                        // first tile keeps its whole area, so the image edge is still covered.
                         const int maxBorder = 64;
-                        int borderOffsetX = maxBorder;
-                        int borderOffsetY = maxBorder;
+                        int borderOffsetX = Math.Min(maxBorder, i * fragmentedImageSize - squareX);
+                        int borderOffsetY = Math.Min(maxBorder, j * fragmentedImageSize - squareY);
                         if (i == 0)
                             borderOffsetX = 0;
                         if (j == 0)
                             borderOffsetY = 0;
                         // Tiles are written back in order, i outer and j inner, so a later tile
                         // overwrites the parts it overlaps in the output, except for its skipped
-                        // 64-pixel leading band.
+                        // leading band.
                         dst.BurnImage(new Point(squareX + borderOffsetX, squareY + borderOffsetY),
                                             new Rectangle(borderOffsetX, borderOffsetY, fragmentedImageSize - borderOffsetX, fragmentedImageSize - borderOffsetY),
                                             imageToBurn);
@@ -361,10 +362,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         imageToBurn.CopyDataFrom(rdst);
                         db.ReleaseMLE();
                         // As in DeconvolutionMLE, only the first tile in each direction keeps its
-                        // leading 64-pixel band.
+                        // leading band.
                         const int maxBorder = 64;
-                        int borderOffsetX = maxBorder;
-                        int borderOffsetY = maxBorder;
+                        int borderOffsetX = Math.Min(maxBorder, i * fragmentedImageSize - squareX);
+                        int borderOffsetY = Math.Min(maxBorder, j * fragmentedImageSize - squareY);
                         if (i == 0)
                             borderOffsetX = 0;
                         if (j == 0)
@@ -438,8 +439,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         // Release happens only after the result has been copied into imageToBurn.
                         db.ReleaseAPEX();
                         const int maxBorder = 64;
-                        int borderOffsetX = maxBorder;
-                        int borderOffsetY = maxBorder;
+                        int borderOffsetX = Math.Min(maxBorder, i * fragmentedImageSize - squareX);
+                        int borderOffsetY = Math.Min(maxBorder, j * fragmentedImageSize - squareY);
                         if (i == 0)
                             borderOffsetX = 0;
                         if (j == 0)
@@ -528,9 +529,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                     result = AdvancedMath.BesselJ0(arg);
                     break;
                 case PsvKernelShapeType.BesselJ1:
-                    // At the origin, arg is replaced by 0.1 to avoid 0/0 in J1(arg)/arg. The
+                    // At the centre, arg is replaced by 0.1 to avoid 0/0 in J1(arg)/arg. The
                     // earlier assignment of 1.0 is overwritten.
-                    if (x == 0 && y == 0)
+                    if (radius == 0.0)
                     {
                         result = 1.0;
                         arg = 0.1;
@@ -568,10 +569,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             int width = kernel.Width;
             int height = kernel.Height;
             int totalSize = height * width;
-            // The half-extent is capped at half the kernel size, so the centred patch stays inside
-            // the buffer.
-            int fgWidth = Math.Min(parms.KernelSize, width / 2);
-            int fgHeight = Math.Min(parms.KernelSize, height / 2);
+            // The half-extent is capped below half the kernel size, so the centred patch, 2 * fg + 1
+            // wide, stays inside the buffer.
+            int fgWidth = Math.Min(parms.KernelSize, (width - 1) / 2);
+            int fgHeight = Math.Min(parms.KernelSize, (height - 1) / 2);
             int x, k;
             float* dst;
 
@@ -601,7 +602,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             }
 
             ///Here we solely adding intensity at the location of the focal spot:
-            dst[0] = dst[0] + (float)parms.RelativePeak;
+            dst[k * width + x] = dst[k * width + x] + (float)parms.RelativePeak;
             return kernel;
         }
         /// <summary>
@@ -893,7 +894,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             catch (Exception bonus)
             {
                 Logging.Trace(Logging.Type.Error, "Gravity", "Exception:" + bonus.Message);
-                return new PointDouble();
+                throw;
             }
         }
 

@@ -358,9 +358,9 @@ namespace BraroTec.Peldarel.Imaging
 
             // ValVariance and Pars.RefVariance are divisors here, so a value of 0 produces
             // infinity or NaN.
-            double refNormalized = (1-ValNoise) / ValVariance;
-            double testNormalized = (1 - Pars.RefNoise) / Pars.RefVariance;
-            NoiseNormalized = SimilarityLin(1-refNormalized, 1-testNormalized, Pars.EnableNoise);
+            double measuredNormalized = (1-ValNoise) / ValVariance;
+            double referenceNormalized = (1 - Pars.RefNoise) / Pars.RefVariance;
+            NoiseNormalized = SimilarityLin(1-measuredNormalized, 1-referenceNormalized, Pars.EnableNoise);
 
             // The normalized edges are scored against the edge reference divided by the reference
             // variance.
@@ -486,8 +486,7 @@ namespace BraroTec.Peldarel.Imaging
                 if (a > 0)
                 {
                     double b = value * value + reference * reference;
-                    double quot = a / b;
-                    return quot;
+                    return a / b;
                 }
                 else
                 {

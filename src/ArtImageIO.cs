@@ -594,7 +594,7 @@ namespace BraroTec.Peldarel.Imaging
 
                                 // Pixel data starts at byte 20, so only the bytes after it can
                                 // hold pixels.
-                                long available = stream.Length - 20;
+                                long available = stream.Length - CommonImaging.ArtRawFile.HeaderSize;
                                 // Rejects non-positive sizes, and rejects headers claiming more
                                 // one-byte pixels than the file holds. The long products avoid int
                                 // overflow.
@@ -616,7 +616,7 @@ namespace BraroTec.Peldarel.Imaging
                                     byte[] ba = new byte[img.ByteLength];
                                     // Skips the header; pixels are copied as one block into the
                                     // image's native buffer.
-                                    stream.Seek(20, SeekOrigin.Begin);
+                                    stream.Seek(CommonImaging.ArtRawFile.HeaderSize, SeekOrigin.Begin);
                                     stream.Read(ba, 0, img.ByteLength);
                                     Marshal.Copy(ba, 0, img.DatastorageIntPtr, img.ByteLength);
                                     stream.Close();

@@ -44,8 +44,7 @@ namespace BraroTec.Peldarel.Imaging
                     return new Point(0, 0);
                 else
                 {
-                    Point size = new Point(bitm.PixelWidth, bitm.PixelHeight);
-                    return size;
+                    return new Point(bitm.PixelWidth, bitm.PixelHeight);
                 }
             }
         }
@@ -335,7 +334,6 @@ namespace BraroTec.Peldarel.Imaging
                         bbmp.Save(s);
                         System.Drawing.Bitmap dotnetBmp = new System.Drawing.Bitmap(s);
                         int max = Math.Max(dotnetBmp.Width, dotnetBmp.Height);
-                        int min = Math.Min(dotnetBmp.Width, dotnetBmp.Height);
                         // Scales so the longer side equals size.Width; size.Height is not used.
                         // For example, 2000x1000 with width 200 gives a ratio of 10 and a 200x100
                         // thumbnail.
@@ -701,7 +699,6 @@ namespace BraroTec.Peldarel.Imaging
                                     // Stride is width times bytes per pixel, with no padding. For
                                     // example, Gray16 at 1024 wide gives 2048. Formats below 8
                                     // bits per pixel give 0 here.
-                                    int bufferSize = width * height * (bms.Format.BitsPerPixel / 8);
                                     int stride = width * (bms.Format.BitsPerPixel / 8);
                                     System.Windows.Int32Rect rect = new System.Windows.Int32Rect(0, 0, width, height);
                                     // Copies only the top `height` rows into the image buffer,
@@ -1044,13 +1041,9 @@ namespace BraroTec.Peldarel.Imaging
 
                 try
                 {
-                    var mibox = source.Metadata;
                     System.Windows.Media.Imaging.BitmapMetadata metaInfo = (BitmapMetadata)source.Metadata;
 
-                    {
-                        var infoQuery = "/ifd";
-                        intTryToGetMetadata(memento, metaInfo, infoQuery);
-                    }
+                    intTryToGetMetadata(memento, metaInfo, "/ifd");
                     // Each root is scanned only if the image's metadata contains it.
                     intTryToGetMetadata(memento, metaInfo, "/app1");
                     intTryToGetMetadata(memento, metaInfo, "/app0");
@@ -1109,9 +1102,7 @@ namespace BraroTec.Peldarel.Imaging
         {
             if (_metaInfo.ContainsQuery(infoQuery))
             {
-                var result = _metaInfo.GetQuery(infoQuery);
-
-                return result;
+                return _metaInfo.GetQuery(infoQuery);
             }
             return null;
         }
@@ -1174,8 +1165,6 @@ namespace BraroTec.Peldarel.Imaging
 
             lock (_ReadLock)
             {
-                bool removeDatabar = Config.ArtImagingSettings.@global.RestoreXtImageDatabar;
-
                 // A null argument counts as a failure (true), not as a no-op.
                 if ((filename == null) || (image == null))
                 {
@@ -1257,13 +1246,11 @@ namespace BraroTec.Peldarel.Imaging
                 switch (extension.ToLower())
                 {
                     case ".gif":
-                        GifBitmapEncoder genc = new GifBitmapEncoder();
-                        enc = genc;
+                        enc = new GifBitmapEncoder();
                         format = "gif";
                         break;
                     case ".png":
-                        PngBitmapEncoder penc = new PngBitmapEncoder();
-                        enc = penc;
+                        enc = new PngBitmapEncoder();
                         format = "png";
                         break;
                     case ".tif":
@@ -1281,14 +1268,12 @@ namespace BraroTec.Peldarel.Imaging
                         format = "jpg";
                         break;
                     case ".bmp":
-                        BmpBitmapEncoder bmpenc = new BmpBitmapEncoder();
-                        enc = bmpenc;
+                        enc = new BmpBitmapEncoder();
                         // BMP holds no metadata, so it gets no metadata block.
                         format = null;
                         break;
                     case ".wdp":
-                        WmpBitmapEncoder wdpenc = new WmpBitmapEncoder();
-                        enc = wdpenc;
+                        enc = new WmpBitmapEncoder();
                         format = "wmphoto";
                         break;
                     // An unsupported extension returns true (failure) without writing anything.

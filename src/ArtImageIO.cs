@@ -287,8 +287,8 @@ namespace BraroTec.Peldarel.Imaging
                 float nPercentW = 0;
                 float nPercentH = 0;
 
-                nPercentW = ((float)size.Width / (float)sourceWidth);
-                nPercentH = ((float)size.Height / (float)sourceHeight);
+                nPercentW = ((float)size.Width / sourceWidth);
+                nPercentH = ((float)size.Height / sourceHeight);
 
                 // Takes the smaller scale so the whole image fits inside `size` and keeps its
                 // aspect ratio. For example, 1000x500 into 200x200 gives 0.2, so the result is
@@ -602,7 +602,7 @@ namespace BraroTec.Peldarel.Imaging
                                     return null;
                                 }
 
-                                if (img.SetSize(new Size(h.Width, h.Height), (int)h.bitDepth) == Peldarel.CommonImaging.ReturnConsts.Success)
+                                if (img.SetSize(new Size(h.Width, h.Height), h.bitDepth) == Peldarel.CommonImaging.ReturnConsts.Success)
                                 {
                                     // Checked again after SetSize, because with a bit depth above
                                     // 8 the real byte count exceeds Width * Height.
@@ -1411,7 +1411,7 @@ namespace BraroTec.Peldarel.Imaging
                         }
                     }
                     for (int i = 0; i < size % byteCountToWrite; i++)
-                        stream.WriteByte((byte)0);
+                        stream.WriteByte(0);
                     stream.Flush();
 
                     return stream;

@@ -117,7 +117,7 @@ namespace BraroTec.Peldarel.Imaging
 		{
 			// Elapsed seconds are the tick difference over the rate; for example 3,000,000 ticks
 			// at 10,000,000 Hz give 0.3 s.
-			return (double)(time - startValue) / (double)Frequency;
+			return (double)(time - startValue) / Frequency;
 		}
 
 		/// <summary>

@@ -338,10 +338,10 @@ namespace BraroTec.Peldarel.Imaging
                         // For example, 2000x1000 with width 200 gives a ratio of 10 and a 200x100
                         // thumbnail.
                         float Ratio = max / (float)size.Width;
-                        Size size2 = new Size((int)(dotnetBmp.Width / Ratio), (int)(dotnetBmp.Height / Ratio));
-                        System.Drawing.Bitmap sm = (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(size2.Width, size2.Height, null, IntPtr.Zero);
+                        Size thumbnailSize = new Size((int)(dotnetBmp.Width / Ratio), (int)(dotnetBmp.Height / Ratio));
+                        System.Drawing.Bitmap thumbnail = (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(thumbnailSize.Width, thumbnailSize.Height, null, IntPtr.Zero);
                         dotnetBmp.Dispose();
-                        return sm;
+                        return thumbnail;
                     }
                 }
                 catch (Exception Error)
@@ -1043,11 +1043,11 @@ namespace BraroTec.Peldarel.Imaging
                 {
                     System.Windows.Media.Imaging.BitmapMetadata metaInfo = (BitmapMetadata)source.Metadata;
 
-                    intTryToGetMetadata(memento, metaInfo, "/ifd");
+                    TryToGetAllMetadata(memento, metaInfo, "/ifd");
                     // Each root is scanned only if the image's metadata contains it.
-                    intTryToGetMetadata(memento, metaInfo, "/app1");
-                    intTryToGetMetadata(memento, metaInfo, "/app0");
-                    intTryToGetMetadata(memento, metaInfo, "/unknown");
+                    TryToGetAllMetadata(memento, metaInfo, "/app1");
+                    TryToGetAllMetadata(memento, metaInfo, "/app0");
+                    TryToGetAllMetadata(memento, metaInfo, "/unknown");
                 }
                 catch (Exception Err)
                 {
@@ -1068,12 +1068,12 @@ namespace BraroTec.Peldarel.Imaging
                     {
                         System.Windows.Media.Imaging.BitmapMetadata bitmapMeta = info as System.Windows.Media.Imaging.BitmapMetadata;
                         // A nested block is addressed by its format name under the parent path.
-                        intTryToGetMetadata(memento, metaInfo, refKey + "/" + bitmapMeta.Format);
+                        TryToGetAllMetadata(memento, metaInfo, refKey + "/" + bitmapMeta.Format);
                     }
             }
         }
 
-        private static void intTryToGetMetadata(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata metaInfo, string refKey)
+        private static void TryToGetAllMetadata(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata metaInfo, string refKey)
         {
             lock (_ReadLock)
             {
@@ -1089,20 +1089,20 @@ namespace BraroTec.Peldarel.Imaging
             }
         }
 
-        private static object GetMetaInfo(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata _metaInfo, string infoQuery)
+        private static object GetMetaInfo(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata metaInfo, string infoQuery)
         {
-            var result = GetMetaInfo(_metaInfo, infoQuery);
+            var result = GetMetaInfo(metaInfo, infoQuery);
             // Only tags that exist are added to the memento, keyed by their full query path.
             if (result != null)
                 memento.Add(infoQuery, result);
             return result;
         }
 
-        private static object GetMetaInfo(System.Windows.Media.Imaging.BitmapMetadata _metaInfo, string infoQuery)
+        private static object GetMetaInfo(System.Windows.Media.Imaging.BitmapMetadata metaInfo, string infoQuery)
         {
-            if (_metaInfo.ContainsQuery(infoQuery))
+            if (metaInfo.ContainsQuery(infoQuery))
             {
-                return _metaInfo.GetQuery(infoQuery);
+                return metaInfo.GetQuery(infoQuery);
             }
             return null;
         }
@@ -1212,31 +1212,31 @@ namespace BraroTec.Peldarel.Imaging
             {
                 double dpix = 96;
                 double dpiy = 96;
-                System.Windows.Media.PixelFormat bitDepth = System.Windows.Media.PixelFormats.Gray8;
+                System.Windows.Media.PixelFormat pixelFormat = System.Windows.Media.PixelFormats.Gray8;
 
                 // Maps bytes per pixel to a WPF format. 4 bytes is treated as a float height map
                 // and 3 or 6 bytes as RGB. Any other depth keeps the Gray8 default.
                 switch (image.ByteDepth)
                 {
                     case 1:
-                        bitDepth = System.Windows.Media.PixelFormats.Gray8;
+                        pixelFormat = System.Windows.Media.PixelFormats.Gray8;
                         break;
                     case 2:
-                        bitDepth = System.Windows.Media.PixelFormats.Gray16;
+                        pixelFormat = System.Windows.Media.PixelFormats.Gray16;
                         break;
                     case 3:
-                        bitDepth = System.Windows.Media.PixelFormats.Rgb24;
+                        pixelFormat = System.Windows.Media.PixelFormats.Rgb24;
                         break;
                     case 4:
-                        bitDepth = System.Windows.Media.PixelFormats.Gray32Float;
+                        pixelFormat = System.Windows.Media.PixelFormats.Gray32Float;
                         break;
                     case 6:
-                        bitDepth = System.Windows.Media.PixelFormats.Rgb48;
+                        pixelFormat = System.Windows.Media.PixelFormats.Rgb48;
                         break;
                 }
 
                 // Stride is Width * ByteDepth, so the image buffer must have unpadded rows.
-                var bitmap = BitmapSource.Create(image.Width, image.Height, dpix, dpiy, bitDepth, null, image.DatastorageIntPtr, image.ByteLength, image.Width * image.ByteDepth);
+                var bitmap = BitmapSource.Create(image.Width, image.Height, dpix, dpiy, pixelFormat, null, image.DatastorageIntPtr, image.ByteLength, image.Width * image.ByteDepth);
 
                 BitmapEncoder enc = null;
                 BitmapFrame bframe = null;

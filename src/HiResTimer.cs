@@ -110,10 +110,10 @@ namespace BraroTec.Peldarel.Imaging
 		{
 			// Time comes from the recorded start and stop values and does not read the counter, so
 			// calling it before Stop yields stopValue minus startValue with stopValue still 0.
-			get { return intTime(stopValue); }
+			get { return SecondsSinceStart(stopValue); }
 		}
 
-		private double intTime(Int64 time)
+		private double SecondsSinceStart(Int64 time)
 		{
 			// Elapsed seconds are the tick difference over the rate; for example 3,000,000 ticks
 			// at 10,000,000 Hz give 0.3 s.
@@ -143,7 +143,7 @@ namespace BraroTec.Peldarel.Imaging
 		public double GetCurrentTime()
 		{
 		    // This reads the counter now and leaves stopValue untouched.
-		    return intTime(Value);
+		    return SecondsSinceStart(Value);
 		}
 	} // end HiResTimer class
 }

@@ -1340,10 +1340,9 @@ namespace BraroTec.Peldarel.Imaging
                     for (int x = 0; x < image.Width; x++)
                     {
                         int Index = x + yIndex;
-                        int bd = image.ByteDepth;
                         // Only float (4-byte) pixels produce values. Other depths write empty
                         // fields between the separators.
-                        if (bd == 4)
+                        if (image.ByteDepth == 4)
                         {
                             float v = ((float*)ptr)[Index];
                             tw.Write(v.ToString());

@@ -380,11 +380,9 @@ namespace BraroTec.Peldarel.Imaging
         {
             if (enabled)
             {
-                double Diff = value;
-
-                if (Diff > 0)
+                if (value > 0)
                 {
-                    return Diff;
+                    return value;
                 }
                 else
                 {

@@ -44,8 +44,7 @@ namespace BraroTec.Peldarel.Imaging
                     return new Point(0, 0);
                 else
                 {
-                    Point size = new Point(bitm.PixelWidth, bitm.PixelHeight);
-                    return size;
+                    return new Point(bitm.PixelWidth, bitm.PixelHeight);
                 }
             }
         }
@@ -288,8 +287,8 @@ namespace BraroTec.Peldarel.Imaging
                 float nPercentW = 0;
                 float nPercentH = 0;
 
-                nPercentW = ((float)size.Width / (float)sourceWidth);
-                nPercentH = ((float)size.Height / (float)sourceHeight);
+                nPercentW = ((float)size.Width / sourceWidth);
+                nPercentH = ((float)size.Height / sourceHeight);
 
                 // Takes the smaller scale so the whole image fits inside `size` and keeps its
                 // aspect ratio. For example, 1000x500 into 200x200 gives 0.2, so the result is
@@ -335,15 +334,14 @@ namespace BraroTec.Peldarel.Imaging
                         bbmp.Save(s);
                         System.Drawing.Bitmap dotnetBmp = new System.Drawing.Bitmap(s);
                         int max = Math.Max(dotnetBmp.Width, dotnetBmp.Height);
-                        int min = Math.Min(dotnetBmp.Width, dotnetBmp.Height);
                         // Scales so the longer side equals size.Width; size.Height is not used.
                         // For example, 2000x1000 with width 200 gives a ratio of 10 and a 200x100
                         // thumbnail.
                         float Ratio = max / (float)size.Width;
-                        Size size2 = new Size((int)(dotnetBmp.Width / Ratio), (int)(dotnetBmp.Height / Ratio));
-                        System.Drawing.Bitmap sm = (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(size2.Width, size2.Height, null, IntPtr.Zero);
+                        Size thumbnailSize = new Size((int)(dotnetBmp.Width / Ratio), (int)(dotnetBmp.Height / Ratio));
+                        System.Drawing.Bitmap thumbnail = (System.Drawing.Bitmap)dotnetBmp.GetThumbnailImage(thumbnailSize.Width, thumbnailSize.Height, null, IntPtr.Zero);
                         dotnetBmp.Dispose();
-                        return sm;
+                        return thumbnail;
                     }
                 }
                 catch (Exception Error)
@@ -594,7 +592,7 @@ namespace BraroTec.Peldarel.Imaging
 
                                 // Pixel data starts at byte 20, so only the bytes after it can
                                 // hold pixels.
-                                long available = stream.Length - 20;
+                                long available = stream.Length - CommonImaging.ArtRawFile.HeaderSize;
                                 // Rejects non-positive sizes, and rejects headers claiming more
                                 // one-byte pixels than the file holds. The long products avoid int
                                 // overflow.
@@ -604,7 +602,7 @@ namespace BraroTec.Peldarel.Imaging
                                     return null;
                                 }
 
-                                if (img.SetSize(new Size(h.Width, h.Height), (int)h.bitDepth) == Peldarel.CommonImaging.ReturnConsts.Success)
+                                if (img.SetSize(new Size(h.Width, h.Height), h.bitDepth) == Peldarel.CommonImaging.ReturnConsts.Success)
                                 {
                                     // Checked again after SetSize, because with a bit depth above
                                     // 8 the real byte count exceeds Width * Height.
@@ -616,7 +614,7 @@ namespace BraroTec.Peldarel.Imaging
                                     byte[] ba = new byte[img.ByteLength];
                                     // Skips the header; pixels are copied as one block into the
                                     // image's native buffer.
-                                    stream.Seek(20, SeekOrigin.Begin);
+                                    stream.Seek(CommonImaging.ArtRawFile.HeaderSize, SeekOrigin.Begin);
                                     stream.Read(ba, 0, img.ByteLength);
                                     Marshal.Copy(ba, 0, img.DatastorageIntPtr, img.ByteLength);
                                     stream.Close();
@@ -701,7 +699,6 @@ namespace BraroTec.Peldarel.Imaging
                                     // Stride is width times bytes per pixel, with no padding. For
                                     // example, Gray16 at 1024 wide gives 2048. Formats below 8
                                     // bits per pixel give 0 here.
-                                    int bufferSize = width * height * (bms.Format.BitsPerPixel / 8);
                                     int stride = width * (bms.Format.BitsPerPixel / 8);
                                     System.Windows.Int32Rect rect = new System.Windows.Int32Rect(0, 0, width, height);
                                     // Copies only the top `height` rows into the image buffer,
@@ -1044,17 +1041,13 @@ namespace BraroTec.Peldarel.Imaging
 
                 try
                 {
-                    var mibox = source.Metadata;
                     System.Windows.Media.Imaging.BitmapMetadata metaInfo = (BitmapMetadata)source.Metadata;
 
-                    {
-                        var infoQuery = "/ifd";
-                        intTryToGetMetadata(memento, metaInfo, infoQuery);
-                    }
+                    TryToGetAllMetadata(memento, metaInfo, "/ifd");
                     // Each root is scanned only if the image's metadata contains it.
-                    intTryToGetMetadata(memento, metaInfo, "/app1");
-                    intTryToGetMetadata(memento, metaInfo, "/app0");
-                    intTryToGetMetadata(memento, metaInfo, "/unknown");
+                    TryToGetAllMetadata(memento, metaInfo, "/app1");
+                    TryToGetAllMetadata(memento, metaInfo, "/app0");
+                    TryToGetAllMetadata(memento, metaInfo, "/unknown");
                 }
                 catch (Exception Err)
                 {
@@ -1075,12 +1068,12 @@ namespace BraroTec.Peldarel.Imaging
                     {
                         System.Windows.Media.Imaging.BitmapMetadata bitmapMeta = info as System.Windows.Media.Imaging.BitmapMetadata;
                         // A nested block is addressed by its format name under the parent path.
-                        intTryToGetMetadata(memento, metaInfo, refKey + "/" + bitmapMeta.Format);
+                        TryToGetAllMetadata(memento, metaInfo, refKey + "/" + bitmapMeta.Format);
                     }
             }
         }
 
-        private static void intTryToGetMetadata(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata metaInfo, string refKey)
+        private static void TryToGetAllMetadata(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata metaInfo, string refKey)
         {
             lock (_ReadLock)
             {
@@ -1096,22 +1089,20 @@ namespace BraroTec.Peldarel.Imaging
             }
         }
 
-        private static object GetMetaInfo(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata _metaInfo, string infoQuery)
+        private static object GetMetaInfo(ArtMemento memento, System.Windows.Media.Imaging.BitmapMetadata metaInfo, string infoQuery)
         {
-            var result = GetMetaInfo(_metaInfo, infoQuery);
+            var result = GetMetaInfo(metaInfo, infoQuery);
             // Only tags that exist are added to the memento, keyed by their full query path.
             if (result != null)
                 memento.Add(infoQuery, result);
             return result;
         }
 
-        private static object GetMetaInfo(System.Windows.Media.Imaging.BitmapMetadata _metaInfo, string infoQuery)
+        private static object GetMetaInfo(System.Windows.Media.Imaging.BitmapMetadata metaInfo, string infoQuery)
         {
-            if (_metaInfo.ContainsQuery(infoQuery))
+            if (metaInfo.ContainsQuery(infoQuery))
             {
-                var result = _metaInfo.GetQuery(infoQuery);
-
-                return result;
+                return metaInfo.GetQuery(infoQuery);
             }
             return null;
         }
@@ -1174,8 +1165,6 @@ namespace BraroTec.Peldarel.Imaging
 
             lock (_ReadLock)
             {
-                bool removeDatabar = Config.ArtImagingSettings.@global.RestoreXtImageDatabar;
-
                 // A null argument counts as a failure (true), not as a no-op.
                 if ((filename == null) || (image == null))
                 {
@@ -1223,31 +1212,31 @@ namespace BraroTec.Peldarel.Imaging
             {
                 double dpix = 96;
                 double dpiy = 96;
-                System.Windows.Media.PixelFormat bitDepth = System.Windows.Media.PixelFormats.Gray8;
+                System.Windows.Media.PixelFormat pixelFormat = System.Windows.Media.PixelFormats.Gray8;
 
                 // Maps bytes per pixel to a WPF format. 4 bytes is treated as a float height map
                 // and 3 or 6 bytes as RGB. Any other depth keeps the Gray8 default.
                 switch (image.ByteDepth)
                 {
                     case 1:
-                        bitDepth = System.Windows.Media.PixelFormats.Gray8;
+                        pixelFormat = System.Windows.Media.PixelFormats.Gray8;
                         break;
                     case 2:
-                        bitDepth = System.Windows.Media.PixelFormats.Gray16;
+                        pixelFormat = System.Windows.Media.PixelFormats.Gray16;
                         break;
                     case 3:
-                        bitDepth = System.Windows.Media.PixelFormats.Rgb24;
+                        pixelFormat = System.Windows.Media.PixelFormats.Rgb24;
                         break;
                     case 4:
-                        bitDepth = System.Windows.Media.PixelFormats.Gray32Float;
+                        pixelFormat = System.Windows.Media.PixelFormats.Gray32Float;
                         break;
                     case 6:
-                        bitDepth = System.Windows.Media.PixelFormats.Rgb48;
+                        pixelFormat = System.Windows.Media.PixelFormats.Rgb48;
                         break;
                 }
 
                 // Stride is Width * ByteDepth, so the image buffer must have unpadded rows.
-                var bitmap = BitmapSource.Create(image.Width, image.Height, dpix, dpiy, bitDepth, null, image.DatastorageIntPtr, image.ByteLength, image.Width * image.ByteDepth);
+                var bitmap = BitmapSource.Create(image.Width, image.Height, dpix, dpiy, pixelFormat, null, image.DatastorageIntPtr, image.ByteLength, image.Width * image.ByteDepth);
 
                 BitmapEncoder enc = null;
                 BitmapFrame bframe = null;
@@ -1257,13 +1246,11 @@ namespace BraroTec.Peldarel.Imaging
                 switch (extension.ToLower())
                 {
                     case ".gif":
-                        GifBitmapEncoder genc = new GifBitmapEncoder();
-                        enc = genc;
+                        enc = new GifBitmapEncoder();
                         format = "gif";
                         break;
                     case ".png":
-                        PngBitmapEncoder penc = new PngBitmapEncoder();
-                        enc = penc;
+                        enc = new PngBitmapEncoder();
                         format = "png";
                         break;
                     case ".tif":
@@ -1281,14 +1268,12 @@ namespace BraroTec.Peldarel.Imaging
                         format = "jpg";
                         break;
                     case ".bmp":
-                        BmpBitmapEncoder bmpenc = new BmpBitmapEncoder();
-                        enc = bmpenc;
+                        enc = new BmpBitmapEncoder();
                         // BMP holds no metadata, so it gets no metadata block.
                         format = null;
                         break;
                     case ".wdp":
-                        WmpBitmapEncoder wdpenc = new WmpBitmapEncoder();
-                        enc = wdpenc;
+                        enc = new WmpBitmapEncoder();
                         format = "wmphoto";
                         break;
                     // An unsupported extension returns true (failure) without writing anything.
@@ -1355,10 +1340,9 @@ namespace BraroTec.Peldarel.Imaging
                     for (int x = 0; x < image.Width; x++)
                     {
                         int Index = x + yIndex;
-                        int bd = image.ByteDepth;
                         // Only float (4-byte) pixels produce values. Other depths write empty
                         // fields between the separators.
-                        if (bd == 4)
+                        if (image.ByteDepth == 4)
                         {
                             float v = ((float*)ptr)[Index];
                             tw.Write(v.ToString());
@@ -1426,7 +1410,7 @@ namespace BraroTec.Peldarel.Imaging
                         }
                     }
                     for (int i = 0; i < size % byteCountToWrite; i++)
-                        stream.WriteByte((byte)0);
+                        stream.WriteByte(0);
                     stream.Flush();
 
                     return stream;

@@ -10,7 +10,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
     /// </summary>
     public class RegistrationAction : Runable
     {
-        RunThread t;
+        RunThread thread;
 
         MainDialogParameters dialog = null;
 
@@ -81,14 +81,14 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
         public RegistrationAction(MainDialogParameters dialog, string directFileName, string inverseFileName)
         {
             this.dialog = dialog;
-            t = new RunThread(this);
+            thread = new RunThread(this);
             DirectFileName = directFileName;
             InverseFileName = inverseFileName;
         }
 
         public RunThread getThread()
         {
-            return t;
+            return thread;
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             target.getThread().join();
 
             // Create output windows and images
-            ImagePlus[] birds = initializeOutputIPs();
+            ImagePlus[] outputImages = initializeOutputIPs();
 
             // Mono mode computes only the direct deformation, so the consistency weight is forced
             // to 0 whatever setup supplied.
@@ -126,7 +126,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 min_scale_deformation, max_scale_deformation, min_scale_image,
                 divWeight, curlWeight, landmarkWeight, imageWeight, consistencyWeight,
                 stopThreshold, outputLevel, showMarquardtOptim, accurate_mode, DirectFileName, InverseFileName,
-                birds[0], birds[1], dialog, sourceP, targetP, bUnwarpParms);
+                outputImages[0], outputImages[1], dialog, sourceP, targetP, bUnwarpParms);
         }
 
         public override void Run()

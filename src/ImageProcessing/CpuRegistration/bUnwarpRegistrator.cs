@@ -51,10 +51,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
             // Set extreme dimensions for computing the B-Spline model
 
-            var sourceModel = new BSplineModel(sourceImagePlus.GetProcessor(), useInverse, (int)Math.Pow(2.0, (double)pars.MaxImageSubsamplingFactor));
+            var sourceModel = new BSplineModel(sourceImagePlus.GetProcessor(), useInverse, (int)Math.Pow(2.0, pars.MaxImageSubsamplingFactor));
             // Both models get the subsampling factor 2 raised to MaxImageSubsamplingFactor, so 2
             // gives 4.
-            var targetModel = new BSplineModel(targetImagePlus.GetProcessor(), true, (int)Math.Pow(2.0, (double)pars.MaxImageSubsamplingFactor));
+            var targetModel = new BSplineModel(targetImagePlus.GetProcessor(), true, (int)Math.Pow(2.0, pars.MaxImageSubsamplingFactor));
             // Both pyramids get the same depth, ImagePyramidDepth() + MinScaleImage, which keeps
             // their levels matched.
             sourceModel.setPyramidDepth(pars.ModelPyramidDepth());
@@ -168,7 +168,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
                 // Rebuilds the model from this step's output, so the next transformation samples
                 // the image already warped.
-                model = new BSplineModel((ImageProcessor)processor, true, 1);
+                model = new BSplineModel(processor, true, 1);
                 model.setPyramidDepth(1);
                 model.startPyramids();
                 model.getThread().join();

@@ -102,9 +102,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 Logging.Trace(Logging.Type.Info, "RegistrationAction", "FINISH BI");
             }
 
-            var st = action.GetTransformation();
-
-            return st;
+            return action.GetTransformation();
         }
 
 
@@ -130,9 +128,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
             var processor = ApplyMatrixTransformation(model, cxtsModel.Get2Dcoefficients(), cytsModel.Get2Dcoefficients(), splineTransformation);
 
-            var img = processor.GetImage();
-
-            return img?.CloneImageDefinition(ArtPixelFormats.Gray8);
+            return processor.GetImage()?.CloneImageDefinition(ArtPixelFormats.Gray8);
         }
 
 
@@ -174,9 +170,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 model.getThread().join();
             }
 
-            var img = processor.GetImage();
-
-            return img?.CloneImageDefinition(ArtPixelFormats.Gray8);
+            return processor.GetImage()?.CloneImageDefinition(ArtPixelFormats.Gray8);
         }
 
 
@@ -227,9 +221,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             // The final warp uses the composed maps together with the first transformation, st.
             var processor = ApplyMatrixTransformation(model, cumxModel.Get2Dcoefficients(), cumyModel.Get2Dcoefficients(), st);
 
-            var img = processor.GetImage();
-
-            return img?.CloneImageDefinition(ArtPixelFormats.Gray8);
+            return processor.GetImage()?.CloneImageDefinition(ArtPixelFormats.Gray8);
         }
 
 
@@ -245,10 +237,6 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
             var cxModel = new BSplineModel(cx, false, false);
             var cyModel = new BSplineModel(cy, false, false);
-
-            BSplineModel imageModel = model;
-            BSplineModel xModel = cxModel;
-            BSplineModel yModel = cyModel;
 
             var outProcessor = new FloatProcessor(w, h);
 
@@ -284,7 +272,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
 
                 outTiles[ithread] = new FloatProcessor(tileSizes[ithread].Width, tileSizes[ithread].Height);
 
-                tileMakers[ithread] = new RunThread(new UnwarpGrayscaleResultTileMaker(st, xModel, yModel, imageModel, w, h, tileSizes[ithread], outTiles[ithread]));
+                tileMakers[ithread] = new RunThread(new UnwarpGrayscaleResultTileMaker(st, cxModel, cyModel, model, w, h, tileSizes[ithread], outTiles[ithread]));
                 tileMakers[ithread].start();
             }
 
@@ -327,18 +315,13 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             var cxModel = new BSplineModel(cx, false, false);
             var cyModel = new BSplineModel(cy, false, false);
 
-            BSplineModel imageModel = model;
-            BSplineModel xModel = cxModel;
-            BSplineModel yModel = cyModel;
-
             var outProcessor = new FloatProcessor(w, h);
-            var intervals = st.intervals;
 
             var worker = new UnwarpSplineResultTileMaker(
                 st,
-                xModel,
-                yModel,
-                imageModel,
+                cxModel,
+                cyModel,
+                model,
                 w,
                 h,
                 new Rectangle(0, 0, w, h),

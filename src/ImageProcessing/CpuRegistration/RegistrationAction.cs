@@ -303,8 +303,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
             // Recomputes the display range, because the pixels were written directly.
             fp.ResetMinAndMax();
             // Display source and target
-            ImagePlus imp1 = new ImagePlus("Output Source-Target" + label_subs_s, fp);
-            res[0] = imp1;
+            res[0] = new ImagePlus("Output Source-Target" + label_subs_s, fp);
 
             if (accurate_mode != RegistrationMode.Mono)
             {
@@ -325,8 +324,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.CpuRegistration
                 }
                 fp2.ResetMinAndMax();
                 // Display source and target
-                ImagePlus imp2 = new ImagePlus("Output Target-Source" + label_subs_t, fp2);
-                res[1] = imp2;
+                res[1] = new ImagePlus("Output Target-Source" + label_subs_t, fp2);
             }
             else
             {

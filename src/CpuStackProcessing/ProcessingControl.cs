@@ -53,17 +53,17 @@ namespace BraroTec.Peldarel.Imaging.CpuStackProcessing
          }
 
          // Sized by the first pass so the second pass can fill the array without resizing.
-         Type[] Type = new Type[NumStepsTotal];
+         Type[] types = new Type[NumStepsTotal];
 
          int StepCounter = 0;
          foreach (List<ProcessingStep> list in ProcessingStepCollection)
          {
             foreach (ProcessingStep step in list)
             {
-               Type[StepCounter++] = step.GetType();
+               types[StepCounter++] = step.GetType();
             }
          }
-         return Type;
+         return types;
       }
 
       public void SaveToXml(string filename)

@@ -129,9 +129,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 // null.
                 return dst;
             }
-            catch (Exception bonus)
+            catch (Exception e)
             {
-                Logging.Trace(Logging.Type.Error, "SHARPENING", "Direct convolution error:" + bonus.Message + "\r\n" + bonus.StackTrace);
+                Logging.Trace(Logging.Type.Error, "SHARPENING", "Direct convolution error:" + e.Message + "\r\n" + e.StackTrace);
             }
             // Any exception is logged and turns into a null result.
             return null;
@@ -167,9 +167,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 db.Deconvolution(src, dst, kernel, (float)strength, dsc);
                 return dst;
             }
-            catch (Exception bonus)
+            catch (Exception e)
             {
-                Logging.Trace(Logging.Type.Error, "SHARPENING", "Direct deconvolution error:" + bonus.Message + "\r\n" + bonus.StackTrace);
+                Logging.Trace(Logging.Type.Error, "SHARPENING", "Direct deconvolution error:" + e.Message + "\r\n" + e.StackTrace);
             }
             return null;
         }
@@ -300,9 +300,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
                 return dst;
             }
-            catch (Exception bonus)
+            catch (Exception e)
             {
-                Logging.Trace(Logging.Type.Error, "DeconvolutionMLE", "Error:" + bonus.Message + "\r\n" + bonus.StackTrace);
+                Logging.Trace(Logging.Type.Error, "DeconvolutionMLE", "Error:" + e.Message + "\r\n" + e.StackTrace);
             }
             return null;
         }
@@ -377,10 +377,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
                 return dst;
             }
-            catch (Exception bonus)
+            catch (Exception e)
             {
                 Logging.Trace(Logging.Type.Error, "DeconvolutionBlindMLE",
-                    "Error:" + bonus.Message + "\r\n" + bonus.StackTrace);
+                    "Error:" + e.Message + "\r\n" + e.StackTrace);
             }
             return null;
         }
@@ -452,10 +452,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
                 return dst;
             }
-            catch (Exception bonus)
+            catch (Exception e)
             {
                 Logging.Trace(Logging.Type.Error, "DeconvolutionSECB",
-                    "Error:" + bonus.Message + "\r\n" + bonus.StackTrace);
+                    "Error:" + e.Message + "\r\n" + e.StackTrace);
             }
             return null;
         }
@@ -891,9 +891,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 PointDouble gc = BraroTec.PeldarelCpp.CpuProcessing.CStatistics.GravityCenter(src.DatastorageIntPtr, dsc);
                 return gc;
             }
-            catch (Exception bonus)
+            catch (Exception e)
             {
-                Logging.Trace(Logging.Type.Error, "Gravity", "Exception:" + bonus.Message);
+                Logging.Trace(Logging.Type.Error, "Gravity", "Exception:" + e.Message);
                 throw;
             }
         }

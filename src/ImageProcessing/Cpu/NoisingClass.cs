@@ -19,13 +19,13 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 		public ArtImage Average(ArtImage image, ArtImage inPlace, int radius)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             // The native call reads from image and writes into inPlace; the caller supplies
             // inPlace already sized to match image.
             CNoiseFilters.Average(image.DatastorageIntPtr,
                                   inPlace.DatastorageIntPtr,
-                                  var,
+                                  descriptor,
                                   1, radius);
             return inPlace;
         }
@@ -34,11 +34,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             if (image == null) return null;
 
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             CNoiseFilters.Bilateral(image.DatastorageIntPtr,
                                     inPlace.DatastorageIntPtr,
-                                    var,
+                                    descriptor,
                                     (float)strength,
                                     radius,
                                     (float)grayDistance,
@@ -51,13 +51,13 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             if (image == null) return null;
 
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             // As Bilateral2, with the gray distance scaled per pixel by the local noise, the
             // difference between the image and its pre-filtered copy.
             ArtImage tmp = image.CloneFormat();
-            CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)PreFilterSigma);
-            CLocalFilters.AdaptiveBilateral(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
+            CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, descriptor, (float)PreFilterSigma);
+            CLocalFilters.AdaptiveBilateral(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
             return inPlace;
         }
 
@@ -65,23 +65,23 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         {
             if (image == null) return null;
 
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             // The range weights measure each pixel against a Gaussian pre-filtered copy, passed in
             // place of the median to the combined native filter.
             ArtImage tmp = image.CloneFormat();
-            CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)PreFilterSigma);
-            CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
+            CBasic.GaussBlur(image.DatastorageIntPtr, tmp.DatastorageIntPtr, descriptor, (float)PreFilterSigma);
+            CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
             return inPlace;
         }
       
         public ArtImage Median(ArtImage image, ArtImage inPlace, int radius, double strength)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             CNoiseFilters.Median(image.DatastorageIntPtr,
                                  inPlace.DatastorageIntPtr,
-                                 var,
+                                 descriptor,
                                  (float)strength,
                                  radius);
 
@@ -90,40 +90,40 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
         public ArtImage MedianAfterBilateral(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             // The bilateral result needs its own buffer because the median that follows reads it
             // while writing into inPlace.
             ArtImage tmp = image.CloneFormat();
-            CNoiseFilters.Bilateral(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
+            CNoiseFilters.Bilateral(image.DatastorageIntPtr, tmp.DatastorageIntPtr, descriptor, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
             // The second pass is a fixed median with strength 1 and radius 1, regardless of the
             // arguments.
-            CNoiseFilters.Median(tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, 1, 1);
+            CNoiseFilters.Median(tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor, 1, 1);
 
             return inPlace;
         }
 
         public ArtImage BilateralWithMedian(ArtImage image, ArtImage inPlace, int radius, double grayDistance, double strength, double WeightCountThreshold, double WeightThreshold)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             ArtImage tmp = image.CloneFormat();
             // A fixed radius-1 median of the source is computed first and passed as a guide image
             // to the combined native filter.
-            CNoiseFilters.Median(image.DatastorageIntPtr, tmp.DatastorageIntPtr, var, 1, 1);
+            CNoiseFilters.Median(image.DatastorageIntPtr, tmp.DatastorageIntPtr, descriptor, 1, 1);
 
-            CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
+            CNoiseFilters.BilateralWithMedian(image.DatastorageIntPtr, tmp.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor, (float)strength, radius, (float)grayDistance, (float)WeightCountThreshold, (float)WeightThreshold);
 
             return inPlace;
         }
 
         public ArtImage NLM(ArtImage image, ArtImage inPlace, double strength, int blockRadius, int windowRadius, double grayDistance, double WeightCountThreshold, double WeightThreshold)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             CNoiseFilters.NLM(image.DatastorageIntPtr,
                               inPlace.DatastorageIntPtr,
-                              var,
+                              descriptor,
                               (float)strength,
                               blockRadius,
                               windowRadius,
@@ -135,11 +135,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
         public ArtImage NLM2(ArtImage image, ArtImage inPlace, double strength, int blockRadius, int windowRadius, double grayDistance, double WeightCountThreshold, double WeightThreshold)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
  
             CNoiseFilters.NLM(image.DatastorageIntPtr,
                               inPlace.DatastorageIntPtr,
-                              var,
+                              descriptor,
                               (float)strength,
                               blockRadius,
                               windowRadius,
@@ -249,26 +249,26 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
         public ArtImage SaltAndPepper(ArtImage image, ArtImage inPlace, double Strength, int Radius, double SigmaBrigthness, double SigmaBlackDeltaBrightness)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             // Only the pixels that stand out from the local median are replaced.
             ArtImage median = image.CloneFormat();
-            CNoiseFilters.Median(image.DatastorageIntPtr, median.DatastorageIntPtr, var, 1, Radius);
-            CLocalFilters.ReplaceOutliers(image.DatastorageIntPtr, median.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)Strength, (float)SigmaBrigthness, (float)SigmaBlackDeltaBrightness);
+            CNoiseFilters.Median(image.DatastorageIntPtr, median.DatastorageIntPtr, descriptor, 1, Radius);
+            CLocalFilters.ReplaceOutliers(image.DatastorageIntPtr, median.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor, (float)Strength, (float)SigmaBrigthness, (float)SigmaBlackDeltaBrightness);
             return inPlace;
         }
 
         public ArtImage AdaptiveMedian(ArtImage image, ArtImage inPlace, double Strength, int WindowRadius, double SigmaBrigthness)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
  
-            CLocalFilters.AdaptiveMedian(image.DatastorageIntPtr, inPlace.DatastorageIntPtr, var, (float)Strength, WindowRadius, (float)Grays(SigmaBrigthness, image));
+            CLocalFilters.AdaptiveMedian(image.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor, (float)Strength, WindowRadius, (float)Grays(SigmaBrigthness, image));
             return inPlace;
         }
 
         public ArtImage MedianMultiband(ArtImage image, ArtImage inPlace, double Strength, int bandCount, int[] KernelSize, double[] GaussianBlurs, double[] Thresholds, double[] Sigmas)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             // Band k lies between the blurs GaussianBlurs[k-1] and GaussianBlurs[k].
             ArtImage[] blurred = new ArtImage[bandCount];
@@ -276,10 +276,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             for (int k = 0; k < bandCount; k++)
             {
                 blurred[k] = image.CloneFormat();
-                CBasic.GaussBlur(image.DatastorageIntPtr, blurred[k].DatastorageIntPtr, var, (float)GaussianBlurs[k]);
+                CBasic.GaussBlur(image.DatastorageIntPtr, blurred[k].DatastorageIntPtr, descriptor, (float)GaussianBlurs[k]);
                 levels[k] = blurred[k].DatastorageIntPtr;
             }
-            CLocalFilters.MedianMultiband(image.DatastorageIntPtr, levels, inPlace.DatastorageIntPtr, var, (float)Strength, KernelSize,
+            CLocalFilters.MedianMultiband(image.DatastorageIntPtr, levels, inPlace.DatastorageIntPtr, descriptor, (float)Strength, KernelSize,
                 Array.ConvertAll(Thresholds, t => Grays(t, image)), Array.ConvertAll(Sigmas, t => Grays(t, image)));
             GC.KeepAlive(blurred);
             return inPlace;
@@ -289,29 +289,29 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             double ThresholdFlat, double ThresholdEdge, int MedianSize, int KernelSize, int WindowRadius, double SigmaBrigthness, 
             double WeightCountThreshold, double WeightThreshold)
         {
-            var var = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
+            var descriptor = InterfaceImplementation.IPLClass.MakeProcessDescriptor(image);
 
             ArtImage pre = image;
             if (PreMedianSize > 1)
             {
                 ArtImage preMedian = image.CloneFormat();
-                CNoiseFilters.Median(pre.DatastorageIntPtr, preMedian.DatastorageIntPtr, var, 1, PreMedianSize / 2);
+                CNoiseFilters.Median(pre.DatastorageIntPtr, preMedian.DatastorageIntPtr, descriptor, 1, PreMedianSize / 2);
                 pre = preMedian;
             }
             if (PreGaussSigma > 0)
             {
                 ArtImage preGauss = image.CloneFormat();
-                CBasic.GaussBlur(pre.DatastorageIntPtr, preGauss.DatastorageIntPtr, var, (float)PreGaussSigma);
+                CBasic.GaussBlur(pre.DatastorageIntPtr, preGauss.DatastorageIntPtr, descriptor, (float)PreGaussSigma);
                 pre = preGauss;
             }
             // Median for flat areas, bilateral for edges, both of the pre-filtered image; the local
             // deviation of that image chooses between them.
             ArtImage median = image.CloneFormat();
-            CNoiseFilters.Median(pre.DatastorageIntPtr, median.DatastorageIntPtr, var, 1, MedianSize / 2);
+            CNoiseFilters.Median(pre.DatastorageIntPtr, median.DatastorageIntPtr, descriptor, 1, MedianSize / 2);
             ArtImage bilateral = image.CloneFormat();
             double grays = Grays(SigmaBrigthness, image);
-            CNoiseFilters.Bilateral(pre.DatastorageIntPtr, bilateral.DatastorageIntPtr, var, 1, KernelSize / 2, (float)(grays * grays), (float)WeightCountThreshold, (float)WeightThreshold);
-            CLocalFilters.CombineByFlatness(image.DatastorageIntPtr, pre.DatastorageIntPtr, median.DatastorageIntPtr, bilateral.DatastorageIntPtr, inPlace.DatastorageIntPtr, var,
+            CNoiseFilters.Bilateral(pre.DatastorageIntPtr, bilateral.DatastorageIntPtr, descriptor, 1, KernelSize / 2, (float)(grays * grays), (float)WeightCountThreshold, (float)WeightThreshold);
+            CLocalFilters.CombineByFlatness(image.DatastorageIntPtr, pre.DatastorageIntPtr, median.DatastorageIntPtr, bilateral.DatastorageIntPtr, inPlace.DatastorageIntPtr, descriptor,
                 (float)Strength, WindowRadius, (float)Grays(ThresholdFlat, image), (float)Grays(ThresholdEdge, image));
             return inPlace;
         }

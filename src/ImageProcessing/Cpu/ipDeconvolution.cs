@@ -32,7 +32,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#endregion
 
 		#region public methods
-		public void Convolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var){
+		public void Convolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor){
 			
 			ArtImage _InitialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
 			ArtImage _InitialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
@@ -50,7 +50,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			dst.CopyDataFrom(_InitialImage);
 		}
 
-		public void Deconvolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var)
+		public void Deconvolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
 		{
 			try
 			{
@@ -102,7 +102,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#endregion
 
 		#region APEX algorithm
-		public void InitAPEX(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var)
+		public void InitAPEX(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
 		{
 			_SrcImage = src.CloneImageDefinition(ArtPixelFormats.Float);
 			// _Image starts as the same object as _SrcImage; the later updates assign new images
@@ -380,7 +380,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#endregion
 
 		#region Blind MLE algorithm
-		public void InitMLE(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var)
+		public void InitMLE(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
 		{
 			_SrcImage = src.CloneImageDefinition(ArtPixelFormats.Float);
 			_Image = _SrcImage;

@@ -44,7 +44,6 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 
       float* pgray8imageIn = gray8imageIn.DataFloatPointer;
-      ImagePlus imPlus;
 
       if (byteDepth == 2)
       {
@@ -68,8 +67,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
       // Keeps the source image alive until the raw pointer loop has finished, so its buffer cannot
       // be finalised mid-copy.
       GC.KeepAlive(gray8imageIn);
-      imPlus = new ImagePlus(gray8image);
-      return imPlus;
+      return new ImagePlus(gray8image);
     }
 
       // input must be float

@@ -83,9 +83,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
     unsafe public static void ImageNormalization2Coef(ArtImage image, float mean1, float stddev1, float mean2, float stddev2)
     {
       int end = image.PixelLength;
-      int bitDepth = image.ByteDepth;
 
-      switch (bitDepth)
+      switch (image.ByteDepth)
       {
         case 1:
           {

@@ -872,8 +872,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
         public double Average(ArtImage src)
         {
             ProcessDescriptor dsc = IPLClass.MakeProcessDescriptor(src);
-            double gc = BraroTec.PeldarelCpp.CpuProcessing.CStatistics.Average(src.DatastorageIntPtr, dsc);
-            return gc;
+            return BraroTec.PeldarelCpp.CpuProcessing.CStatistics.Average(src.DatastorageIntPtr, dsc);
         }
 
 
@@ -888,8 +887,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             {
                 Logging.Trace("Gravity:" + src.ByteDepth);
                 ProcessDescriptor dsc = IPLClass.MakeProcessDescriptor(src);
-                PointDouble gc = BraroTec.PeldarelCpp.CpuProcessing.CStatistics.GravityCenter(src.DatastorageIntPtr, dsc);
-                return gc;
+                return BraroTec.PeldarelCpp.CpuProcessing.CStatistics.GravityCenter(src.DatastorageIntPtr, dsc);
             }
             catch (Exception e)
             {

@@ -116,24 +116,24 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
     /// </summary>
     public static void ImageNormalization1Coef(ArtImage image, float mean, float stddev)
     {
-      float currentupper = 0;
-      float currentLower = 0;
+      float currentMean = 0;
+      float currentStddev = 0;
       IPLibrary ipl = new IPLClass();
       HistogramDescriptor histo = ipl.Statistics.Histogram(image, null);
       switch (image.ByteDepth)
       {
         case 1:
-          currentLower = histo.Sigma2;
-          currentupper = histo.Mean;
+          currentStddev = histo.Sigma2;
+          currentMean = histo.Mean;
           break;
         case 2:
-          currentLower = histo.Sigma2 * 255f + 128f;
-          currentupper = histo.Mean * 255f + 128f;
+          currentStddev = histo.Sigma2 * 255f + 128f;
+          currentMean = histo.Mean * 255f + 128f;
           break;
       }
       // The variables are passed as mean first, spread second, matching ImageNormalization2Coef's
       // parameter order.
-      ImageNormalization2Coef(image, currentupper, currentLower, mean, stddev);
+      ImageNormalization2Coef(image, currentMean, currentStddev, mean, stddev);
     }
 
     /// <summary>

@@ -83,17 +83,17 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 				// Half the signed range of the pixel type, used as the offset so that negative
 				// differences stay representable: 127 for 8-bit, 32767 for 16-bit.
-				double sizeOfSignedHalfDegode = 127.0;
+				double signedHalfRange = 127.0;
 				if (image.ByteDepth == 2)
 				{
-					sizeOfSignedHalfDegode = 32767.0;
+					signedHalfRange = 32767.0;
 				}
 
 				ArtImage diffImage = image.CloneFormat();
 
-				ArtImage __x = _ipl.Basic.SubstractWithOffset(image, averaged, diffImage, sizeOfSignedHalfDegode);
+				ArtImage noiseImage = _ipl.Basic.SubstractWithOffset(image, averaged, diffImage, signedHalfRange);
 
-				quality.histogramOfNoise = _ipl.Statistics.Histogram(__x, quality.histogramOfNoise);
+				quality.histogramOfNoise = _ipl.Statistics.Histogram(noiseImage, quality.histogramOfNoise);
 
 			}
 

@@ -100,7 +100,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			// width; a low-res width larger than the high-res width gives ratio 0 and a
 			// divide-by-zero in the loop.
 			int ratio = srcHR.Width / srcLR.Width;
-			double TwoSigmaSqr = GraySigma * GraySigma;
+			double SigmaSqr = GraySigma * GraySigma;
 			if (srcLR.ByteDepth == 1 && srcHR.ByteDepth == 1)
 			{
 				byte* pSrc1 = (byte*)srcLR.DataPointer;
@@ -113,7 +113,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					{
 						int LRi = LowRowOffset + cols / ratio;
 						double x = (*pSrc2 - pSrc1[LRi]);
-						double weight = Math.Exp(-x * x / TwoSigmaSqr);
+						double weight = Math.Exp(-x * x / SigmaSqr);
 						*pDst = (byte)((pSrc1[LRi] + *pSrc2 * weight) / (1 + weight));
 						pDst++;
 						pSrc2++;
@@ -127,7 +127,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			{
 				// Scales sigma squared by 65536 for 16-bit data; with GraySigma 2 the divisor
 				// becomes 262144.
-				TwoSigmaSqr *= ushort.MaxValue + 1; // ADJUST 2Nbits
+				SigmaSqr *= ushort.MaxValue + 1; // ADJUST 2Nbits
 				ushort* pSrc1 = (ushort*)srcLR.DataPointer;
 				ushort* pSrc2 = (ushort*)srcHR.DataPointer;
 				ushort* pDst = (ushort*)dst.DataPointer;
@@ -144,7 +144,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 						// The weight is 1 when both exposures agree and falls toward 0 as they
 						// differ, so the result moves from their mean toward the low-resolution
 						// value.
-						double weight = Math.Exp(-x * x / TwoSigmaSqr);
+						double weight = Math.Exp(-x * x / SigmaSqr);
 						*pDst = (ushort)((pSrc1[LRi] + *pSrc2 * weight) / (1 + weight));
 						pDst++;
 						pSrc2++;
@@ -165,7 +165,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		private unsafe void DualExposureFilterBi(ArtImage srcLR, ArtImage srcHR, ArtImage dst, double GraySigma)
 		{
 			int ratio = srcHR.Width / srcLR.Width;
-			double TwoSigmaSqr = GraySigma * GraySigma;
+			double SigmaSqr = GraySigma * GraySigma;
 			if (srcLR.ByteDepth == 1 && srcHR.ByteDepth == 1)
 			{
 				byte* pSrc1 = (byte*)srcLR.DataPointer;
@@ -178,7 +178,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					{
 						int LRi = LowRowOffset + cols / ratio;
 						double x = (*pSrc2 - pSrc1[LRi]);
-						double weight = Math.Exp(-x * x / TwoSigmaSqr);
+						double weight = Math.Exp(-x * x / SigmaSqr);
 						*pDst = (byte)((pSrc1[LRi] + *pSrc2 * weight) / (1 + weight));
 						pDst++;
 						pSrc2++;
@@ -190,7 +190,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			}
 			else if (srcLR.ByteDepth == 2 && srcHR.ByteDepth == 2)
 			{
-				TwoSigmaSqr *= ushort.MaxValue + 1; // ADJUST 2Nbits
+				SigmaSqr *= ushort.MaxValue + 1; // ADJUST 2Nbits
 				ushort* pSrc1 = (ushort*)srcLR.DataPointer;
 				ushort* pSrc2 = (ushort*)srcHR.DataPointer;
 				ushort* pDst = (ushort*)dst.DataPointer;
@@ -201,7 +201,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					{
 						int LRi = LowRowOffset + cols / ratio;
 						double x = (*pSrc2 - pSrc1[LRi]);
-						double weight = Math.Exp(-x * x / TwoSigmaSqr);
+						double weight = Math.Exp(-x * x / SigmaSqr);
 						*pDst = (ushort)((pSrc1[LRi] + *pSrc2 * weight) / (1 + weight));
 						pDst++;
 						pSrc2++;

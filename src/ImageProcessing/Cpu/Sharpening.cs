@@ -733,7 +733,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
             cpuHistogram.Histogram(src, dsc.histogram);
             dsc.NonZeroBinCount = 0;
             int psum = 0;
-            bool flag = true;
+            bool findMinBin = true;
             dsc.MinBinIndex = 0;
             dsc.MaxBinIndex = dsc.BinCount - 1;
             dsc.MaxHistogramValue = 1;
@@ -749,10 +749,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 if (val != 0)
                 {
                     dsc.NonZeroBinCount++;
-                    if (flag)
+                    if (findMinBin)
                     {
                         dsc.MinBinIndex = i;
-                        flag = false;
+                        findMinBin = false;
                     }
                 }
             }
@@ -800,23 +800,23 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
             mean /= sum;
             dsc.Mean = mean;
-            float temp = 0.0f, temp1 = 0.0f, temp2 = 0.0f;
+            float moment2 = 0.0f, moment3 = 0.0f, moment4 = 0.0f;
             for (i = 0; i < binCount; i++)
             {
                 float val1 = (i - mean);
                 float val2 = val1 * val1;
                 float val = val2 * dsc.histogram[i, 0];
-                temp += val;
-                temp1 += val * val1;
-                temp2 += val * val2;
+                moment2 += val;
+                moment3 += val * val1;
+                moment4 += val * val2;
             }
-            dsc.Sigma2 = (float)Math.Sqrt(temp / sum);
+            dsc.Sigma2 = (float)Math.Sqrt(moment2 / sum);
             // A signed cube root of the third central moment, with its sign restored below. Sigma4
             // is the fourth root of the fourth moment.
-            dsc.Sigma3 = (float)Math.Pow(Math.Abs(temp1) / sum, 1.0 / 3.0);
+            dsc.Sigma3 = (float)Math.Pow(Math.Abs(moment3) / sum, 1.0 / 3.0);
 
-            if (temp1 < 0) dsc.Sigma3 = -dsc.Sigma3;
-            dsc.Sigma4 = (float)Math.Sqrt(Math.Sqrt(temp2 / sum));
+            if (moment3 < 0) dsc.Sigma3 = -dsc.Sigma3;
+            dsc.Sigma4 = (float)Math.Sqrt(Math.Sqrt(moment4 / sum));
 
             dsc.SumBins = sum;
             return dsc;
@@ -923,24 +923,24 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 }
                 ptr += image.Width;
             }
-            double vim = 0;
+            double maxSum = 0;
             for (int i = 0; i < image.Width; i++)
             {
                 // The strict comparison keeps the first maximum. With an all-zero image, the index
                 // stays 0.
-                if (xi[i] > vim)
+                if (xi[i] > maxSum)
                 {
-                    vim = xi[i];
+                    maxSum = xi[i];
                     maxCross.x = i;
                 }
             }
 
-            vim = 0;
+            maxSum = 0;
             for (int i = 0; i < image.Height; i++)
             {
-                if (yi[i] > vim)
+                if (yi[i] > maxSum)
                 {
-                    vim = yi[i];
+                    maxSum = yi[i];
                     maxCross.y = i;
                 }
             }
@@ -978,48 +978,48 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 }
                 ptr += image.Width;
             }
-            double vim = 0;
+            double maxSum = 0;
             for (int i = 0; i < image.Width; i++)
             {
-                if (xi[i] > vim)
+                if (xi[i] > maxSum)
                 {
-                    vim = xi[i];
+                    maxSum = xi[i];
                     max.x = i;
                 }
             }
 
             double sum = 0.0;
-            double temp = 0.0;
+            double total = 0.0;
             for (int i = 0; i < image.Width; i++)
             {
-                double vim1 = (i - max.x);
-                double vim2 = vim1 * vim1 * xi[i];
-                sum += vim2;
-                temp += xi[i];
+                double offset = (i - max.x);
+                double weightedSquare = offset * offset * xi[i];
+                sum += weightedSquare;
+                total += xi[i];
             }
             // For an all-zero image this divides 0 by 0 and gives NaN.
-            sigma.x = Math.Sqrt(sum / temp);
+            sigma.x = Math.Sqrt(sum / total);
 
 
-            vim = 0;
+            maxSum = 0;
             for (int i = 0; i < image.Height; i++)
             {
-                if (yi[i] > vim)
+                if (yi[i] > maxSum)
                 {
-                    vim = yi[i];
+                    maxSum = yi[i];
                     max.y = i;
                 }
             }
             sum = 0.0;
-            temp = 0.0;
+            total = 0.0;
             for (int i = 0; i < image.Height; i++)
             {
-                double vim1 = (i - max.y);
-                double vim2 = vim1 * vim1 * yi[i];
-                sum += vim2;
-                temp += yi[i];
+                double offset = (i - max.y);
+                double weightedSquare = offset * offset * yi[i];
+                sum += weightedSquare;
+                total += yi[i];
             }
-            sigma.y = Math.Sqrt(sum / temp);
+            sigma.y = Math.Sqrt(sum / total);
 
             return new SpotParameters(max, sigma);
         }

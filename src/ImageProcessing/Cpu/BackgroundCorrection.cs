@@ -378,7 +378,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         // background maps to mid-range. For example, 1000 over 1000 gives 32767;
                         // 3000 over 1000 clamps to 65535.
                         data[index] = (ushort)Math.Min(
-                            Math.Max((float)data[index] / (float)backgroundData[index] * 65535f / 2f, 0f), 65535f);
+                            Math.Max((float)data[index] / backgroundData[index] * 65535f / 2f, 0f), 65535f);
                     }
                 }
             }
@@ -401,7 +401,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                         // Same mapping at 8 bits: a ratio of 1 gives 127, and ratios of 2 or more
                         // saturate at 255.
                         data[index] = (byte)Math.Min(
-                            Math.Max((float)data[index] / (float)backgroundData[index] * 255f / 2f, 0f), 255f);
+                            Math.Max((float)data[index] / backgroundData[index] * 255f / 2f, 0f), 255f);
                     }
                 }
             }

@@ -47,7 +47,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
       if (byteDepth == 2)
       {
-        ushort cut = (ushort)65535;
+        ushort cut = 65535;
         ushort* pgray8imageOut = gray8image.DataUshortPointer;
         for (int i = 0; i < count; i++)
         {

@@ -229,7 +229,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
       {
         ushort pixel = *ptr++;
         if (pixel >= minRange && pixel <= maxRange)
-          mean += (double)pixel / (double)count2;
+          mean += (double)pixel / count2;
       }
 
       double standardDeviation = 0;
@@ -315,7 +315,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
       {
         ushort pixel = *ptr++;
         if (pixel >= minRange && pixel <= maxRange)
-          mean += (double)pixel / (double)count2;
+          mean += (double)pixel / count2;
       }
 
       double standardDeviation = 0;

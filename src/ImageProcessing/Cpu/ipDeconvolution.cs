@@ -187,11 +187,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 			// Least-squares fit of yy = alpha + beta*xx. When count is below 2 or all xx are
 			// equal, the denominator is zero and beta becomes NaN or infinity.
-			float a = ((float)count * s_xxyy - s_xx * s_yy);
-			beta = a / ((float)count * s_xx2 - s_xx * s_xx);
-			alpha = (s_yy - beta * s_xx) / (float)count;
+			float a = (count * s_xxyy - s_xx * s_yy);
+			beta = a / (count * s_xx2 - s_xx * s_xx);
+			alpha = (s_yy - beta * s_xx) / count;
 
-			double b = Math.Sqrt(((float)count * s_xx2 - s_xx * s_xx) * ((float)count * s_yy2 - s_yy * s_yy));
+			double b = Math.Sqrt((count * s_xx2 - s_xx * s_xx) * (count * s_yy2 - s_yy * s_yy));
 			correlation = (float)(a / b);
 		}
 
@@ -223,7 +223,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 				{
 					int row = i + knotRow;
 					vl = m_scaleGraphY * logAbs(sptr[row]);
-					t[i] = (float)(i + knotRow);
+					t[i] = i + knotRow;
 					vs[i] = vl;
 				}
 				LinearRegression(knotLength, t, vs, ref alpha, ref beta, ref reg);
@@ -252,7 +252,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					// The column sections walk down column 0 over the first half of the rows only.
 					int row = imgWidth * (i + knotRow);
 					vl = m_scaleGraphY * logAbs(sptr[row]);
-					t[i] = (float)(i + knotRow);
+					t[i] = i + knotRow;
 					vs[i] = vl;
 				}
 				LinearRegression(knotLength, t, vs, ref alpha, ref beta, ref reg);

@@ -408,9 +408,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 		public ArtImage SingleStepIterationBlindMLE()
 		{
-			ArtImage mtmT = _Image.CloneImage();
+			ArtImage estimate = _Image.CloneImage();
 
-			_tmpSpectrum = _ipl.FFT.FFT(mtmT, _tmpSpectrum);
+			_tmpSpectrum = _ipl.FFT.FFT(estimate, _tmpSpectrum);
 			// This keeps a reference, not a copy. The *= on the next line may change what
 			// saveTransform sees.
 			ArtImage saveTransform = _tmpSpectrum;
@@ -447,9 +447,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		/// </summary>
 		public ArtImage SingleStepIterationMLE()
 		{
-			ArtImage mtmT = _Image.CloneImage();
+			ArtImage estimate = _Image.CloneImage();
 
-			_tmpSpectrum = _ipl.FFT.FFT(mtmT, _tmpSpectrum);
+			_tmpSpectrum = _ipl.FFT.FFT(estimate, _tmpSpectrum);
 			_tmpSpectrum *= _KernelSpectrum;
 			_tmpImage = _ipl.FFT.IFFT(_tmpSpectrum, _tmpImage);
 			_tmpImage /= (float)_tmpImage.PixelLength;

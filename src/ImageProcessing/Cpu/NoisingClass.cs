@@ -182,10 +182,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
                 for (i = per_pixel_begin; i < ht - per_pixel_begin; i++)
                 {
-                    int prevRow = i * wd;
+                    int row = i * wd;
                     for (j = per_pixel_begin; j < wd - per_pixel_begin; j++)
                     {
-                        idx = prevRow + j;
+                        idx = row + j;
 
                         gx = (ptr[idx + 1] - ptr[idx - 1]) / 2.0f;
                         gy = (ptr[idx + wd] - ptr[idx - wd]) / 2.0f;
@@ -206,10 +206,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
                 }
                 for (i = per_pixel_end; i < ht - per_pixel_end; i++)
                 {
-                    int prevRow = i * wd;
+                    int row = i * wd;
                     for (j = per_pixel_end; j < wd - per_pixel_end; j++)
                     {
-                        idx = prevRow + j;
+                        idx = row + j;
                         // Central-difference divergence of the normalized gradient field, giving
                         // the curvature term of the update.
                         Lap = (grd[idx + 1].x - grd[idx - 1].x + grd[idx + wd].y - grd[idx - wd].y) / 2.0;

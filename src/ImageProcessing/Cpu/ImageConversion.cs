@@ -12,9 +12,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
     // input must be float
     public unsafe static ImagePlus ToInteger(ImagePlus imFloat, int byteDepth, int offset, int coef, int sizeInvert)
     {
-      ArtImage gray8imageIn = imFloat.GetImage();
-      ArtImage gray8image;
-      int count = gray8imageIn.Height * gray8imageIn.Width;
+      ArtImage floatImage = imFloat.GetImage();
+      ArtImage integerImage;
+      int count = floatImage.Height * floatImage.Width;
 
       // A non-zero sizeInvert swaps width and height of the output, but pixels are still copied in
       // the same linear order, not transposed.
@@ -22,83 +22,83 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
       {
 
         // Any byteDepth other than 2 yields Gray8.
-        gray8image = new ArtImage(new Size(gray8imageIn.Width, gray8imageIn.Height), ArtPixelFormats.Gray8);
+        integerImage = new ArtImage(new Size(floatImage.Width, floatImage.Height), ArtPixelFormats.Gray8);
         if (byteDepth == 2)
         {
-          gray8image = new ArtImage(new Size(gray8imageIn.Width, gray8imageIn.Height), ArtPixelFormats.Gray16);
+          integerImage = new ArtImage(new Size(floatImage.Width, floatImage.Height), ArtPixelFormats.Gray16);
         }
 
 
       }
       else
       {
-        gray8image = new ArtImage(new Size(gray8imageIn.Height, gray8imageIn.Width), ArtPixelFormats.Gray8);
+        integerImage = new ArtImage(new Size(floatImage.Height, floatImage.Width), ArtPixelFormats.Gray8);
 
         if (byteDepth == 2)
         {
-          gray8image = new ArtImage(new Size(gray8imageIn.Height, gray8imageIn.Width), ArtPixelFormats.Gray16);
+          integerImage = new ArtImage(new Size(floatImage.Height, floatImage.Width), ArtPixelFormats.Gray16);
         }
 
       }
 
 
 
-      float* pgray8imageIn = gray8imageIn.DataFloatPointer;
+      float* pfloatImage = floatImage.DataFloatPointer;
 
       if (byteDepth == 2)
       {
         ushort cut = 65535;
-        ushort* pgray8imageOut = gray8image.DataUshortPointer;
+        ushort* pintegerImage = integerImage.DataUshortPointer;
         for (int i = 0; i < count; i++)
         {
-          *pgray8imageOut++ = (ushort)Math.Min(Math.Max((*pgray8imageIn++ - offset) * coef, 0), cut);
+          *pintegerImage++ = (ushort)Math.Min(Math.Max((*pfloatImage++ - offset) * coef, 0), cut);
         }
       }
       else
       {
-        byte* pgray8imageOut = gray8image.DataBytePointer;
+        byte* pintegerImage = integerImage.DataBytePointer;
         for (int i = 0; i < count; i++)
         {
-          *pgray8imageOut++ = (byte)Math.Min(Math.Max((*pgray8imageIn++ - offset) * coef, 0), 255);
+          *pintegerImage++ = (byte)Math.Min(Math.Max((*pfloatImage++ - offset) * coef, 0), 255);
         }
       }
 
 
       // Keeps the source image alive until the raw pointer loop has finished, so its buffer cannot
       // be finalised mid-copy.
-      GC.KeepAlive(gray8imageIn);
-      return new ImagePlus(gray8image);
+      GC.KeepAlive(floatImage);
+      return new ImagePlus(integerImage);
     }
 
       // input must be float
       public unsafe static ArtImage ToInteger(ArtImage imFloat, int byteDepth)
       {
-          ArtImage gray8image;
+          ArtImage integerImage;
           int count = imFloat.Height * imFloat.Width;
-          float* pgray8imageIn = imFloat.DataFloatPointer;
+          float* pfloatImage = imFloat.DataFloatPointer;
           if (byteDepth == 2)
           {
-              gray8image = new ArtImage(new Size(imFloat.Width, imFloat.Height), ArtPixelFormats.Gray16);
-              ushort* pgray8imageOut = gray8image.DataUshortPointer;
+              integerImage = new ArtImage(new Size(imFloat.Width, imFloat.Height), ArtPixelFormats.Gray16);
+              ushort* pintegerImage = integerImage.DataUshortPointer;
               for (int i = 0; i < count; i++)
               {
-                  *pgray8imageOut++ = (ushort) Math.Min(Math.Max(*pgray8imageIn++, 0), 65535);
+                  *pintegerImage++ = (ushort) Math.Min(Math.Max(*pfloatImage++, 0), 65535);
               }
           }
           else
           {
-              gray8image = new ArtImage(new Size(imFloat.Width, imFloat.Height), ArtPixelFormats.Gray8);
-              byte* pgray8imageOut = gray8image.DataBytePointer;
+              integerImage = new ArtImage(new Size(imFloat.Width, imFloat.Height), ArtPixelFormats.Gray8);
+              byte* pintegerImage = integerImage.DataBytePointer;
               for (int i = 0; i < count; i++)
               {
-                  *pgray8imageOut++ = (byte) Math.Min(Math.Max(*pgray8imageIn++, 0), 255);
+                  *pintegerImage++ = (byte) Math.Min(Math.Max(*pfloatImage++, 0), 255);
               }
           }
 
 
           // Keeps the source alive while its unmanaged pointer is in use.
           GC.KeepAlive(imFloat);
-          return gray8image;
+          return integerImage;
       }
 
       // converts an integer into float image
@@ -109,15 +109,15 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
       float* pfloatImage = floatImage.DataFloatPointer;
       if (image.ByteDepth == 2)
       {
-        ushort* pgray8image = image.DataUshortPointer;
+        ushort* pimage = image.DataUshortPointer;
         for (int i = 0; i < count; i++)
-            *pfloatImage++ = *pgray8image++;
+            *pfloatImage++ = *pimage++;
       }
       else
       {
-        byte* pgray8image = image.DataBytePointer;
+        byte* pimage = image.DataBytePointer;
         for (int i = 0; i < count; i++)
-            *pfloatImage++ = *pgray8image++;
+            *pfloatImage++ = *pimage++;
       }
 
 

@@ -34,20 +34,20 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#region public methods
 		public void Convolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor){
 			
-			ArtImage _InitialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
-			ArtImage _InitialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
-			_InitialSpectrum = _ipl.FFT.FFT(_InitialImage, _InitialSpectrum);
+			ArtImage initialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
+			ArtImage initialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
+			initialSpectrum = _ipl.FFT.FFT(initialImage, initialSpectrum);
 
-			ArtImage _kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
-			_kernelSpectrum = _ipl.FFT.FFT(kernel, _kernelSpectrum);
+			ArtImage kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
+			kernelSpectrum = _ipl.FFT.FFT(kernel, kernelSpectrum);
 
-			_InitialSpectrum = _InitialSpectrum * _kernelSpectrum;
+			initialSpectrum = initialSpectrum * kernelSpectrum;
 
-			_InitialImage = _ipl.FFT.IFFT(_InitialSpectrum, _InitialImage);
+			initialImage = _ipl.FFT.IFFT(initialSpectrum, initialImage);
 			// The inverse FFT is left unnormalized, so dividing by the pixel count restores the
 			// original scale. For example, 256x256 pixels means dividing by 65536.
-			_InitialImage /= (float)_InitialImage.PixelLength;
-			dst.CopyDataFrom(_InitialImage);
+			initialImage /= (float)initialImage.PixelLength;
+			dst.CopyDataFrom(initialImage);
 		}
 
 		public void Deconvolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
@@ -55,23 +55,23 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 			try
 			{
                 Logging.Trace(Logging.Type.Debug, "Deconvolution", "enter");
-				ArtImage _InitialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
+				ArtImage initialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 1", "enter");
-                ArtImage _InitialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
+                ArtImage initialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 2", "enter");
-                _InitialSpectrum = _ipl.FFT.FFT(_InitialImage, _InitialSpectrum);
+                initialSpectrum = _ipl.FFT.FFT(initialImage, initialSpectrum);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 3", "enter");
-                ArtImage _kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
+                ArtImage kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 4", "enter");
-                _kernelSpectrum = _ipl.FFT.FFT(kernel, _kernelSpectrum);
+                kernelSpectrum = _ipl.FFT.FFT(kernel, kernelSpectrum);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 5", "enter");
                 // Plain spectral division with no regularization: kernel frequencies close to zero
                 // amplify noise greatly.
-                _InitialSpectrum /= _kernelSpectrum;
+                initialSpectrum /= kernelSpectrum;
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 6", "enter");
-                _InitialImage = _ipl.FFT.IFFT(_InitialSpectrum, _InitialImage);
+                initialImage = _ipl.FFT.IFFT(initialSpectrum, initialImage);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 7", "enter");
-                using (var t = _InitialImage / (float)_InitialImage.PixelLength)
+                using (var t = initialImage / (float)initialImage.PixelLength)
                 {
                     Logging.Trace(Logging.Type.Debug, "Deconvolution 8", "enter");
                     dst.CopyDataFrom(t);

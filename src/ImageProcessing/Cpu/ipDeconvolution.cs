@@ -32,46 +32,46 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#endregion
 
 		#region public methods
-		public void Convolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var){
+		public void Convolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor){
 			
-			ArtImage _InitialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
-			ArtImage _InitialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
-			_InitialSpectrum = _ipl.FFT.FFT(_InitialImage, _InitialSpectrum);
+			ArtImage initialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
+			ArtImage initialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
+			initialSpectrum = _ipl.FFT.FFT(initialImage, initialSpectrum);
 
-			ArtImage _kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
-			_kernelSpectrum = _ipl.FFT.FFT(kernel, _kernelSpectrum);
+			ArtImage kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
+			kernelSpectrum = _ipl.FFT.FFT(kernel, kernelSpectrum);
 
-			_InitialSpectrum = _InitialSpectrum * _kernelSpectrum;
+			initialSpectrum = initialSpectrum * kernelSpectrum;
 
-			_InitialImage = _ipl.FFT.IFFT(_InitialSpectrum, _InitialImage);
+			initialImage = _ipl.FFT.IFFT(initialSpectrum, initialImage);
 			// The inverse FFT is left unnormalized, so dividing by the pixel count restores the
 			// original scale. For example, 256x256 pixels means dividing by 65536.
-			_InitialImage /= (float)_InitialImage.PixelLength;
-			dst.CopyDataFrom(_InitialImage);
+			initialImage /= (float)initialImage.PixelLength;
+			dst.CopyDataFrom(initialImage);
 		}
 
-		public void Deconvolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var)
+		public void Deconvolution(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
 		{
 			try
 			{
                 Logging.Trace(Logging.Type.Debug, "Deconvolution", "enter");
-				ArtImage _InitialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
+				ArtImage initialImage = src.CloneImageDefinition(ArtPixelFormats.Float);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 1", "enter");
-                ArtImage _InitialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
+                ArtImage initialSpectrum = src.CloneDefinition(ArtPixelFormats.ComplexFloat);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 2", "enter");
-                _InitialSpectrum = _ipl.FFT.FFT(_InitialImage, _InitialSpectrum);
+                initialSpectrum = _ipl.FFT.FFT(initialImage, initialSpectrum);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 3", "enter");
-                ArtImage _kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
+                ArtImage kernelSpectrum = kernel.CloneDefinition(ArtPixelFormats.ComplexFloat);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 4", "enter");
-                _kernelSpectrum = _ipl.FFT.FFT(kernel, _kernelSpectrum);
+                kernelSpectrum = _ipl.FFT.FFT(kernel, kernelSpectrum);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 5", "enter");
                 // Plain spectral division with no regularization: kernel frequencies close to zero
                 // amplify noise greatly.
-                _InitialSpectrum /= _kernelSpectrum;
+                initialSpectrum /= kernelSpectrum;
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 6", "enter");
-                _InitialImage = _ipl.FFT.IFFT(_InitialSpectrum, _InitialImage);
+                initialImage = _ipl.FFT.IFFT(initialSpectrum, initialImage);
                 Logging.Trace(Logging.Type.Debug, "Deconvolution 7", "enter");
-                using (var t = _InitialImage / (float)_InitialImage.PixelLength)
+                using (var t = initialImage / (float)initialImage.PixelLength)
                 {
                     Logging.Trace(Logging.Type.Debug, "Deconvolution 8", "enter");
                     dst.CopyDataFrom(t);
@@ -102,7 +102,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#endregion
 
 		#region APEX algorithm
-		public void InitAPEX(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var)
+		public void InitAPEX(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
 		{
 			_SrcImage = src.CloneImageDefinition(ArtPixelFormats.Float);
 			// _Image starts as the same object as _SrcImage; the later updates assign new images
@@ -187,11 +187,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 			// Least-squares fit of yy = alpha + beta*xx. When count is below 2 or all xx are
 			// equal, the denominator is zero and beta becomes NaN or infinity.
-			float a = ((float)count * s_xxyy - s_xx * s_yy);
-			beta = a / ((float)count * s_xx2 - s_xx * s_xx);
-			alpha = (s_yy - beta * s_xx) / (float)count;
+			float a = (count * s_xxyy - s_xx * s_yy);
+			beta = a / (count * s_xx2 - s_xx * s_xx);
+			alpha = (s_yy - beta * s_xx) / count;
 
-			double b = Math.Sqrt(((float)count * s_xx2 - s_xx * s_xx) * ((float)count * s_yy2 - s_yy * s_yy));
+			double b = Math.Sqrt((count * s_xx2 - s_xx * s_xx) * (count * s_yy2 - s_yy * s_yy));
 			correlation = (float)(a / b);
 		}
 
@@ -223,7 +223,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 				{
 					int row = i + knotRow;
 					vl = m_scaleGraphY * logAbs(sptr[row]);
-					t[i] = (float)(i + knotRow);
+					t[i] = i + knotRow;
 					vs[i] = vl;
 				}
 				LinearRegression(knotLength, t, vs, ref alpha, ref beta, ref reg);
@@ -252,7 +252,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 					// The column sections walk down column 0 over the first half of the rows only.
 					int row = imgWidth * (i + knotRow);
 					vl = m_scaleGraphY * logAbs(sptr[row]);
-					t[i] = (float)(i + knotRow);
+					t[i] = i + knotRow;
 					vs[i] = vl;
 				}
 				LinearRegression(knotLength, t, vs, ref alpha, ref beta, ref reg);
@@ -380,7 +380,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		#endregion
 
 		#region Blind MLE algorithm
-		public void InitMLE(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor var)
+		public void InitMLE(ArtImage src, ArtImage dst, ArtImage kernel, float visibility, ProcessDescriptor descriptor)
 		{
 			_SrcImage = src.CloneImageDefinition(ArtPixelFormats.Float);
 			_Image = _SrcImage;
@@ -408,9 +408,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 
 		public ArtImage SingleStepIterationBlindMLE()
 		{
-			ArtImage mtmT = _Image.CloneImage();
+			ArtImage estimate = _Image.CloneImage();
 
-			_tmpSpectrum = _ipl.FFT.FFT(mtmT, _tmpSpectrum);
+			_tmpSpectrum = _ipl.FFT.FFT(estimate, _tmpSpectrum);
 			// This keeps a reference, not a copy. The *= on the next line may change what
 			// saveTransform sees.
 			ArtImage saveTransform = _tmpSpectrum;
@@ -447,9 +447,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cpu
 		/// </summary>
 		public ArtImage SingleStepIterationMLE()
 		{
-			ArtImage mtmT = _Image.CloneImage();
+			ArtImage estimate = _Image.CloneImage();
 
-			_tmpSpectrum = _ipl.FFT.FFT(mtmT, _tmpSpectrum);
+			_tmpSpectrum = _ipl.FFT.FFT(estimate, _tmpSpectrum);
 			_tmpSpectrum *= _KernelSpectrum;
 			_tmpImage = _ipl.FFT.IFFT(_tmpSpectrum, _tmpImage);
 			_tmpImage /= (float)_tmpImage.PixelLength;

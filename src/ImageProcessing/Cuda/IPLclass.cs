@@ -245,11 +245,11 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 CNoiseFilters clas = new CNoiseFilters();
 
-                clas.Bilateral(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, var,
+                clas.Bilateral(storageCudaSrc.MemObject, storageCudaDst.MemObject, var,
                     Strength, KernelSize, SigmaBrigthness, WeightCountThreshold, WeightThreshold);
                 return 0;
 

@@ -210,10 +210,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override unsafe int ExeFunction()
             {
-                ArtDataStorageCUDAMemory atorageSrc = _src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory atorageDst = _dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageSrc = _src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageDst = _dst.Storage as ArtDataStorageCUDAMemory;
                 CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                cudaFilter.Lut(atorageSrc.MemObject, atorageDst.MemObject, _lut,
+                cudaFilter.Lut(storageSrc.MemObject, storageDst.MemObject, _lut,
                     _src.Width, _src.Height, _src.ByteDepth);
                 return 0;
             }
@@ -243,21 +243,21 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 // With no scratch image the plain Gauss call is used. With one, GaussEx receives
                 // it as a working buffer.
                 if (tmp == null)
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.Gauss(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, sigma, order,
+                    cudaFilter.Gauss(storageCudaSrc.MemObject, storageCudaDst.MemObject, sigma, order,
                         src.Width, src.Height, src.ByteDepth);
                 }
                 else
                 {
-                    ArtDataStorageCUDAMemory stguraCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
+                    ArtDataStorageCUDAMemory storageCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.GaussEx(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, stguraCudaTmp.MemObject, sigma, order,
+                    cudaFilter.GaussEx(storageCudaSrc.MemObject, storageCudaDst.MemObject, storageCudaTmp.MemObject, sigma, order,
                         src.Width, src.Height, src.ByteDepth);
                 }
 
@@ -296,20 +296,20 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 // A null scratch image is passed to the native filter as null.
                 if (tmp == null)
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.LightCompensation(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, null,
+                    cudaFilter.LightCompensation(storageCudaSrc.MemObject, storageCudaDst.MemObject, null,
                         sigma, order, blackCompensation, expectedAveragedValue, strength, src.Width, src.Height, src.ByteDepth);
                 }
                 else
                 {
-                    ArtDataStorageCUDAMemory stguraCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
+                    ArtDataStorageCUDAMemory storageCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.LightCompensation(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, stguraCudaTmp.MemObject,
+                    cudaFilter.LightCompensation(storageCudaSrc.MemObject, storageCudaDst.MemObject, storageCudaTmp.MemObject,
                         sigma, order, blackCompensation, expectedAveragedValue, strength, src.Width, src.Height, src.ByteDepth);
                 }
 
@@ -340,18 +340,18 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 if (tmp == null)
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.Usm(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, 
+                    cudaFilter.Usm(storageCudaSrc.MemObject, storageCudaDst.MemObject, 
                         strength, sigma, src.Width, src.Height, src.ByteDepth);
                 }
                 else
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.Usm(stguraCudaSrc.MemObject, stguraCudaDst.MemObject,
+                    cudaFilter.Usm(storageCudaSrc.MemObject, storageCudaDst.MemObject,
                         strength, sigma, src.Width, src.Height, src.ByteDepth);
                 }
 
@@ -380,8 +380,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override unsafe int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
 
                 // The kernel image's pixel data is read as 32-bit floats, so the kernel must hold
                 // float data.
@@ -389,7 +389,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                 float* kernelPtr = (float*)bytePtr;
                 CCudaFilterDeconvolution clas = new CCudaFilterDeconvolution();
                 // Width, height and byte depth come from src, so dst must have the same layout.
-                clas.Direct(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
+                clas.Direct(storageCudaSrc.MemObject, storageCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
                 // Keeps the kernel image reachable until the native call that reads through its
                 // raw pointer has returned.
                 GC.KeepAlive(kernel);

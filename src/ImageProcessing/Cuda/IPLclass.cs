@@ -247,9 +247,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             {
                 ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
                 ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
-                CNoiseFilters clas = new CNoiseFilters();
+                CNoiseFilters noiseFilters = new CNoiseFilters();
 
-                clas.Bilateral(storageCudaSrc.MemObject, storageCudaDst.MemObject, var,
+                noiseFilters.Bilateral(storageCudaSrc.MemObject, storageCudaDst.MemObject, var,
                     Strength, KernelSize, SigmaBrigthness, WeightCountThreshold, WeightThreshold);
                 return 0;
 

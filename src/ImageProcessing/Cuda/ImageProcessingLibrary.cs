@@ -387,9 +387,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                 // float data.
                 byte* bytePtr = (byte*)kernel.DataPointer;
                 float* kernelPtr = (float*)bytePtr;
-                CCudaFilterDeconvolution clas = new CCudaFilterDeconvolution();
+                CCudaFilterDeconvolution cudaFilter = new CCudaFilterDeconvolution();
                 // Width, height and byte depth come from src, so dst must have the same layout.
-                clas.Direct(storageCudaSrc.MemObject, storageCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
+                cudaFilter.Direct(storageCudaSrc.MemObject, storageCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
                 // Keeps the kernel image reachable until the native call that reads through its
                 // raw pointer has returned.
                 GC.KeepAlive(kernel);
@@ -432,7 +432,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             // Stop must be at index 0. The worker and Uninitialize both rely on it taking priority
             // over commandStartEvent.
             waitHandles = new ManualResetEvent[2] { stopThreadEvent, commandStartEvent };
-            WorkerThread = new Thread(WorkerTreadMainFunction);
+            WorkerThread = new Thread(WorkerThreadMainFunction);
             WorkerThread.Name = "Cuda Worker Thread";
             // Highest priority so queued GPU commands are picked up promptly, since every caller
             // blocks until they finish.
@@ -460,9 +460,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             }
         }
 
-        void WorkerTreadMainFunction()
+        void WorkerThreadMainFunction()
         {
-            CCudaDevice testDevice = new CCudaDevice();
+            CCudaDevice device = new CCudaDevice();
 
             while (true)
             {
@@ -484,7 +484,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                         // and completion is still signalled.
                         try
                         {
-                            testDevice.SetDevice(gpuIndex); //CUDA context bound to a Thread
+                            device.SetDevice(gpuIndex); //CUDA context bound to a Thread
                             returnValue = globalParams.ExeFunction();
                         }
                         catch (Exception e)

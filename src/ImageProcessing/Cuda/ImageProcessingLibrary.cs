@@ -385,8 +385,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
                 // The kernel image's pixel data is read as 32-bit floats, so the kernel must hold
                 // float data.
-                byte* bytePtr = (byte*)kernel.DataPointer;
-                float* kernelPtr = (float*)bytePtr;
+                float* kernelPtr = (float*)kernel.DataPointer;
                 CCudaFilterDeconvolution cudaFilter = new CCudaFilterDeconvolution();
                 // Width, height and byte depth come from src, so dst must have the same layout.
                 cudaFilter.Direct(storageCudaSrc.MemObject, storageCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
@@ -534,8 +533,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             CCudaMemObject cudaMemObject = storageCuda.MemObject;
             ParamsAllocator par1 = new ParamsAllocator(cudaMemObject, bytesize);
             // Any nonzero code from the allocator is treated as out of memory.
-            int erorrCode = this.command(par1);
-            if (erorrCode == 0)
+            if (this.command(par1) == 0)
                 return 0;
             throw new OutOfMemoryException();
         }

@@ -173,9 +173,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.OpenCl
             ArtDataStorageOpenClMemory dstData = dst.Storage as ArtDataStorageOpenClMemory;
 
             // Kernel is host based - and a BCL image
-            byte* ppsfptr = (byte*)kernel.DataPointer;
             // The kernel image data is read as 32-bit floats, so it must hold float pixels.
-            float* psf = (float*)ppsfptr;
+            float* psf = (float*)kernel.DataPointer;
 
             COpenClFilterDeconvolution.Direct(srcData.MemObject, dstData.MemObject, psf, visibility, src.Width, src.Height, src.ByteDepth);
 

@@ -534,7 +534,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             ParamsAllocator par1 = new ParamsAllocator(cudaMemObject, bytesize);
             // Any nonzero code from the allocator is treated as out of memory.
             if (this.command(par1) == 0)
-                return 0;
+                return ReturnConsts.Noerr;
             throw new OutOfMemoryException();
         }
 

@@ -210,10 +210,10 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override unsafe int ExeFunction()
             {
-                ArtDataStorageCUDAMemory atorageSrc = _src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory atorageDst = _dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageSrc = _src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageDst = _dst.Storage as ArtDataStorageCUDAMemory;
                 CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                cudaFilter.Lut(atorageSrc.MemObject, atorageDst.MemObject, _lut,
+                cudaFilter.Lut(storageSrc.MemObject, storageDst.MemObject, _lut,
                     _src.Width, _src.Height, _src.ByteDepth);
                 return 0;
             }
@@ -243,21 +243,21 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 // With no scratch image the plain Gauss call is used. With one, GaussEx receives
                 // it as a working buffer.
                 if (tmp == null)
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.Gauss(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, sigma, order,
+                    cudaFilter.Gauss(storageCudaSrc.MemObject, storageCudaDst.MemObject, sigma, order,
                         src.Width, src.Height, src.ByteDepth);
                 }
                 else
                 {
-                    ArtDataStorageCUDAMemory stguraCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
+                    ArtDataStorageCUDAMemory storageCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.GaussEx(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, stguraCudaTmp.MemObject, sigma, order,
+                    cudaFilter.GaussEx(storageCudaSrc.MemObject, storageCudaDst.MemObject, storageCudaTmp.MemObject, sigma, order,
                         src.Width, src.Height, src.ByteDepth);
                 }
 
@@ -296,20 +296,20 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 // A null scratch image is passed to the native filter as null.
                 if (tmp == null)
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.LightCompensation(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, null,
+                    cudaFilter.LightCompensation(storageCudaSrc.MemObject, storageCudaDst.MemObject, null,
                         sigma, order, blackCompensation, expectedAveragedValue, strength, src.Width, src.Height, src.ByteDepth);
                 }
                 else
                 {
-                    ArtDataStorageCUDAMemory stguraCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
+                    ArtDataStorageCUDAMemory storageCudaTmp = tmp.Storage as ArtDataStorageCUDAMemory;
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.LightCompensation(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, stguraCudaTmp.MemObject,
+                    cudaFilter.LightCompensation(storageCudaSrc.MemObject, storageCudaDst.MemObject, storageCudaTmp.MemObject,
                         sigma, order, blackCompensation, expectedAveragedValue, strength, src.Width, src.Height, src.ByteDepth);
                 }
 
@@ -340,18 +340,18 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
                 if (tmp == null)
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.Usm(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, 
+                    cudaFilter.Usm(storageCudaSrc.MemObject, storageCudaDst.MemObject, 
                         strength, sigma, src.Width, src.Height, src.ByteDepth);
                 }
                 else
                 {
                     CCudaFilterSimple cudaFilter = new CCudaFilterSimple();
-                    cudaFilter.Usm(stguraCudaSrc.MemObject, stguraCudaDst.MemObject,
+                    cudaFilter.Usm(storageCudaSrc.MemObject, storageCudaDst.MemObject,
                         strength, sigma, src.Width, src.Height, src.ByteDepth);
                 }
 
@@ -380,16 +380,15 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
 
             public override unsafe int ExeFunction()
             {
-                ArtDataStorageCUDAMemory stguraCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
-                ArtDataStorageCUDAMemory stguraCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaSrc = src.Storage as ArtDataStorageCUDAMemory;
+                ArtDataStorageCUDAMemory storageCudaDst = dst.Storage as ArtDataStorageCUDAMemory;
 
                 // The kernel image's pixel data is read as 32-bit floats, so the kernel must hold
                 // float data.
-                byte* bytePtr = (byte*)kernel.DataPointer;
-                float* kernelPtr = (float*)bytePtr;
-                CCudaFilterDeconvolution clas = new CCudaFilterDeconvolution();
+                float* kernelPtr = (float*)kernel.DataPointer;
+                CCudaFilterDeconvolution cudaFilter = new CCudaFilterDeconvolution();
                 // Width, height and byte depth come from src, so dst must have the same layout.
-                clas.Direct(stguraCudaSrc.MemObject, stguraCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
+                cudaFilter.Direct(storageCudaSrc.MemObject, storageCudaDst.MemObject, kernelPtr, visibility, src.Width, src.Height, src.ByteDepth);
                 // Keeps the kernel image reachable until the native call that reads through its
                 // raw pointer has returned.
                 GC.KeepAlive(kernel);
@@ -432,7 +431,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             // Stop must be at index 0. The worker and Uninitialize both rely on it taking priority
             // over commandStartEvent.
             waitHandles = new ManualResetEvent[2] { stopThreadEvent, commandStartEvent };
-            WorkerThread = new Thread(WorkerTreadMainFunction);
+            WorkerThread = new Thread(WorkerThreadMainFunction);
             WorkerThread.Name = "Cuda Worker Thread";
             // Highest priority so queued GPU commands are picked up promptly, since every caller
             // blocks until they finish.
@@ -460,9 +459,9 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             }
         }
 
-        void WorkerTreadMainFunction()
+        void WorkerThreadMainFunction()
         {
-            CCudaDevice testDevice = new CCudaDevice();
+            CCudaDevice device = new CCudaDevice();
 
             while (true)
             {
@@ -484,7 +483,7 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
                         // and completion is still signalled.
                         try
                         {
-                            testDevice.SetDevice(gpuIndex); //CUDA context bound to a Thread
+                            device.SetDevice(gpuIndex); //CUDA context bound to a Thread
                             returnValue = globalParams.ExeFunction();
                         }
                         catch (Exception e)
@@ -534,9 +533,8 @@ namespace BraroTec.Peldarel.Imaging.ImageProcessing.Cuda
             CCudaMemObject cudaMemObject = storageCuda.MemObject;
             ParamsAllocator par1 = new ParamsAllocator(cudaMemObject, bytesize);
             // Any nonzero code from the allocator is treated as out of memory.
-            int erorrCode = this.command(par1);
-            if (erorrCode == 0)
-                return 0;
+            if (this.command(par1) == 0)
+                return ReturnConsts.Noerr;
             throw new OutOfMemoryException();
         }
 
